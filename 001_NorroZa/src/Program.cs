@@ -301,7 +301,7 @@ namespace NorroZa
             test("管理员登录", () =>
             {
                 string msg;
-                if (!ctx.Auth.Login("admin@studio.example", "<ADMIN_PASSWORD>", false, out msg)) throw new Exception(msg);
+                if (!ctx.Auth.Login("admin@studio.example", Seed.AdminPassword, false, out msg)) throw new Exception(msg);
                 if (!ctx.Auth.IsAdmin) throw new Exception("不是管理员角色");
             });
             test("模型目录", () =>
@@ -376,7 +376,7 @@ namespace NorroZa
                     if (ctx.Data.Invites[i].UserEmail == inviter.Email && ctx.Data.Invites[i].InviteeEmail == mail) found = true;
                 if (!found) throw new Exception("邀请记录未写入");
                 // 回到管理员账户
-                if (!ctx.Auth.Login("admin@studio.example", "<ADMIN_PASSWORD>", false, out msg)) throw new Exception("重新登录管理员失败: " + msg);
+                if (!ctx.Auth.Login("admin@studio.example", Seed.AdminPassword, false, out msg)) throw new Exception("重新登录管理员失败: " + msg);
             });
             test("文件夹/项目/画布数据", () =>
             {

@@ -634,7 +634,8 @@ namespace ZensaVo
             catch (Exception) { lblPathErr.Text = "路径格式不正确，请重新选择。"; return false; }
             // Rejects relative input. "Apps" has an empty root and "\Apps" has root "\" (length
             // 1), while "D:\Apps" yields "D:\".
-            if (string.IsNullOrEmpty(root) || root.Length < 2)
+            // Where the separator is '/' (Mono on Linux), every absolute path has the root "/".
+            if (string.IsNullOrEmpty(root) || (root.Length < 2 && !(System.IO.Path.DirectorySeparatorChar == '/' && root == "/")))
             {
                 lblPathErr.Text = "请输入完整路径，例如 D:\\Programs\\NorroZaAI。";
                 return false;
@@ -1055,6 +1056,11 @@ namespace ZensaVo
 
         private void logoProbe()
         {
+            using (Bitmap b = IcoUtil.LoadLargest(appIconBytes))
+            {
+                InstallUtil.Diag("logoProbe 图标字节=" + (appIconBytes == null ? 0 : appIconBytes.Length)
+                    + " 已加载=" + (b != null) + (b != null ? " " + b.Width + "x" + b.Height : ""));
+            }
         }
     }
 }

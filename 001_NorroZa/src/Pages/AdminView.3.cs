@@ -338,18 +338,23 @@ namespace NorroZa.Pages
                 result.Text = "测试中…"; result.Foreground = C("BrPrimary");
                 // The button stays disabled until TestConnection returns and the result is shown.
                 btn.IsEnabled = false;
-                string msg; bool ok = _ctx.TestConnection(kind, out msg);
-                int ms = 0;
-                // The duration comes from Logs[0], the first entry in the list. It is shown only
-                // when that entry has type "test" and a non-null Ms; otherwise ms stays 0 and is
-                // left out.
-                if (_ctx.Data.Logs.Count > 0 && _ctx.Data.Logs[0].Type == "test") ms = _ctx.Data.Logs[0].Ms ?? 0;
-                // For example, a success taking 350 ms reads "✓ 文本：<msg>（350ms）"; a failure with
-                // no timing reads "✗ 文本：<msg>".
-                result.Text = (ok ? "✓ " : "✗ ") + label + "：" + msg + (ms > 0 ? "（" + ms + "ms）" : "");
-                result.Foreground = C(ok ? "BrOk" : "BrErr");
-                btn.IsEnabled = true;
-                this.Toast(ok ? "连接测试成功" : "连接测试失败");
+                // _testing stays set while the test runs off the UI thread; the result comes back
+                // through the Dispatcher, which clears it again.
+                _testing = true;
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    string msg; int ms; bool ok = _ctx.TestConnection(kind, out msg, out ms);
+                    btn.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        // For example, a success taking 350 ms reads "✓ 文本：<msg>（350ms）"; a failure with
+                        // no timing reads "✗ 文本：<msg>".
+                        result.Text = (ok ? "✓ " : "✗ ") + label + "：" + msg + (ms > 0 ? "（" + ms + "ms）" : "");
+                        result.Foreground = C(ok ? "BrOk" : "BrErr");
+                        btn.IsEnabled = true;
+                        _testing = false;
+                        this.Toast(ok ? "连接测试成功" : "连接测试失败");
+                    }));
+                });
             };
             var row = new Grid { Margin = new Thickness(0, 8, 0, 0) };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

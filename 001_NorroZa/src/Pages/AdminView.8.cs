@@ -18,7 +18,7 @@ namespace NorroZa.Pages
         /// <summary>
         /// 表格头：Grid + 列宽数组 + 列标。
         /// </summary>
-        private static Border TableHeader(GridLength[] cols, string[] titles)
+        private static Border TableHeader(GridLength[] cols, params string[] titles)
         {
             var bd = new Border {
                 Background = C("BrPaper"),
@@ -51,7 +51,7 @@ namespace NorroZa.Pages
         /// <summary>
         /// mini 子计量表头：嵌在卡片内、不带背景。颜色走 BrText3。
         /// </summary>
-        private static FrameworkElement MiniHeader(GridLength[] cols, string[] titles)
+        private static FrameworkElement MiniHeader(GridLength[] cols, params string[] titles)
         {
             var g = new Grid();
             ApplyCols(g, cols);

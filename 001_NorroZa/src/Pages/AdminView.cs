@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using NorroZa.Api;
 using NorroZa.Models;
 using NorroZa.Services;
 using NorroZa.Shell;
@@ -31,6 +30,8 @@ namespace NorroZa.Pages
         private string _orderStatus = "";
         private string _orderQuery = "";
         private string _logProvider = "";
+        // 连接测试进行中（TestRow 置位，结果回到界面线程后清除）
+        private bool _testing;
 
         public AdminView(AppCtx ctx, int initialTab)
         {

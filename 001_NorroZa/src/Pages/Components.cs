@@ -98,7 +98,7 @@ namespace NorroZa.Pages
         }
 
         // ---------- 统计卡 ----------
-        public static Border StatCard(string label, string value, string hint, Brush accent)
+        public static Border StatCard(string label, string value, string hint, Brush accent = null)
         {
             var sp = new StackPanel();
             var l = Ui.Text(label, "Text.Caption");
@@ -595,7 +595,7 @@ namespace NorroZa.Pages
             ctx.ShowDialog("选择模型", sv, 660, 560);
         }
 
-        public static void ShowTextDialog(AppCtx ctx, string title, string text, string okText, Action onOk)
+        public static void ShowTextDialog(AppCtx ctx, string title, string text, string okText = null, Action onOk = null)
         {
             var sp = new StackPanel();
             var box = new Border();

@@ -939,13 +939,13 @@ namespace NorroZa.Pages
                 UniformGrid grid = new UniformGrid();
                 grid.Columns = 2;
                 grid.Margin = new Thickness(0, 0, 0, 4);
-                Border reverse = AppCard("\uE8B9", "提示词反推", "上传参考图，自动反推出可直接使用的提示词", "#EAF1EC", "#5F8070", "reverse-prompt");
+                Border reverse = AppCard("\uE8B9", "提示词反推", "上传参考图，自动反推出可直接使用的提示词", "#EAF1EC", "#5F8070", "reverse-image");
                 reverse.Margin = new Thickness(0, 0, 7, 7);
-                Border aplus = AppCard("\uE734", "亚马逊 A+", "商品卖点与 A+ 页面文案、配图一次生成", "#FFF4E8", "#C98A4B", "amazon-aplus");
+                Border aplus = AppCard("\uE734", "亚马逊 A+", "商品卖点与 A+ 页面文案、配图一次生成", "#FFF4E8", "#C98A4B", "aplus");
                 aplus.Margin = new Thickness(7, 0, 0, 7);
-                Border batch = AppCard("\uEB9F", "批量生图", "五个窗口并发生成，批量产出商品场景图", "#EDF3F6", "#5B7C8D", "batch-image");
+                Border batch = AppCard("\uEB9F", "批量生图", "五个窗口并发生成，批量产出商品场景图", "#EDF3F6", "#5B7C8D", "parallel-images");
                 batch.Margin = new Thickness(0, 7, 7, 0);
-                Border expand = AppCard("\uE8A3", "扩图", "补全画面并高清放大，适配更多尺寸", "#F3EFEA", "#7E6A5C", "outpaint");
+                Border expand = AppCard("\uE8A3", "扩图", "补全画面并高清放大，适配更多尺寸", "#F3EFEA", "#7E6A5C", "expand");
                 expand.Margin = new Thickness(7, 7, 0, 0);
                 grid.Children.Add(reverse);
                 grid.Children.Add(aplus);

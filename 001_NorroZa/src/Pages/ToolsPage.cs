@@ -272,6 +272,14 @@ namespace NorroZa.Pages
 
                 RebuildFilters();
                 RebuildSections();
+
+                // Home's app cards name a tool in PendingToolKey: open it once, then clear it.
+                if (ctx != null)
+                {
+                    ToolDef pending = _all.Find(t => t.Key == ctx.PendingToolKey);
+                    ctx.PendingToolKey = null;
+                    if (pending != null) OpenTool(pending);
+                }
             }
 
             public FrameworkElement Root { get { return _root; } }

@@ -81,7 +81,7 @@ namespace NorroZa.Services
             err = null;
             email = email == null ? "" : email.Trim().ToLowerInvariant();
             if (!_ctx.Data.Settings.AllowRegister) { err = "当前暂未开放注册"; return false; }
-            if (email.IndexOf('@') <= 0 || email.IndexOf('.') < email.IndexOf('@') + 2) { err = "请输入正确的邮箱地址"; return false; }
+            if (email.IndexOf('@') <= 0 || email.LastIndexOf('.') < email.IndexOf('@') + 2) { err = "请输入正确的邮箱地址"; return false; }
             if (string.IsNullOrEmpty(password) || password.Length < 8) { err = "密码至少 8 位"; return false; }
             if (!VerifyCode(email, code)) { err = "邮箱验证码不正确（演示环境验证码 886688）"; return false; }
             if (FindByEmail(email) != null) { err = "该邮箱已注册，请直接登录"; return false; }

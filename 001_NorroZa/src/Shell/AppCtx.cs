@@ -106,6 +106,16 @@ namespace NorroZa.Shell
             PendingAutoSubmit = true;
             Navigate("studio");
         }
+        /// <summary>测试接口连接（text / image / video）：返回是否成功，message 为结果说明，ms 为用时（毫秒）。</summary>
+        public bool TestConnection(string kind, out string message, out int ms)
+        {
+            // TestAsync turns every failure into a result with Ok false, so .Result does not throw.
+            // It blocks until the test ends, so callers run it off the UI thread.
+            ApiTestResult r = ApiGateway.TestAsync(kind).Result;
+            message = r.Message;
+            ms = (int)r.ElapsedMs;
+            return r.Ok;
+        }
         public void RefreshHeader()
         {
             if (Shell != null) Shell.RefreshHeader();

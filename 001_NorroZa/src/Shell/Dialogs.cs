@@ -8,6 +8,9 @@ namespace NorroZa.Shell
     /// <summary>纯代码自定义对话框和确认框，避免弹出系统 MessageBox。</summary>
     public static class Dialogs
     {
+        // The window that Show opened and that Close closes.
+        static Window _shown;
+
         public static void Alert(string title, string message)
         {
             ShowMessage(title, message, false);
@@ -107,11 +110,14 @@ namespace NorroZa.Shell
             Grid.SetRow(sv, 1);
             root.Children.Add(sv);
             w.Content = root;
+            _shown = w;
             w.ShowDialog();
+            if (_shown == w) _shown = null;
         }
 
         public static void Close()
         {
+            if (_shown != null) _shown.Close();
         }
     }
 }
