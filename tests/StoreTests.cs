@@ -67,7 +67,7 @@ namespace Tests
             Assert.Equal(97, (int)n.X);
             Assert.Equal(220, (int)n.H);
             Assert.Equal("c.png", back.Assets[0].StoragePath);
-            Assert.False(File.ReadAllText(Store.DataFile).Contains("StoragePath"));
+            Assert.DoesNotContain("StoragePath", File.ReadAllText(Store.DataFile));
         }
 
         [Fact]

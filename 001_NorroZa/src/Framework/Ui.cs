@@ -26,7 +26,8 @@ namespace NorroZa.Framework
         public static Brush Brush(string color)
         {
             var b = (Brush)new BrushConverter().ConvertFromString(color);
-            b.Freeze();
+            // Named colours come back as the shared, already frozen system brushes.
+            if (!b.IsFrozen) b.Freeze();
             return b;
         }
 
