@@ -174,9 +174,9 @@ namespace NorroZa.Pages
             if (order == null) { _ctx.Toast(err); return; }
             Components.ShowPayDialog(_ctx, order, delegate
             {
-                // PayOrder has applied the tier and points; rebuild to show the new membership.
+                // PayOrder has applied the tier and points, and ShowPayDialog has
+                // refreshed the header; rebuild to show the new membership.
                 Render();
-                _ctx.RefreshHeader();
             });
         }
     }

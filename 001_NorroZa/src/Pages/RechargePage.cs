@@ -155,9 +155,9 @@ namespace NorroZa.Pages
             if (order == null) { _ctx.Toast(err); return; }
             Components.ShowPayDialog(_ctx, order, delegate
             {
-                // PayOrder has added the points (and any tier); rebuild for the new balance.
+                // PayOrder has added the points (and any tier), and ShowPayDialog has
+                // refreshed the header; rebuild for the new balance.
                 Render();
-                _ctx.RefreshHeader();
             });
         }
     }
