@@ -21,7 +21,7 @@ namespace NorroZa.Framework
         /// </summary>
         public static string Ago(System.DateTime t)
         {
-            TimeSpan d = System.DateTime.Now - t;
+            TimeSpan d = System.DateTime.Now - Local(t);
             if (d.TotalMinutes < 1) return "刚刚";
             if (d.TotalHours < 1) return (int)d.TotalMinutes + " 分钟前";
             if (d.TotalDays < 1) return (int)d.TotalHours + " 小时前";
@@ -32,13 +32,19 @@ namespace NorroZa.Framework
         /// <summary>For example "2026-03-08".</summary>
         public static string Date(System.DateTime t)
         {
-            return t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            return Local(t).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
         /// <summary>For example "2026-03-08 14:05".</summary>
         public static string DateTime(System.DateTime t)
         {
-            return t.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+            return Local(t).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+        }
+
+        // JavaScriptSerializer reads every stored time back as UTC; the UI shows local time.
+        private static System.DateTime Local(System.DateTime t)
+        {
+            return t.Kind == DateTimeKind.Utc ? t.ToLocalTime() : t;
         }
 
         /// <summary>Yuan with up to two decimals, as the order tables show it: 9.9 gives "¥9.9".</summary>

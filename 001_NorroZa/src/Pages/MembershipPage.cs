@@ -57,12 +57,13 @@ namespace NorroZa.Pages
 
             _host.Children.Add(CurrentCard(_ctx.Membership));
 
-            // Only offers that carry a membership tier belong here; plain point packs stay on the
-            // recharge page. Offers() is already in the admin's sort order.
+            // Only offers that grant a membership (a tier and days, as PayOrder applies them) belong
+            // here; plain point packs stay on the recharge page. Offers() is already in the admin's
+            // sort order.
             var offers = new List<RechargeOffer>();
             List<RechargeOffer> all = _ctx.Billing.Offers();
             for (int i = 0; i < all.Count; i++)
-                if (!string.IsNullOrEmpty(all[i].MembershipTier)) offers.Add(all[i]);
+                if (!string.IsNullOrEmpty(all[i].MembershipTier) && all[i].MembershipDays > 0) offers.Add(all[i]);
 
             _host.Children.Add(Components.SectionTitle("会员套餐", "同级或升级续费叠加天数，已过期从今天起算"));
             if (offers.Count == 0)
@@ -70,9 +71,8 @@ namespace NorroZa.Pages
                 _host.Children.Add(Components.Empty("\uE8C7", "暂无会员套餐", "管理员在后台上架会员套餐后会显示在这里。", "", null));
                 return;
             }
-            bool firstCharge = _ctx.Billing.IsFirstCharge();
             var grid = new WrapPanel();
-            for (int i = 0; i < offers.Count; i++) grid.Children.Add(OfferCard(offers[i], firstCharge));
+            for (int i = 0; i < offers.Count; i++) grid.Children.Add(OfferCard(offers[i]));
             _host.Children.Add(grid);
         }
 
@@ -89,7 +89,7 @@ namespace NorroZa.Pages
             left.Children.Add(name);
             string desc;
             if (m.Active) desc = "有效期至 " + Fmt.Date(m.ExpireAt) + " · 剩余 " + m.DaysLeft + " 天";
-            else if (m.ExpireAt > DateTime.MinValue) desc = "会员已于 " + Fmt.Date(m.ExpireAt) + " 到期，续费后从今天起算";
+            else if (!string.IsNullOrEmpty(m.Tier)) desc = "会员已于 " + Fmt.Date(m.ExpireAt) + " 到期，续费后从今天起算";
             else desc = _ctx.CurrentUser == null ? "登录后可开通会员" : "尚未开通会员，选择下方套餐即可开通";
             var d = Ui.Text(desc, "Text.Caption");
             d.Margin = new Thickness(0, 6, 0, 0);
@@ -113,7 +113,7 @@ namespace NorroZa.Pages
             };
         }
 
-        private FrameworkElement OfferCard(RechargeOffer o, bool firstCharge)
+        private FrameworkElement OfferCard(RechargeOffer o)
         {
             var sp = new StackPanel();
             var head = new StackPanel { Orientation = Orientation.Horizontal };
@@ -143,11 +143,7 @@ namespace NorroZa.Pages
                 sp.Children.Add(desc);
             }
 
-            // A first-charge-only offer stays visible after the first payment but cannot be bought;
-            // CreateOrder would refuse it anyway.
-            bool blocked = o.FirstOnly && !firstCharge;
-            var buy = Ui.Button(blocked ? "仅限首充" : "立即开通", "Btn.Primary", delegate { Buy(o); });
-            buy.IsEnabled = !blocked;
+            var buy = Ui.Button("立即开通", "Btn.Primary", delegate { Buy(o); });
             buy.HorizontalAlignment = HorizontalAlignment.Stretch;
             buy.Margin = new Thickness(0, 14, 0, 0);
             sp.Children.Add(buy);
@@ -161,7 +157,6 @@ namespace NorroZa.Pages
                 BorderThickness = new Thickness(o.Hot ? 2 : 1),
                 CornerRadius = new CornerRadius(14),
                 Padding = new Thickness(18, 16, 18, 16),
-                Opacity = blocked ? 0.6 : 1,
                 Child = sp
             };
         }

@@ -46,12 +46,8 @@ namespace NorroZa.Pages
             var host = new StackPanel { Margin = new Thickness(28, 24, 30, 34) };
             _root.Content = host;
 
-            var actions = new StackPanel { Orientation = Orientation.Horizontal };
-            var refresh = Ui.Button("刷新", "Btn.Secondary", delegate { Render(); });
-            refresh.Margin = new Thickness(0, 0, 8, 0);
-            actions.Children.Add(refresh);
-            actions.Children.Add(Ui.Button("去创作", "Btn.Primary", delegate { _ctx.OpenStudio("", "", ""); }));
-            host.Children.Add(Components.Header("历史记录", "查看每一次生成任务的状态、进度与积分消耗，可取消、重试或查看生成的作品。", actions));
+            var create = Ui.Button("去创作", "Btn.Primary", delegate { _ctx.OpenStudio("", "", ""); });
+            host.Children.Add(Components.Header("历史记录", "查看每一次生成任务的状态、进度与积分消耗，可取消、重试或查看生成的作品。", create));
 
             _countText = Ui.Text("", "Text.Caption");
             _countText.Margin = new Thickness(0, 0, 0, 12);
@@ -82,9 +78,7 @@ namespace NorroZa.Pages
         {
             _listHost.Children.Clear();
             List<GenerationTask> tasks = _ctx.Generation.MyTasks();
-            int running = 0;
-            for (int i = 0; i < tasks.Count; i++) if (tasks[i].IsRunning) running++;
-            _countText.Text = "共 " + tasks.Count + " 个任务 · 进行中 " + running + " 个 · 按时间倒序";
+            _countText.Text = "共 " + tasks.Count + " 个任务 · 进行中 " + _ctx.Generation.RunningCount + " 个 · 按时间倒序";
 
             if (tasks.Count == 0)
             {

@@ -20,7 +20,7 @@ namespace NorroZa.Pages
     }
 
     /// <summary>
-    /// “充值中心”页：积分余额 + 后台上架的全部充值套餐。首充套餐仅在尚无已支付订单时可买；
+    /// “充值中心”页：积分余额 + 后台上架的充值套餐。首充套餐仅在尚无已支付订单时列出；
     /// 购买走 CreateOrder → 演示支付弹窗，支付成功后整页重建并刷新顶栏。
     /// </summary>
     internal sealed class RechargePageView
@@ -58,23 +58,23 @@ namespace NorroZa.Pages
             actions.Children.Add(Ui.Button("会员中心", "Btn.Secondary", delegate { _ctx.Navigate("membership"); }));
             _host.Children.Add(Components.Header("充值中心", "购买积分用于 AI 生图与视频生成，支付成功后积分立即到账。", actions));
 
-            // Read once per build, so every card agrees on whether first-charge offers are open.
-            bool firstCharge = _ctx.Billing.IsFirstCharge();
-            _host.Children.Add(BalanceRow(_ctx.CurrentUser, firstCharge));
+            _host.Children.Add(BalanceRow(_ctx.CurrentUser));
 
             _host.Children.Add(Components.SectionTitle("充值套餐", "含会员的套餐支付后同时开通对应会员"));
-            List<RechargeOffer> offers = _ctx.Billing.Offers();
+            // A first-charge offer is listed only while the account has no paid order yet.
+            bool firstCharge = _ctx.Billing.IsFirstCharge();
+            List<RechargeOffer> offers = _ctx.Billing.Offers().FindAll(o => !o.FirstOnly || firstCharge);
             if (offers.Count == 0)
             {
                 _host.Children.Add(Components.Empty("\uE8C7", "暂无充值套餐", "管理员在后台上架套餐后会显示在这里。", "", null));
                 return;
             }
             var grid = new WrapPanel();
-            for (int i = 0; i < offers.Count; i++) grid.Children.Add(OfferCard(offers[i], firstCharge));
+            for (int i = 0; i < offers.Count; i++) grid.Children.Add(OfferCard(offers[i]));
             _host.Children.Add(grid);
         }
 
-        private FrameworkElement BalanceRow(User u, bool firstCharge)
+        private FrameworkElement BalanceRow(User u)
         {
             var g = new Grid { Margin = new Thickness(0, 0, 0, 20) };
             for (int i = 0; i < 2; i++) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -82,14 +82,10 @@ namespace NorroZa.Pages
                 u == null ? "登录后可用" : ("付费 " + Fmt.Num(u.Points) + " · 赠送 " + Fmt.Num(u.GiftPoints)), Ui.Brush("#1D201C"));
             balance.Margin = new Thickness(0, 0, 14, 0);
             g.Children.Add(balance);
-            var first = Components.StatCard("首充优惠", firstCharge ? "可享" : "已使用",
-                firstCharge ? "首笔订单可购买首充专享套餐" : "首充专享套餐仅限首笔订单", Ui.Brush(firstCharge ? "#5F8070" : "#5C6159"));
-            Grid.SetColumn(first, 1);
-            g.Children.Add(first);
             return g;
         }
 
-        private FrameworkElement OfferCard(RechargeOffer o, bool firstCharge)
+        private FrameworkElement OfferCard(RechargeOffer o)
         {
             var sp = new StackPanel();
             var head = new StackPanel { Orientation = Orientation.Horizontal, Height = 22 };
@@ -125,10 +121,7 @@ namespace NorroZa.Pages
                 sp.Children.Add(desc);
             }
 
-            // A first-charge offer can be bought only while the account has no paid order yet.
-            bool blocked = o.FirstOnly && !firstCharge;
-            var buy = Ui.Button(blocked ? "已享首充" : "立即购买", "Btn.Primary", delegate { Buy(o); });
-            buy.IsEnabled = !blocked;
+            var buy = Ui.Button("立即购买", "Btn.Primary", delegate { Buy(o); });
             buy.HorizontalAlignment = HorizontalAlignment.Stretch;
             buy.Margin = new Thickness(0, 14, 0, 0);
             sp.Children.Add(buy);
@@ -142,7 +135,6 @@ namespace NorroZa.Pages
                 BorderThickness = new Thickness(o.Hot ? 2 : 1),
                 CornerRadius = new CornerRadius(14),
                 Padding = new Thickness(18, 16, 18, 16),
-                Opacity = blocked ? 0.6 : 1,
                 Child = sp
             };
         }
