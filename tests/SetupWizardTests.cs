@@ -71,6 +71,9 @@ namespace Tests
                 string exe = Path.Combine(dir, "NorroZaAI.exe");
                 Assert.Equal(exe, ParsedLink.Read(File.ReadAllBytes(Path.Combine(root, "Desktop", "金和视频AI.lnk"))).LocalBasePath);
                 Assert.Equal(exe, ParsedLink.Read(File.ReadAllBytes(Path.Combine(root, "StartMenu", "金和视频AI", "金和视频AI.lnk"))).LocalBasePath);
+                // The payload carries the install guide, so the Start menu links it too.
+                Assert.Contains("安装与部署说明.md", files);
+                Assert.Equal(Path.Combine(dir, "安装与部署说明.md"), ParsedLink.Read(File.ReadAllBytes(Path.Combine(root, "StartMenu", "金和视频AI", "安装与部署说明（含管理员账号）.lnk"))).LocalBasePath);
                 using (RegistryKey k = Registry.CurrentUser.OpenSubKey(UninstallEntry.KeyPath))
                 {
                     Assert.NotNull(k);
