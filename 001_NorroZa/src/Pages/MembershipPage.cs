@@ -143,7 +143,7 @@ namespace NorroZa.Pages
                 sp.Children.Add(desc);
             }
 
-            var buy = Ui.Button("立即开通", "Btn.Primary", delegate { Buy(o); });
+            var buy = Ui.Button("立即开通", "Btn.Primary", delegate { RechargePageView.Buy(_ctx, o, Render); });
             buy.HorizontalAlignment = HorizontalAlignment.Stretch;
             buy.Margin = new Thickness(0, 14, 0, 0);
             sp.Children.Add(buy);
@@ -159,20 +159,6 @@ namespace NorroZa.Pages
                 Padding = new Thickness(18, 16, 18, 16),
                 Child = sp
             };
-        }
-
-        private void Buy(RechargeOffer o)
-        {
-            // The app's only pay method is the simulated one in ShowPayDialog.
-            string err;
-            RechargeOrder order = _ctx.Billing.CreateOrder(o, "演示支付", out err);
-            if (order == null) { _ctx.Toast(err); return; }
-            Components.ShowPayDialog(_ctx, order, delegate
-            {
-                // PayOrder has applied the tier and points, and ShowPayDialog has
-                // refreshed the header; rebuild to show the new membership.
-                Render();
-            });
         }
     }
 }

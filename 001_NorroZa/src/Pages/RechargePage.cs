@@ -121,7 +121,7 @@ namespace NorroZa.Pages
                 sp.Children.Add(desc);
             }
 
-            var buy = Ui.Button("立即购买", "Btn.Primary", delegate { Buy(o); });
+            var buy = Ui.Button("立即购买", "Btn.Primary", delegate { Buy(_ctx, o, Render); });
             buy.HorizontalAlignment = HorizontalAlignment.Stretch;
             buy.Margin = new Thickness(0, 14, 0, 0);
             sp.Children.Add(buy);
@@ -139,18 +139,18 @@ namespace NorroZa.Pages
             };
         }
 
-        private void Buy(RechargeOffer o)
+        /// <summary>
+        /// Orders the offer and opens the pay dialog; onPaid runs once PayOrder has applied the
+        /// points (and any tier) and ShowPayDialog has refreshed the header. The membership page
+        /// buys through this too.
+        /// </summary>
+        internal static void Buy(AppCtx ctx, RechargeOffer o, Action onPaid)
         {
             // The app's only pay method is the simulated one in ShowPayDialog.
             string err;
-            RechargeOrder order = _ctx.Billing.CreateOrder(o, "演示支付", out err);
-            if (order == null) { _ctx.Toast(err); return; }
-            Components.ShowPayDialog(_ctx, order, delegate
-            {
-                // PayOrder has added the points (and any tier), and ShowPayDialog has
-                // refreshed the header; rebuild for the new balance.
-                Render();
-            });
+            RechargeOrder order = ctx.Billing.CreateOrder(o, "演示支付", out err);
+            if (order == null) { ctx.Toast(err); return; }
+            Components.ShowPayDialog(ctx, order, onPaid);
         }
     }
 }
