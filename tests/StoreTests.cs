@@ -47,6 +47,18 @@ namespace Tests
         }
 
         [Fact]
+        public void LoadFallsBackToAReadableBackup()
+        {
+            AppData d = new AppData();
+            d.Users.Add(Seed.NewUser("a.b@example.com", "阿北", "secret123", "user", 120, "plus", 30));
+            Store.Save(d);
+            Store.Save(d);
+            File.WriteAllText(Store.DataFile, "{ not json");
+            Assert.Contains(Store.Load().Users, u => u.Email == "a.b@example.com");
+            Assert.Contains(Store.Load().Users, u => u.Email == "a.b@example.com");
+        }
+
+        [Fact]
         public void SaveAndLoadKeepTheData()
         {
             AppData d = new AppData();

@@ -43,10 +43,12 @@ namespace NorroZa
                 if (a == "--render")
                 {
                     // --render reads up to four values: page, output, width, height. Values that
-                    // are missing come back null, and the defaults then stay.
+                    // are missing come back null, and the defaults then stay. Width and height are
+                    // taken only when the next value is a number, so a flag after them stays a flag.
                     mode = "render"; page = Next(args, ref i); output = Next(args, ref i);
-                    string ws = Next(args, ref i); if (ws != null) int.TryParse(ws, out width);
-                    string hs = Next(args, ref i); if (hs != null) int.TryParse(hs, out height);
+                    int n;
+                    if (i + 1 < args.Length && int.TryParse(args[i + 1], out n)) { i++; width = n; }
+                    if (i + 1 < args.Length && int.TryParse(args[i + 1], out n)) { i++; height = n; }
                 }
                 else if (a == "--render-login")
                 {

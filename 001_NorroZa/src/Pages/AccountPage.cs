@@ -62,7 +62,7 @@ namespace NorroZa.Pages
             // 未登录：空状态
             if (u == null)
             {
-                host.Children.Add(NotLoggedIn(ctx));
+                host.Children.Add(NotLoggedIn(ctx, refresh));
                 return;
             }
 
@@ -120,13 +120,13 @@ namespace NorroZa.Pages
         }
 
         // 未登录空状态
-        private static FrameworkElement NotLoggedIn(AppCtx ctx)
+        private static FrameworkElement NotLoggedIn(AppCtx ctx, Action refresh)
         {
             return EmptyBlock("\uE77B", "当前未登录", "登录后才能查看账户资料与个人内容。",
                 "去登录", delegate
                 {
-                    // Any exception from the login window is discarded. The header is still
-                    // refreshed afterwards, whatever the outcome.
+                    // Any exception from the login window is discarded. The header and the page are
+                    // still refreshed afterwards, whatever the outcome.
                     try
                     {
                         LoginWindow win = new LoginWindow(ctx);
@@ -137,6 +137,7 @@ namespace NorroZa.Pages
                     }
                     catch (Exception) { }
                     ctx.RefreshHeader();
+                    if (refresh != null) refresh();
                 });
         }
 
@@ -715,7 +716,7 @@ namespace NorroZa.Pages
                     // Passing a null id to Save creates a new template, the same way
                     // TemplateDialog creates one. The copy keeps the prompt and kind and adds a
                     // suffix to the name.
-                    ctx.Templates.Save(null, tpl.Name + " 副本", tpl.Prompt, tpl.Kind);
+                    if (ctx.Templates.Save(null, tpl.Name + " 副本", tpl.Prompt, tpl.Kind) == null) { ctx.Toast("复制失败，请稍后重试"); return; }
                     ctx.Toast("已复制到我的模板");
                     if (refresh != null) refresh();
                 });

@@ -70,9 +70,9 @@ namespace NorroZa.Pages
                 var acts = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 var target = a;
                 acts.Children.Add(MiniBtn("编辑", "Btn.Small", delegate { ShowAnnounceDialog(target, rebuild); }));
-                // The flag flips in memory, is saved, and only then is the list redrawn, so the
-                // row's new position matches the stored state.
-                acts.Children.Add(MiniBtn(a.Pinned ? "取消置顶" : "置顶", "Btn.Secondary", delegate { target.Pinned = !target.Pinned; _ctx.Save(); Toast(target.Pinned ? "公告已置顶" : "已取消置顶"); rebuild(); }));
+                // The flag flips in memory, is saved, the header is refreshed, and only then is the
+                // list redrawn, so the row's new position matches the stored state.
+                acts.Children.Add(MiniBtn(a.Pinned ? "取消置顶" : "置顶", "Btn.Secondary", delegate { target.Pinned = !target.Pinned; _ctx.Save(); _ctx.RefreshHeader(); Toast(target.Pinned ? "公告已置顶" : "已取消置顶"); rebuild(); }));
                 acts.Children.Add(MiniBtn("删除", "Btn.Danger", delegate
                 {
                     if (!_ctx.Confirm("删除公告", "确定删除公告「" + target.Title + "」吗？删除后用户将无法再看到。")) return;

@@ -382,9 +382,11 @@ namespace NorroZa.Pages
                     mediaEl.LoadedBehavior = MediaState.Manual;
                     mediaEl.UnloadedBehavior = MediaState.Manual;
                     mediaEl.Stretch = Stretch.Uniform;
-                    mediaEl.MediaOpened += delegate {
+                    // With manual loading, Play opens the media; closing the preview closes it.
+                    mediaEl.Loaded += delegate {
                         try { mediaEl.Play(); } catch (Exception) { }
                     };
+                    mediaEl.Unloaded += delegate { mediaEl.Close(); };
                     stage.Child = mediaEl;
                 }
                 catch (Exception)

@@ -48,12 +48,16 @@ namespace NorroZa.Pages
             _image = new Image();
             _image.Stretch = Stretch.Uniform;
             if (_frames.Count > 0) _image.Source = _frames[0];
-            Child = _image;
 
             _hint = Ui.Ico("\uE769", 22, Ui.Brush("#E6FFFFFF"));
             _hint.HorizontalAlignment = HorizontalAlignment.Center;
             _hint.VerticalAlignment = VerticalAlignment.Center;
             _hint.Opacity = 0;
+            // The pause hint lies over the image.
+            var layer = new Grid();
+            layer.Children.Add(_image);
+            layer.Children.Add(_hint);
+            Child = layer;
 
             _timer = new DispatcherTimer();
             // Every frame is shown for a fixed 130 ms, whatever delays the file sets. For example,
@@ -67,7 +71,8 @@ namespace NorroZa.Pages
                 _image.Source = _frames[_index];
             };
             // A single frame or a failed decode never starts the timer, so the image stays static.
-            Loaded += delegate { if (_frames.Count > 1) _timer.Start(); };
+            // A paused player stays paused when it is loaded again.
+            Loaded += delegate { if (_frames.Count > 1 && _playing) _timer.Start(); };
             // A started DispatcherTimer stays referenced by the dispatcher. Stopping it on unload
             // ends the ticks for a control that is no longer shown.
             Unloaded += delegate { _timer.Stop(); };

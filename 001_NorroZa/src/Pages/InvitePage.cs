@@ -561,10 +561,10 @@ namespace NorroZa.Pages
             reward.Foreground = Ui.Brush("#16A34A");
             SetCell(g, 2, reward);
 
-            // The green style applies only when Status is exactly "有效". Every other value,
-            // including an empty one, gets the warning style.
+            // The green style applies when Status is "有效" or empty, which also reads "有效".
+            // Every other value gets the warning style.
             var status = Ui.Tag(string.IsNullOrEmpty(r.Status) ? "有效" : r.Status,
-                r.Status == "有效" ? "Tag.Green" : "Tag.Warn");
+                string.IsNullOrEmpty(r.Status) || r.Status == "有效" ? "Tag.Green" : "Tag.Warn");
             status.HorizontalAlignment = HorizontalAlignment.Left;
             SetCell(g, 3, status);
 
@@ -603,7 +603,7 @@ namespace NorroZa.Pages
         {
             if (string.IsNullOrEmpty(email)) return "-";
             int at = email.IndexOf('@');
-            if (at <= 1) return email;
+            if (at <= 0) return email;
             string local = email.Substring(0, at);
             string domain = email.Substring(at);
             if (local.Length <= 3) return local.Substring(0, 1) + "***" + domain;

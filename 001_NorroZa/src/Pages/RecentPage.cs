@@ -218,13 +218,10 @@ namespace NorroZa.Pages
         private void RetryTask(GenerationTask t)
         {
             if (!_ctx.Confirm("重试任务", "将按原参数重新提交生成，并按当前价格再次扣除积分（上次为 " + Fmt.Num(t.Cost) + " 积分），确定继续吗？")) return;
-            // Retry reports nothing back: a new task appears only when the submit went through
-            // (enough points, model still listed), so the count tells the two cases apart.
-            int before = _ctx.Generation.MyTasks().Count;
-            _ctx.Generation.Retry(t.Id);
+            string err;
+            bool ok = _ctx.Generation.Retry(t.Id, out err);
             _ctx.RefreshHeader();
-            if (_ctx.Generation.MyTasks().Count > before) _ctx.Toast("已重新提交生成任务");
-            else _ctx.Toast("重试未能提交，请检查积分余额或模型是否仍可用");
+            _ctx.Toast(ok ? "已重新提交生成任务" : err);
             Render();
         }
     }

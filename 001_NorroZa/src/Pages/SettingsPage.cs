@@ -410,8 +410,8 @@ namespace NorroZa.Pages
 
             /// <summary>
             /// Each file is deleted in its own try block, so one locked file does not stop the
-            /// rest. The count includes successful deletes only. Only files directly inside _tmp
-            /// are deleted; subfolders are not touched.
+            /// rest. The count includes successful deletes only. Files in _tmp's subfolders are
+            /// deleted too, as DirSize counts them; the folders themselves stay.
             /// </summary>
             private void CleanTemp(long size)
             {
@@ -425,7 +425,7 @@ namespace NorroZa.Pages
                     string tmp = Path.Combine(Store.AssetsDir, "_tmp");
                     if (Directory.Exists(tmp))
                     {
-                        string[] files = Directory.GetFiles(tmp);
+                        string[] files = Directory.GetFiles(tmp, "*", SearchOption.AllDirectories);
                         for (int i = 0; i < files.Length; i++)
                         {
                             try { File.Delete(files[i]); removed++; } catch (Exception) { }

@@ -1054,9 +1054,10 @@ namespace NorroZa.Pages
                         if (tool.RefKind == "video" && state.Refs.Count > 0)
                         {
                             var ffmpeg = FfmpegPath();
+                            string videoPath = state.Refs[0].FilePath;
                             if (ffmpeg.Length > 0 && File.Exists(ffmpeg))
                             {
-                                tempFrame = TryExtractFrame(ffmpeg, state.Refs[0].FilePath);
+                                tempFrame = await Task.Run(() => TryExtractFrame(ffmpeg, videoPath));
                                 if (!string.IsNullOrEmpty(tempFrame))
                                 {
                                     referencePath = tempFrame;
@@ -1064,7 +1065,7 @@ namespace NorroZa.Pages
                                 }
                             }
                             if (string.IsNullOrEmpty(referencePath))
-                                usePrompt = prompt + "\n（参考视频文件：" + Path.GetFileName(state.Refs[0].FilePath) + "，请结合补充描述反推。）";
+                                usePrompt = prompt + "\n（参考视频文件：" + Path.GetFileName(videoPath) + "，请结合补充描述反推。）";
                         }
                         else if (!string.IsNullOrEmpty(referencePath))
                         {
@@ -1080,7 +1081,9 @@ namespace NorroZa.Pages
                     {
                         state.Busy = false;
                         state.Error = ex.Message;
-                        ShowToolDialog();
+                        // Once another tool has been opened, its dialog shows its own state, so the
+                        // error is toasted instead.
+                        if (state == _state) ShowToolDialog(); else Toast(ex.Message);
                     }
                     finally
                     {
@@ -1145,7 +1148,9 @@ namespace NorroZa.Pages
                 {
                     state.Busy = false;
                     state.Error = ex.Message;
-                    ShowToolDialog();
+                    // Once another tool has been opened, its dialog shows its own state, so the
+                    // error is toasted instead.
+                    if (state == _state) ShowToolDialog(); else Toast(ex.Message);
                 }
             }
 
@@ -1743,9 +1748,8 @@ namespace NorroZa.Pages
                 {
                     panel.Children.Add(Label("音频格式"));
                     var row = new WrapPanel();
-                    // AudioFmt only sets the extension suggested by the save dialog, and
-                    // DefaultOutput always proposes .mp3. The encoder is picked from the output
-                    // extension in StartFfmpeg.
+                    // AudioFmt sets the extension of the suggested and current output paths. The
+                    // encoder is picked from the output extension in StartFfmpeg.
                     fmtToggle(row, "MP3", "mp3", true);
                     fmtToggle(row, "WAV", "wav", false);
                     panel.Children.Add(row);
@@ -1779,11 +1783,13 @@ namespace NorroZa.Pages
                 var captured = value;
                 pill.MouseLeftButtonUp += delegate
                 {
-                    // Reselecting the current format does nothing, while a change rebuilds the
-                    // dialog.
+                    // Reselecting the current format does nothing, while a change swaps the
+                    // output path's extension and rebuilds the dialog.
                     if (_state.AudioFmt == captured)
                         return;
                     _state.AudioFmt = captured;
+                    if (!string.IsNullOrEmpty(_state.FfOutput))
+                        _state.FfOutput = Path.ChangeExtension(_state.FfOutput, captured);
                     ShowFfmpegDialog();
                 };
                 host.Children.Add(pill);
@@ -1933,7 +1939,7 @@ namespace NorroZa.Pages
                     Directory.CreateDirectory(Store.DownloadsDir);
                     if (_state.Tool.FfmpegMode == "cut")
                         return Path.Combine(Store.DownloadsDir, "裁切_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".mp4");
-                    return Path.Combine(Store.DownloadsDir, "音频_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".mp3");
+                    return Path.Combine(Store.DownloadsDir, "音频_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + (_state.AudioFmt == "wav" ? ".wav" : ".mp3"));
                 }
                 catch (Exception)
                 {
@@ -2061,7 +2067,9 @@ namespace NorroZa.Pages
                     state.Error = result.TimedOut
                         ? "ffmpeg 处理超时（超过 10 分钟），已终止进程。"
                         : "ffmpeg 处理失败（退出码 " + result.ExitCode + "）：" + Snippet(result.Error);
-                    ShowFfmpegDialog();
+                    // Once another tool has been opened, its dialog shows its own state, so the
+                    // error is toasted instead.
+                    if (state == _state) ShowFfmpegDialog(); else Toast(state.Error);
                 }
             }
 

@@ -85,12 +85,25 @@ namespace NorroZa.Services
                         }
                         // Conversion must happen here, before the bitmap is disposed.
                         BitmapSource src = ToBitmapSource(bmp);
-                        encoder.Frames.Add(BitmapFrame.Create(src));
+                        // Each frame shows for 13 hundredths of a second, the 130 ms GifPlayer uses.
+                        var meta = new BitmapMetadata("gif");
+                        meta.SetQuery("/grctlext/Delay", (ushort)13);
+                        encoder.Frames.Add(BitmapFrame.Create(src, null, meta, null));
                     }
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
+                byte[] gif;
+                using (var ms = new MemoryStream()) { encoder.Save(ms); gif = ms.ToArray(); }
+                // The encoder writes no loop extension. A NETSCAPE2.0 block with a loop count of 0
+                // after the screen descriptor and any global colour table makes the GIF loop.
+                int at = 13 + ((gif[10] & 0x80) != 0 ? 3 << ((gif[10] & 7) + 1) : 0);
+                byte[] loop = { 0x21, 0xFF, 0x0B, (byte)'N', (byte)'E', (byte)'T', (byte)'S', (byte)'C', (byte)'A', (byte)'P', (byte)'E', (byte)'2', (byte)'.', (byte)'0', 0x03, 0x01, 0x00, 0x00, 0x00 };
                 using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
-                    encoder.Save(fs);
+                {
+                    fs.Write(gif, 0, at);
+                    fs.Write(loop, 0, loop.Length);
+                    fs.Write(gif, at, gif.Length - at);
+                }
                 return true;
             }
             catch { return false; }

@@ -163,7 +163,7 @@ namespace NorroZa.Services
 
             // Progress runs 10 at start, 30 before the call, then a share of 60 per saved result,
             // then 100 on completion.
-            lock (_sync) { task.Status = "生成中"; task.StartedAt = DateTime.Now; task.Progress = 10; _ctx.Save(); }
+            lock (_sync) { if (task.Status == "已取消") return; task.Status = "生成中"; task.StartedAt = DateTime.Now; task.Progress = 10; _ctx.Save(); }
             Notify();
 
             try
@@ -320,8 +320,8 @@ namespace NorroZa.Services
                 p2 = Math.Min(88, p2 + 3);
                 SetProgress(task, p2);
             }
-            // last stays null only if no poll ran before the deadline.
-            if (last == null) throw new Exception("视频生成超时，请稍后重试");
+            // Without a finished or failed poll before the deadline, the task has timed out.
+            if (last == null || !(last.Done || last.Status == "failed" || last.Status == "cancelled")) throw new Exception("视频生成超时，请稍后重试");
             if (last.Status == "failed" || last.Status == "cancelled") throw new Exception("视频生成失败：" + (string.IsNullOrEmpty(last.Error) ? "上游返回失败" : last.Error));
             if (string.IsNullOrEmpty(last.VideoUrl)) throw new Exception("视频任务完成但没有返回视频地址");
 
@@ -349,11 +349,11 @@ namespace NorroZa.Services
         #region 收尾
         private void CompleteTask(GenerationTask task)
         {
-            // Never overwrite 已取消 with 已完成, or a cancelled task would end up both refunded and
-            // completed.
-            if (task.Status == "已取消") return;
             lock (_sync)
             {
+                // Never overwrite 已取消 with 已完成, or a cancelled task would end up both refunded
+                // and completed. Cancel sets it under the same lock.
+                if (task.Status == "已取消") return;
                 task.Status = "已完成";
                 task.Progress = 100;
                 task.FinishedAt = DateTime.Now;
@@ -377,6 +377,8 @@ namespace NorroZa.Services
         {
             lock (_sync)
             {
+                // A cancelled task has been refunded already and stays cancelled.
+                if (task.Status == "已取消") return;
                 task.Status = "失败";
                 task.Error = string.IsNullOrEmpty(message) ? "生成失败" : message;
                 task.FinishedAt = DateTime.Now;
@@ -447,22 +449,27 @@ namespace NorroZa.Services
             GenerationTask t = FindTask(taskId);
             if (t == null) return;
             // Only queued or running tasks are refunded. Tasks already finished, failed or
-            // cancelled are left alone, so a second Cancel does not refund twice.
-            if (t.Status == "排队中") { t.Status = "已取消"; t.FinishedAt = DateTime.Now; t.Error = "用户取消"; _ctx.Billing.Refund(t.Cost, "取消任务退回 · " + t.ModelName, t.Id); _ctx.Save(); Notify(); }
-            else if (t.Status == "生成中") { t.Status = "已取消"; t.FinishedAt = DateTime.Now; t.Error = "用户取消"; _ctx.Billing.Refund(t.Cost, "取消任务退回 · " + t.ModelName, t.Id); _ctx.Save(); Notify(); }
+            // cancelled are left alone, so a second Cancel does not refund twice. The lock keeps
+            // the worker from changing the status in between.
+            lock (_sync)
+            {
+                if (t.Status == "排队中") { t.Status = "已取消"; t.FinishedAt = DateTime.Now; t.Error = "用户取消"; _ctx.Billing.Refund(t.Cost, "取消任务退回 · " + t.ModelName, t.Id); _ctx.Save(); Notify(); }
+                else if (t.Status == "生成中") { t.Status = "已取消"; t.FinishedAt = DateTime.Now; t.Error = "用户取消"; _ctx.Billing.Refund(t.Cost, "取消任务退回 · " + t.ModelName, t.Id); _ctx.Save(); Notify(); }
+            }
         }
 
-        public void Retry(string taskId)
+        public bool Retry(string taskId, out string err)
         {
+            err = "任务不存在";
             GenerationTask t = FindTask(taskId);
-            if (t == null) return;
+            if (t == null) return false;
+            err = "模型已下架，请重新选择";
             ModelDef m = _ctx.Library.FindModel(t.ModelId);
-            if (m == null) return;
+            if (m == null) return false;
             List<Asset> refs = Refs(t);
-            string e;
-            // Retry submits a brand-new task and charges again. The error text is dropped. If the
-            // task or model is gone, nothing happens.
-            Submit(t.Prompt, m, t.Ratio, t.Size, t.Count, t.Duration, refs, t.ProjectId, t.FolderId, t.ToolKey, out e);
+            // Retry submits a brand-new task and charges again. Submit's error text is handed
+            // back to the caller.
+            return Submit(t.Prompt, m, t.Ratio, t.Size, t.Count, t.Duration, refs, t.ProjectId, t.FolderId, t.ToolKey, out err) != null;
         }
 
         public GenerationTask FindTask(string id)

@@ -238,8 +238,8 @@ namespace NorroZa.Services
                     if (DemoVideo.Make(path, prompt, i == 0 ? "山谷晨雾" : "香水广告", 512, 288, i + 1))
                     {
                         var thumb = Store.AssetPath(email, id + "_cover", "png");
-                        try { DemoImage.Draw(thumb, prompt, i == 0 ? "电影感镜头 · Seedance 2.5" : "产品展示 · Seedance 2.5", 768, "#7E93B8", "#E8EEF8", i); } catch (Exception) { thumb = assets[i + 1].FilePath; }
-                        var v = new Asset { Id = id, UserEmail = email, Name = prompt, Kind = "video", FilePath = path, CoverPath = thumb, Prompt = i == 0 ? "电影感镜头，晨雾中的山谷，缓慢横移，金色光线，35mm 胶片质感" : "高端香水产品展示，360 度环绕运镜，纯净背景，柔光棚拍", ModelName = "Seedance 2.5", TaskId = "seedtaskvideo_" + Store.UserKey(email), ProjectId = "seedproj3_" + Store.UserKey(email), Demo = true, Width = 512, Height = 288, Duration = 5, SizeText = "720p", FileSize = new System.IO.FileInfo(path).Length, CreatedAt = DateTime.Now.AddHours(-3 - i) };
+                        try { if (!DemoImage.Draw(thumb, prompt, i == 0 ? "电影感镜头 · Seedance 2.5" : "产品展示 · Seedance 2.5", 768, "#7E93B8", "#E8EEF8", i)) thumb = assets[i + 1].FilePath; } catch (Exception) { thumb = assets[i + 1].FilePath; }
+                        var v = new Asset { Id = id, UserEmail = email, Name = prompt, Kind = "video", FilePath = path, CoverPath = thumb, Prompt = i == 0 ? "电影感镜头，晨雾中的山谷，缓慢横移，金色光线，35mm 胶片质感" : "高端香水产品展示，360 度环绕运镜，纯净背景，柔光棚拍", ModelName = "Seedance 2.5", TaskId = "seedtaskvideo" + (i == 0 ? "" : "2") + "_" + Store.UserKey(email), ProjectId = "seedproj3_" + Store.UserKey(email), Demo = true, Width = 512, Height = 288, Duration = 5, SizeText = "720p", FileSize = new System.IO.FileInfo(path).Length, CreatedAt = DateTime.Now.AddHours(-3 - i) };
                         assets.Add(v); d.Assets.Add(v);
                     }
                 }
@@ -277,10 +277,11 @@ namespace NorroZa.Services
             }
 
             // ---- 流水 ----
-            AddTx(d, email, "赠送", "注册赠送积分", u.Points > 0 ? 300 : 0, u.Points + 300);
-            AddTx(d, email, "充值", "演示充值 · Plus 套餐", 3150, u.Points + 3450);
-            AddTx(d, email, "消费", "生图任务扣费", -24, u.Points + 3426);
-            AddTx(d, email, "消费", "视频任务扣费", -827, u.Points + 2599);
+            // The balances end at the user's points.
+            AddTx(d, email, "赠送", "注册赠送积分", u.Points > 0 ? 300 : 0, u.Points - 2299);
+            AddTx(d, email, "充值", "演示充值 · Plus 套餐", 3150, u.Points + 851);
+            AddTx(d, email, "消费", "生图任务扣费", -24, u.Points + 827);
+            AddTx(d, email, "消费", "视频任务扣费", -827, u.Points);
         }
 
         private static void AddTx(AppData d, string email, string type, string desc, int change, int balance)

@@ -65,13 +65,19 @@ namespace NorroZa.Services
             }
             catch (Exception)
             {
-                // Only a read or parse failure reaches this point. The unreadable file is copied
-                // over the previous backup before seed data replaces it. A file that deserializes
-                // to null skips this copy.
+                // Only a read or parse failure reaches this point. A readable backup is loaded
+                // instead; without one, the unreadable file is copied over the backup before seed
+                // data replaces it. A file that deserializes to null skips this copy.
+                try
+                {
+                    var b = File.Exists(BackupFile) ? Json().Deserialize<NorroZa.Models.AppData>(File.ReadAllText(BackupFile, Encoding.UTF8)) : null;
+                    if (b != null) return Normalize(b, false);
+                }
+                catch (Exception) { }
                 try { if (File.Exists(DataFile)) File.Copy(DataFile, BackupFile, true); } catch (Exception) { }
             }
-            // Reached when the file is missing, unreadable or yields null. Saving the seed
-            // overwrites data.json.
+            // Reached when the file is missing, unreadable with no readable backup, or yields
+            // null. Saving the seed overwrites data.json.
             var seed = Seed.Build();
             Save(seed);
             return seed;
