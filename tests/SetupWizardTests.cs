@@ -105,6 +105,34 @@ namespace Tests
             });
         }
 
+        [Fact]
+        public void DecliningTheOverwriteLeavesTheRunningAppAlone()
+        {
+            string dir = Path.Combine(root, "NorroZaAI");
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, "NorroZaAI.exe"), new byte[0]);
+            // A running program named NorroZaAI: a copy of sleep under that name.
+            string app = Path.Combine(root, "bin", "NorroZaAI");
+            Directory.CreateDirectory(Path.GetDirectoryName(app));
+            File.Copy("/bin/sleep", app);
+            using (System.Diagnostics.Process running = System.Diagnostics.Process.Start(app, "120"))
+            {
+                try
+                {
+                    OnUi(f =>
+                    {
+                        ToPathPage(f);
+                        Get<TextBox>(f, "txtPath").Text = dir;
+                        Answer(f, DialogResult.No);
+                        Click(f, "btnNext");
+                        Assert.Equal(2, Get<int>(f, "currentStep"));
+                    });
+                    Assert.False(running.HasExited);
+                }
+                finally { if (!running.HasExited) running.Kill(); }
+            }
+        }
+
         /// <summary>
         /// Welcome → agreement, where 同意 stays disabled until the text is scrolled to its end
         /// (moving the caret there, as Ctrl+End does) → path page.
@@ -170,6 +198,21 @@ namespace Tests
         {
             Get<RoundButton>(f, button).PerformClick();
             Pump();
+        }
+
+        /// <summary>
+        /// Answers the next message box the wizard opens with `answer` (Mono's MessageBox is a
+        /// form in Application.OpenForms).
+        /// </summary>
+        private static void Answer(SetupForm f, DialogResult answer)
+        {
+            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 50 };
+            t.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms)
+                    if (box != f) { t.Dispose(); box.DialogResult = answer; return; }
+            };
+            t.Start();
         }
 
         private static void Pump()

@@ -612,8 +612,10 @@ namespace ZensaVo
         private bool ValidatePath()
         {
             // Surrounding spaces and trailing backslashes are removed, e.g. "D:\Apps\ " becomes
-            // "D:\Apps".
+            // "D:\Apps". A drive root keeps its backslash, since "D:" alone is the drive's current
+            // folder.
             string p = txtPath.Text.Trim().TrimEnd('\\');
+            if (p.Length == 2 && p[1] == ':') p += "\\";
             lblPathErr.Text = "";
             lblPathErr.ForeColor = Theme.Danger;
             if (p.Length == 0)
@@ -646,12 +648,12 @@ namespace ZensaVo
             // overwrite keeps the user on the path page.
             if (File.Exists(existExe))
             {
-                // 升级覆盖前先结束正在运行的主程序，避免 IO 锁导致写入失败。
-                try { InstallUtil.KillRunningApp(null); } catch (Exception) { }
                 DialogResult ret = MessageBox.Show(this,
                     "检测到该位置已安装「金和视频AI」：\r\n" + p + "\r\n\r\n是否覆盖升级安装？",
                     "金和视频AI 安装程序", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 if (ret != DialogResult.Yes) return false;
+                // 升级覆盖前先结束正在运行的主程序，避免 IO 锁导致写入失败。
+                try { InstallUtil.KillRunningApp(null); } catch (Exception) { }
             }
 
             // 写入测试，失败时拆解原因并弹窗交互。
@@ -753,10 +755,10 @@ namespace ZensaVo
             catch (Exception ex)
             {
                 MessageBox.Show("读取安装包数据失败：" + ex.Message, "金和视频AI 安装程序", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                // The close is queued instead of called inline because this runs from the
-                // constructor.
+                // The close is queued once the form loads instead of called inline because this
+                // runs from the constructor, where no window handle exists yet.
                 MethodInvoker closeAction = delegate { Close(); };
-                BeginInvoke(closeAction);
+                Load += delegate { BeginInvoke(closeAction); };
             }
         }
 
