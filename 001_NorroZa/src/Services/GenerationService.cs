@@ -384,8 +384,8 @@ namespace NorroZa.Services
                 task.FinishedAt = DateTime.Now;
                 _ctx.Save();
             }
-            // 失败自动退款
-            try { _ctx.Billing.Refund(task.Cost, "生成失败自动退回 · " + task.ModelName, task.Id); }
+            // 失败自动退款, to the task's owner even when another account (or none) is signed in now.
+            try { _ctx.Billing.AddPointsFor(task.UserEmail, task.Cost, "退款", "生成失败自动退回 · " + task.ModelName, task.Id); }
             catch (Exception) { }
             Notify();
         }
