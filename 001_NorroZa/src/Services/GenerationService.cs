@@ -460,12 +460,10 @@ namespace NorroZa.Services
 
         public bool Retry(string taskId, out string err)
         {
-            err = "任务不存在";
             GenerationTask t = FindTask(taskId);
-            if (t == null) return false;
-            err = "模型已下架，请重新选择";
+            if (t == null) { err = "任务不存在"; return false; }
             ModelDef m = _ctx.Library.FindModel(t.ModelId);
-            if (m == null) return false;
+            if (m == null) { err = "模型已下架，请重新选择"; return false; }
             List<Asset> refs = Refs(t);
             // Retry submits a brand-new task and charges again. Submit's error text is handed
             // back to the caller.
