@@ -623,7 +623,7 @@ namespace ZensaVo
                 lblPathErr.Text = "请填写安装位置。";
                 return false;
             }
-            char[] invalid = System.IO.Path.GetInvalidPathChars();
+            char[] invalid = Path.GetInvalidPathChars();
             if (p.IndexOfAny(invalid) >= 0)
             {
                 lblPathErr.Text = "路径包含非法字符，请重新选择。";
@@ -632,18 +632,18 @@ namespace ZensaVo
             string root;
             // GetPathRoot throws on some malformed paths, which is reported as a format error
             // instead of crashing.
-            try { root = System.IO.Path.GetPathRoot(p); }
+            try { root = Path.GetPathRoot(p); }
             catch (Exception) { lblPathErr.Text = "路径格式不正确，请重新选择。"; return false; }
             // Rejects relative input. "Apps" has an empty root and "\Apps" has root "\" (length
             // 1), while "D:\Apps" yields "D:\".
             // Where the separator is '/' (Mono on Linux), every absolute path has the root "/".
-            if (string.IsNullOrEmpty(root) || (root.Length < 2 && !(System.IO.Path.DirectorySeparatorChar == '/' && root == "/")))
+            if (string.IsNullOrEmpty(root) || (root.Length < 2 && !(Path.DirectorySeparatorChar == '/' && root == "/")))
             {
                 lblPathErr.Text = "请输入完整路径，例如 D:\\Programs\\NorroZaAI。";
                 return false;
             }
 
-            string existExe = System.IO.Path.Combine(p, "NorroZaAI.exe");
+            string existExe = Path.Combine(p, "NorroZaAI.exe");
             // An existing main executable means an older install is present. Declining the
             // overwrite keeps the user on the path page.
             if (File.Exists(existExe))
@@ -959,8 +959,8 @@ namespace ZensaVo
             if (isAccess)
             {
                 // 查找可写的备用目录
-                string wl;
-                string fb = InstallUtil.FindWritableFallback(installDir, out wl);
+                string err;
+                string fb = InstallUtil.FindWritableFallback(installDir, out err);
                 string extra = fb != null
                     ? "\r\n\r\n点击「重试」将自动改用可写目录重新安装：\r\n" + fb
                     : "\r\n\r\n未找到自动可用的可写目录，请点击「忽略」返回上一步手动更换安装位置。";
@@ -1053,14 +1053,14 @@ namespace ZensaVo
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            try { logoProbe(); } catch (Exception) { }
+            try { LogoProbe(); } catch (Exception) { }
         }
 
-        private void logoProbe()
+        private void LogoProbe()
         {
             using (Bitmap b = IcoUtil.LoadLargest(appIconBytes))
             {
-                InstallUtil.Diag("logoProbe 图标字节=" + (appIconBytes == null ? 0 : appIconBytes.Length)
+                InstallUtil.Diag("LogoProbe 图标字节=" + (appIconBytes == null ? 0 : appIconBytes.Length)
                     + " 已加载=" + (b != null) + (b != null ? " " + b.Width + "x" + b.Height : ""));
             }
         }

@@ -80,9 +80,9 @@ namespace ZensaVo
             BitConverter.GetBytes(DriveFixed).CopyTo(volume, 4);
             BitConverter.GetBytes(0x10).CopyTo(volume, 12);
 
-            byte[] ansiPath = Zero(Encoding.Default.GetBytes(target), 1);
+            byte[] ansiPath = NullTerminated(Encoding.Default.GetBytes(target), 1);
             byte[] ansiSuffix = new byte[1];
-            byte[] uniPath = Zero(Encoding.Unicode.GetBytes(target), 2);
+            byte[] uniPath = NullTerminated(Encoding.Unicode.GetBytes(target), 2);
             byte[] uniSuffix = new byte[2];
 
             const int headerSize = 0x24;
@@ -120,7 +120,7 @@ namespace ZensaVo
             w.Write(Encoding.Unicode.GetBytes(s));
         }
 
-        private static byte[] Zero(byte[] b, int nulls)
+        private static byte[] NullTerminated(byte[] b, int nulls)
         {
             byte[] r = new byte[b.Length + nulls];
             Array.Copy(b, r, b.Length);
