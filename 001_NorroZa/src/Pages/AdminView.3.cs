@@ -256,12 +256,12 @@ namespace NorroZa.Pages
 
             var actions = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             // These header chips are also a build-time snapshot of the configured flags.
-            var chips = Pill(api.TextConfigured ? "文本 已配置" : "文本 演示", api.TextConfigured ? "Tag.Green" : "Tag.Gray");
-            chips.Margin = new Thickness(0, 0, 6, 0); actions.Children.Add(chips);
-            var chipi = Pill(api.ImageConfigured ? "图片 已配置" : "图片 演示", api.ImageConfigured ? "Tag.Green" : "Tag.Gray");
-            chipi.Margin = new Thickness(0, 0, 6, 0); actions.Children.Add(chipi);
-            var chipv = Pill(api.VideoConfigured ? "视频 已配置" : "视频 演示", api.VideoConfigured ? "Tag.Green" : "Tag.Gray");
-            chipv.Margin = new Thickness(0, 0, 10, 0); actions.Children.Add(chipv);
+            var textChip = Pill(api.TextConfigured ? "文本 已配置" : "文本 演示", api.TextConfigured ? "Tag.Green" : "Tag.Gray");
+            textChip.Margin = new Thickness(0, 0, 6, 0); actions.Children.Add(textChip);
+            var imageChip = Pill(api.ImageConfigured ? "图片 已配置" : "图片 演示", api.ImageConfigured ? "Tag.Green" : "Tag.Gray");
+            imageChip.Margin = new Thickness(0, 0, 6, 0); actions.Children.Add(imageChip);
+            var videoChip = Pill(api.VideoConfigured ? "视频 已配置" : "视频 演示", api.VideoConfigured ? "Tag.Green" : "Tag.Gray");
+            videoChip.Margin = new Thickness(0, 0, 10, 0); actions.Children.Add(videoChip);
             var topSave = Btn("保存设置", "Btn.Primary", (s, e) => save());
             topSave.Height = 32; topSave.MinWidth = 96;
             actions.Children.Add(topSave);
