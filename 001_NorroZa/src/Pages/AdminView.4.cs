@@ -217,7 +217,7 @@ namespace NorroZa.Pages
                 // The Id is assigned and the model added only after validation passes, so
                 // cancelling or failing validation leaves the model list unchanged. For an
                 // existing model, none of its fields change until this point.
-                if (isNew) { m.Id = Services.Store.NewId("M"); _ctx.Data.Models.Add(m); }
+                if (isNew) { m.Id = Store.NewId("M"); _ctx.Data.Models.Add(m); }
                 m.Name = S(name.Text);
                 m.Kind = kind;
                 m.Series = S(series.Text);
