@@ -26,8 +26,8 @@ namespace NorroZa.Pages
             // already exceed the limit. It is computed once when the dialog opens, and the confirm
             // handler checks against this value.
             var remaining = Math.Max(0, DailyAdjustLimit - todayAdmin);
-            var amount = (TextBox)InputText("", "例如 500 或 -200");
-            var reason = (TextBox)InputText("管理员调整", "写入积分流水的备注");
+            var amount = InputText("", "例如 500 或 -200");
+            var reason = InputText("管理员调整", "写入积分流水的备注");
 
             var panel = new StackPanel();
             panel.Children.Add(InfoCard("\uE946",
@@ -211,16 +211,16 @@ namespace NorroZa.Pages
             // handler, so cancelling leaves the offer unchanged.
             RechargeOffer o = isNew ? new RechargeOffer() : existing;
 
-            var title = (TextBox)InputText(isNew ? "" : o.Title, "例如 Plus 套餐");
-            var desc = (TextBox)InputText(isNew ? "" : o.Description, "例如 3150 积分 + Plus 会员 30 天");
+            var title = InputText(isNew ? "" : o.Title, "例如 Plus 套餐");
+            var desc = InputText(isNew ? "" : o.Description, "例如 3150 积分 + Plus 会员 30 天");
             // Prefilled with the invariant culture so the invariant parse on save reads the same
             // text back.
-            var amount = (TextBox)InputText(isNew ? "30" : o.Amount.ToString("0.##", CultureInfo.InvariantCulture), "支付金额（元）");
-            var points = (TextBox)InputText(isNew ? "3150" : Convert.ToString(o.Points, CultureInfo.InvariantCulture), "到账积分");
-            var days = (TextBox)InputText(isNew ? "30" : Convert.ToString(o.MembershipDays, CultureInfo.InvariantCulture), "会员天数，0 表示不含会员");
-            var sort = (TextBox)InputText(isNew ? "100" : Convert.ToString(o.Sort, CultureInfo.InvariantCulture), "数字越小越靠前");
-            var first = (CheckBox)Chk("仅限首充", !isNew && o.FirstOnly);
-            var hot = (CheckBox)Chk("标记为热门", !isNew && o.Hot);
+            var amount = InputText(isNew ? "30" : o.Amount.ToString("0.##", CultureInfo.InvariantCulture), "支付金额（元）");
+            var points = InputText(isNew ? "3150" : Convert.ToString(o.Points, CultureInfo.InvariantCulture), "到账积分");
+            var days = InputText(isNew ? "30" : Convert.ToString(o.MembershipDays, CultureInfo.InvariantCulture), "会员天数，0 表示不含会员");
+            var sort = InputText(isNew ? "100" : Convert.ToString(o.Sort, CultureInfo.InvariantCulture), "数字越小越靠前");
+            var first = Chk("仅限首充", !isNew && o.FirstOnly);
+            var hot = Chk("标记为热门", !isNew && o.Hot);
 
             string tier = isNew ? "" : o.MembershipTier;
             // 选项必须与 tierValues 索引对齐：index 0 对应 ""（无会员）。
