@@ -248,19 +248,19 @@ namespace NorroZa.Pages
             row.Margin = new Thickness(0, 0, 0, 0);
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var textBox = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            var textPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             var tt = T(title, "Text.Body");
             tt.FontSize = 13;
             tt.FontWeight = FontWeights.SemiBold;
             tt.Foreground = C("BrText");
-            textBox.Children.Add(tt);
+            textPanel.Children.Add(tt);
             var td = T(desc, "Text.Caption");
             td.FontSize = 10.5;
             td.Margin = new Thickness(0, 3, 0, 0);
             td.TextWrapping = TextWrapping.Wrap;
             td.MaxWidth = 640;
-            textBox.Children.Add(td);
-            row.Children.Add(textBox);
+            textPanel.Children.Add(td);
+            row.Children.Add(textPanel);
             chk.VerticalAlignment = VerticalAlignment.Center;
             // The text takes the star column and the checkbox sits in the auto column, so long
             // descriptions wrap instead of pushing the checkbox off the row.
@@ -383,10 +383,10 @@ namespace NorroZa.Pages
 
                 // This cell fills the 耗时 column with the elapsed time; the message and endpoint
                 // are in msgPanel.
-                var messageCell = Cell(Fmt.Num((int)l.ElapsedMs) + " ms", "Text.Caption");
-                messageCell.FontSize = 11;
+                var elapsedCell = Cell(Fmt.Num((int)l.ElapsedMs) + " ms", "Text.Caption");
+                elapsedCell.FontSize = 11;
 
-                host.Children.Add(TableRow(cols, time, user, prov, act, status, messageCell, msgPanel));
+                host.Children.Add(TableRow(cols, time, user, prov, act, status, elapsedCell, msgPanel));
             }
 
             // The note appears only when the filtered count is over the 200 shown.
