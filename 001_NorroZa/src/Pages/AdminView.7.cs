@@ -144,7 +144,7 @@ namespace NorroZa.Pages
                 "Text.Caption");
             tbadge.Margin = new Thickness(4, 0, 0, 8);
             root.Children.Add(tbadge);
-            var actions2 = new WrapPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var actions2 = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             actions2.Children.Add(Components.Pill("管理员专属页面", "#F3EFEA", "#7E6A5C", "#E6DED4"));
 
             // actions2 holds the header pill. root is the scrolling body of sections.
@@ -446,9 +446,9 @@ namespace NorroZa.Pages
             return sp;
         }
 
-        private static System.Windows.Controls.Grid Form2(UIElement a, UIElement b)
+        private static Grid Form2(UIElement a, UIElement b)
         {
-            var g = new System.Windows.Controls.Grid();
+            var g = new Grid();
             g.Margin = new Thickness(0, 0, 0, 12);
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -471,7 +471,7 @@ namespace NorroZa.Pages
             return g;
         }
 
-        private static System.Windows.Controls.Border InfoCard(string glyph, string text, string bg, string border)
+        private static Border InfoCard(string glyph, string text, string bg, string border)
         {
             var row = new Grid();
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -485,7 +485,7 @@ namespace NorroZa.Pages
             t.Foreground = C("BrText2");
             Grid.SetColumn(t, 1);
             row.Children.Add(t);
-            return new System.Windows.Controls.Border
+            return new Border
             {
                 Background = C(bg),
                 BorderBrush = C(border),
@@ -497,12 +497,12 @@ namespace NorroZa.Pages
             };
         }
 
-        private static System.Windows.Controls.Border Panel(string title, string hint, UIElement body)
+        private static Border Panel(string title, string hint, UIElement body)
         {
             return Panel(title, hint, null, body);
         }
 
-        private static System.Windows.Controls.Border Panel(string title, string hint, UIElement badge, UIElement body)
+        private static Border Panel(string title, string hint, UIElement badge, UIElement body)
         {
             var sp = new StackPanel();
             var head = new Grid { Margin = new Thickness(0, 0, 0, 14) };
@@ -525,24 +525,24 @@ namespace NorroZa.Pages
                 var fb = badge as FrameworkElement;
                 if (fb != null)
                 {
-                    fb.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+                    fb.HorizontalAlignment = HorizontalAlignment.Right;
                     fb.VerticalAlignment = VerticalAlignment.Center;
                 }
                 head.Children.Add(badge);
             }
             sp.Children.Add(head);
             sp.Children.Add(body);
-            return new System.Windows.Controls.Border { Style = StyleOf("Card"), Margin = new Thickness(0, 0, 0, 14), Child = sp };
+            return new Border { Style = StyleOf("Card"), Margin = new Thickness(0, 0, 0, 14), Child = sp };
         }
 
-        private static System.Windows.Controls.Border Pill(string text, string styleKey)
+        private static Border Pill(string text, string styleKey)
         {
             return Ui.Tag(text, styleKey);
         }
 
-        private static System.Windows.Controls.Border TableCard(StackPanel host)
+        private static Border TableCard(StackPanel host)
         {
-            return new System.Windows.Controls.Border
+            return new Border
             {
                 Background = Brushes.White,
                 BorderBrush = C("BrLine"),
@@ -558,9 +558,9 @@ namespace NorroZa.Pages
         /// yields 0, which falls back to 1. "120" gives 120 px. Pixel specs that are unparseable or
         /// ≤ 0 become 60 px.
         /// </summary>
-        private static System.Windows.GridLength[] Cols(params string[] specs)
+        private static GridLength[] Cols(params string[] specs)
         {
-            var r = new System.Windows.GridLength[specs.Length];
+            var r = new GridLength[specs.Length];
             for (int i = 0; i < specs.Length; i++)
             {
                 string s = specs[i].Trim();
@@ -570,13 +570,13 @@ namespace NorroZa.Pages
                     double w = 1;
                     double.TryParse(num, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out w);
                     if (w <= 0) w = 1;
-                    r[i] = new System.Windows.GridLength(w, GridUnitType.Star);
+                    r[i] = new GridLength(w, GridUnitType.Star);
                 }
                 else
                 {
                     double w = 0;
                     double.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out w);
-                    r[i] = new System.Windows.GridLength(w <= 0 ? 60 : w, GridUnitType.Pixel);
+                    r[i] = new GridLength(w <= 0 ? 60 : w, GridUnitType.Pixel);
                 }
             }
             return r;
@@ -585,7 +585,7 @@ namespace NorroZa.Pages
         /// <summary>
         /// Columns are appended, so any columns already on the grid are kept in front of them.
         /// </summary>
-        private static void ApplyCols(System.Windows.Controls.Grid g, System.Windows.GridLength[] cols)
+        private static void ApplyCols(Grid g, GridLength[] cols)
         {
             for (int i = 0; i < cols.Length; i++)
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = cols[i] });
