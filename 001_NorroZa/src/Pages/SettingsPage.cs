@@ -128,7 +128,7 @@ namespace NorroZa.Pages
                 stack.Children.Add(body);
                 return new Border
                 {
-                    Background = System.Windows.Media.Brushes.White,
+                    Background = Brushes.White,
                     BorderBrush = Ui.Brush("#E9E9E4"),
                     BorderThickness = new Thickness(1),
                     CornerRadius = new CornerRadius(14),
@@ -156,7 +156,7 @@ namespace NorroZa.Pages
                 var initial = new TextBlock
                 {
                     Text = user == null || string.IsNullOrEmpty(user.DisplayName) ? "云" : user.DisplayName.Substring(0, 1),
-                    Foreground = System.Windows.Media.Brushes.White,
+                    Foreground = Brushes.White,
                     FontSize = 20,
                     FontWeight = FontWeights.SemiBold,
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -223,9 +223,9 @@ namespace NorroZa.Pages
 
                 if (user != null)
                 {
-                    var out2 = Ui.Button("退出登录", "Btn.Danger", (_, __) => ConfirmLogout());
-                    out2.Margin = new Thickness(0, 0, 10, 8);
-                    actionPanel.Children.Add(out2);
+                    var logoutBtn = Ui.Button("退出登录", "Btn.Danger", (_, __) => ConfirmLogout());
+                    logoutBtn.Margin = new Thickness(0, 0, 10, 8);
+                    actionPanel.Children.Add(logoutBtn);
                 }
                 body.Children.Add(actionPanel);
 
@@ -521,7 +521,7 @@ namespace NorroZa.Pages
                 versions.Children.Add(latest);
                 stack.Children.Add(versions);
 
-                var result2 = new Border
+                var resultBox = new Border
                 {
                     Background = Ui.Brush("#F7F7F4"),
                     CornerRadius = new CornerRadius(12),
@@ -541,8 +541,8 @@ namespace NorroZa.Pages
                     line.Margin = new Thickness(0, i == 0 ? 10 : 4, 0, 0);
                     resultStack.Children.Add(line);
                 }
-                result2.Child = resultStack;
-                stack.Children.Add(result2);
+                resultBox.Child = resultStack;
+                stack.Children.Add(resultBox);
 
                 var actionRow = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
                 var close = Ui.Button("关闭", "Btn.Primary", (_, __) => _ctx.CloseDialog());
@@ -600,7 +600,7 @@ namespace NorroZa.Pages
                     CornerRadius = new CornerRadius(12),
                     Background = Ui.Brush("#1D201C")
                 };
-                var logoIcon = Ui.Ico("\uE768", 15, System.Windows.Media.Brushes.White);
+                var logoIcon = Ui.Ico("\uE768", 15, Brushes.White);
                 logoIcon.HorizontalAlignment = HorizontalAlignment.Center;
                 logoIcon.VerticalAlignment = VerticalAlignment.Center;
                 logo.Child = logoIcon;
