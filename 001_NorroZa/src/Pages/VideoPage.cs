@@ -174,7 +174,7 @@ namespace NorroZa.Pages
                 start.Padding = new Thickness(20, 0, 20, 0);
                 start.Margin = new Thickness(0, 0, 10, 0);
                 row.Children.Add(start);
-                Button browse2 = Ui.Button("浏览视频模型", "Btn.Primary", delegate
+                Button browse = Ui.Button("浏览视频模型", "Btn.Primary", delegate
                     {
                         // A null model from the picker leaves everything unchanged and opens
                         // nothing.
@@ -190,13 +190,13 @@ namespace NorroZa.Pages
                             _ctx.OpenStudio("", "", "");
                         });
                     });
-                browse2.Background = Ui.Brush("#1AFFFFFF");
-                browse2.BorderBrush = Ui.Brush("#3DFFFFFF");
-                browse2.BorderThickness = new Thickness(1);
-                browse2.Foreground = Brushes.White;
-                browse2.Height = 38;
-                browse2.Padding = new Thickness(18, 0, 18, 0);
-                row.Children.Add(browse2);
+                browse.Background = Ui.Brush("#1AFFFFFF");
+                browse.BorderBrush = Ui.Brush("#3DFFFFFF");
+                browse.BorderThickness = new Thickness(1);
+                browse.Foreground = Brushes.White;
+                browse.Height = 38;
+                browse.Padding = new Thickness(18, 0, 18, 0);
+                row.Children.Add(browse);
                 left.Children.Add(row);
                 wrap.Children.Add(left);
                 FrameworkElement prev = BannerPreview();
@@ -380,13 +380,13 @@ namespace NorroZa.Pages
                 // and i2v split is applied locally below, so "fav" never narrows by generation
                 // type.
                 List<Asset> all = _ctx.Library.MyAssets("video", "", _filter == "fav", _search, null);
-                Dictionary<string, bool> refed = new Dictionary<string, bool>();
+                Dictionary<string, bool> tasksWithRefs = new Dictionary<string, bool>();
                 List<GenerationTask> tasks = _ctx.Generation.MyTasks();
                 for (int i = 0; i < tasks.Count; i++)
                 {
                     if (!string.IsNullOrEmpty(tasks[i].RefIds))
                     {
-                        refed[tasks[i].Id] = true;
+                        tasksWithRefs[tasks[i].Id] = true;
                     }
                 }
                 List<Asset> filtered = new List<Asset>();
@@ -395,7 +395,7 @@ namespace NorroZa.Pages
                     // An asset counts as image-to-video when the task that made it has non-empty
                     // RefIds. Assets whose task is not in MyTasks fall to text-to-video. Assigning
                     // through the indexer lets duplicate task ids overwrite without throwing.
-                    bool isI2v = refed.ContainsKey(all[i].TaskId);
+                    bool isI2v = tasksWithRefs.ContainsKey(all[i].TaskId);
                     bool isT2v = !isI2v;
                     if (_filter == "t2v" && !isT2v)
                     {
