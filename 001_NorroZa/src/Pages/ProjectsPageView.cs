@@ -303,10 +303,10 @@ namespace NorroZa.Pages
             Grid.SetRow(cover, 0);
 
             // With no thumbnail, the cover falls back to a type icon over the gradient.
-            System.Windows.Media.ImageSource coverImg = Ui.Thumb(p.CoverPath, 640);
+            ImageSource coverImg = Ui.Thumb(p.CoverPath, 640);
             if (coverImg != null)
             {
-                Image img = new Image { Source = coverImg, Stretch = System.Windows.Media.Stretch.UniformToFill };
+                Image img = new Image { Source = coverImg, Stretch = Stretch.UniformToFill };
                 cover.Child = img;
             }
             else
@@ -578,7 +578,7 @@ namespace NorroZa.Pages
             // White text is used only for these filled style keys. Any other key gets the dark
             // foreground, so a new filled style must be added here.
             Brush fg = (styleKey == "Btn.Primary" || styleKey == "Btn.Accent" || styleKey == "Btn.DarkPill")
-                ? (Brush)Brushes.White
+                ? Brushes.White
                 : Ui.Brush("#434840");
 
             if (!string.IsNullOrEmpty(glyph))
