@@ -547,7 +547,7 @@ namespace NorroZa.Pages
         // ----- 导入素材 -----
         private void ImportAssets()
         {
-            Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
+            OpenFileDialog dialog = new OpenFileDialog();
             dialog.Title = "导入素材";
             dialog.Multiselect = true;
             dialog.Filter = "图片与视频|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.webp;*.mp4;*.mov;*.m4v;*.webm;*.avi;*.mkv|图片文件|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.webp|视频文件|*.mp4;*.mov;*.m4v;*.webm;*.avi;*.mkv|所有文件|*.*";
