@@ -73,7 +73,7 @@ namespace NorroZa.Pages
                 CornerRadius = new CornerRadius(18),
                 Padding = new Thickness(26, 24, 26, 24),
                 Margin = new Thickness(0, 0, 0, 18),
-                Background = (Brush)Ui.Gradient("#243029", "#5F8070", 40)
+                Background = Ui.Gradient("#243029", "#5F8070", 40)
             };
 
             var grid = new Grid();
@@ -201,7 +201,7 @@ namespace NorroZa.Pages
                 bmp.EndInit();
                 // Uniform keeps the code square inside the card: 148 minus 2 × 8 padding leaves a
                 // 132 × 132 area.
-                var img = new Image { Source = bmp, Stretch = System.Windows.Media.Stretch.Uniform };
+                var img = new Image { Source = bmp, Stretch = Stretch.Uniform };
                 card.Child = img;
             }
             catch (Exception)
