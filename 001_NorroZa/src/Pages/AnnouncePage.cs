@@ -207,7 +207,7 @@ namespace NorroZa.Pages
                     CornerRadius = new CornerRadius(12),
                     Padding = new Thickness(16, 13, 14, 13),
                     Margin = new Thickness(0, 0, 0, 10),
-                    Cursor = System.Windows.Input.Cursors.Hand
+                    Cursor = Cursors.Hand
                 };
 
                 var grid = new Grid();
@@ -307,8 +307,7 @@ namespace NorroZa.Pages
                 card.MouseEnter += delegate { card.Background = Ui.Brush("#FBFAF7"); card.BorderBrush = Ui.Brush("#CFD4CB"); };
                 card.MouseLeave += delegate { card.Background = Brushes.White; card.BorderBrush = Ui.Brush("#E9E9E4"); };
 
-                Announcement captured = a;
-                card.MouseLeftButtonUp += delegate { OpenDetail(captured); };
+                card.MouseLeftButtonUp += delegate { OpenDetail(a); };
                 return card;
             }
 
