@@ -75,9 +75,9 @@ namespace NorroZa
             catch (Exception rex) { MessageBox.Show("界面资源加载失败：" + rex.Message); return; }
 
             // 渲染模式的数据目录必须在创建 AppCtx 之前定好
-            bool demoMode = mode.StartsWith("render");
+            bool renderMode = mode.StartsWith("render");
             // Render modes with no --data-dir use render_data under the exe folder.
-            if (demoMode) Store.DataDirOverride = string.IsNullOrEmpty(dataDir) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "render_data") : dataDir;
+            if (renderMode) Store.DataDirOverride = string.IsNullOrEmpty(dataDir) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "render_data") : dataDir;
             // An explicit --data-dir wins in every mode, including render.
             if (!string.IsNullOrEmpty(dataDir)) Store.DataDirOverride = dataDir;
             var ctx = new AppCtx();
@@ -97,7 +97,7 @@ namespace NorroZa
                 return;
             }
 
-            if (demoMode || demo)
+            if (renderMode || demo)
             {
                 // Demo and render modes skip login and sign in offline with --role, which defaults
                 // to admin.
@@ -250,18 +250,17 @@ namespace NorroZa
                      if (models.Count == 0) throw new Exception("没有启用图片模型");
                      var m = models[0];
                      var refs = new List<string>();
-                     var list = ctx.ApiGateway.GenerateImagesAsync(m, "一只白色陶瓷杯放在米色背景上，柔和侧光，极简商业摄影", "1K", 1, refs).Result;
-                     return list;
+                     return ctx.ApiGateway.GenerateImagesAsync(m, "一只白色陶瓷杯放在米色背景上，柔和侧光，极简商业摄影", "1K", 1, refs).Result;
                  },
                  r =>
                  {
-                     System.Collections.Generic.List<ImageGenResult> list = (System.Collections.Generic.List<ImageGenResult>)r;
+                     List<ImageGenResult> list = (List<ImageGenResult>)r;
                      sb.AppendLine("  结果数量=" + list.Count);
                      if (list.Count == 0) throw new Exception("没有返回图片");
-                     ImageGenResult rr = list[0];
+                     ImageGenResult first = list[0];
                      // Long URLs are cut to 120 characters to keep the report readable.
-                     if (!string.IsNullOrEmpty(rr.RemoteUrl)) sb.AppendLine("  remote=" + rr.RemoteUrl.Substring(0, Math.Min(120, rr.RemoteUrl.Length)));
-                     if (!string.IsNullOrEmpty(rr.LocalPath)) sb.AppendLine("  local=" + rr.LocalPath);
+                     if (!string.IsNullOrEmpty(first.RemoteUrl)) sb.AppendLine("  remote=" + first.RemoteUrl.Substring(0, Math.Min(120, first.RemoteUrl.Length)));
+                     if (!string.IsNullOrEmpty(first.LocalPath)) sb.AppendLine("  local=" + first.LocalPath);
                  });
 
             sb.AppendLine("");
