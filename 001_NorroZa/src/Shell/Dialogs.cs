@@ -41,13 +41,13 @@ namespace NorroZa.Shell
             w.AllowsTransparency = true;
 
             var b = new Border();
-            b.Background = NorroZa.Framework.Ui.Brush("#E6FFFFFF");
+            b.Background = Ui.Brush("#E6FFFFFF");
             b.CornerRadius = new CornerRadius(18);
             b.Padding = new Thickness(2);
             var sp = new StackPanel();
             sp.Margin = new Thickness(24, 22, 24, 20);
-            sp.Children.Add(NorroZa.Framework.Ui.Text(title, "Text.H1"));
-            var m = NorroZa.Framework.Ui.Text(message, "Text.Body");
+            sp.Children.Add(Ui.Text(title, "Text.H1"));
+            var m = Ui.Text(message, "Text.Body");
             m.TextWrapping = TextWrapping.Wrap;
             m.Margin = new Thickness(0, 12, 0, 20);
             m.LineHeight = 22;
@@ -58,7 +58,7 @@ namespace NorroZa.Shell
             panel.HorizontalAlignment = HorizontalAlignment.Right;
             if (confirm)
             {
-                var cancel = NorroZa.Framework.Ui.Button("取消", "Btn.Secondary", null);
+                var cancel = Ui.Button("取消", "Btn.Secondary", null);
                 cancel.Margin = new Thickness(0, 0, 10, 0);
                 // Setting DialogResult closes a window opened with ShowDialog and becomes its
                 // return value.
@@ -66,7 +66,7 @@ namespace NorroZa.Shell
                 panel.Children.Add(cancel);
             }
             // Without confirm there is a single button, and Alert ignores the result.
-            var ok = NorroZa.Framework.Ui.Button(confirm ? "确定" : "知道了", "Btn.Primary", null);
+            var ok = Ui.Button(confirm ? "确定" : "知道了", "Btn.Primary", null);
             ok.MinWidth = 88;
             ok.Click += delegate { w.DialogResult = true; };
             panel.Children.Add(ok);
@@ -99,7 +99,7 @@ namespace NorroZa.Shell
             // it is taller.
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(52) });
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            var head = NorroZa.Framework.Ui.Text(title, "Text.H1");
+            var head = Ui.Text(title, "Text.H1");
             head.Margin = new Thickness(22, 0, 0, 0);
             head.VerticalAlignment = VerticalAlignment.Center;
             root.Children.Add(head);
