@@ -53,7 +53,7 @@ namespace NorroZa.Shell
             MinWidth = 1180; MinHeight = 720;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             Background = Ui.Brush("#F6F6F3");
-            FontFamily = new System.Windows.Media.FontFamily("Microsoft YaHei UI");
+            FontFamily = new FontFamily("Microsoft YaHei UI");
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
             _root = (Grid)XamlLoader.Load("Shell");
@@ -123,7 +123,7 @@ namespace NorroZa.Shell
             // All exceptions are swallowed so closing is never blocked.
             Closing += delegate { try { _ctx.Save(); _ctx.Generation.Stop(); } catch (Exception) { } };
             // Closing this window ends the whole application.
-            Closed += delegate { System.Windows.Application.Current.Shutdown(); };
+            Closed += delegate { Application.Current.Shutdown(); };
         }
 
         /// <summary>构建左侧栏导航（管理项按管理员显示）。</summary>
@@ -152,15 +152,15 @@ namespace NorroZa.Shell
                 {
                     CornerRadius = new CornerRadius(8), Height = 34,
                     Margin = new Thickness(10, 0, 10, 1), Padding = new Thickness(11, 0, 10, 0),
-                    Background = System.Windows.Media.Brushes.Transparent,
-                    Cursor = System.Windows.Input.Cursors.Hand
+                    Background = Brushes.Transparent,
+                    Cursor = Cursors.Hand
                 };
                 var grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(23) });
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 var icon = new TextBlock
                 {
-                    Text = ent.Glyph, FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"),
+                    Text = ent.Glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"),
                     FontSize = 14, Foreground = ent.Accent ? Ui.Brush("#5F8070") : Ui.Brush("#747A71"),
                     VerticalAlignment = VerticalAlignment.Center
                 };
@@ -183,7 +183,7 @@ namespace NorroZa.Shell
                 };
                 item.MouseLeave += delegate
                 {
-                    if (_currentKey != key) item.Background = System.Windows.Media.Brushes.Transparent;
+                    if (_currentKey != key) item.Background = Brushes.Transparent;
                 };
                 _navPanel.Children.Add(item);
                 // A duplicate key overwrites the map entries. The earlier item stays visible but
@@ -200,11 +200,11 @@ namespace NorroZa.Shell
         {
             foreach (var kv in _navItems)
             {
-                kv.Value.Background = System.Windows.Media.Brushes.Transparent;
+                kv.Value.Background = Brushes.Transparent;
                 TextBlock lbl = _navLabels[kv.Key];
                 TextBlock ico = _navIcons[kv.Key];
                 lbl.Foreground = Ui.Brush("#434840");
-                lbl.FontWeight = System.Windows.FontWeights.Normal;
+                lbl.FontWeight = FontWeights.Normal;
                 ico.Foreground = Ui.Brush("#747A71");
             }
             Border cur;
@@ -212,7 +212,7 @@ namespace NorroZa.Shell
             {
                 cur.Background = Ui.Brush("#EFF2EC");
                 _navLabels[key].Foreground = Ui.Brush("#141613");
-                _navLabels[key].FontWeight = System.Windows.FontWeights.SemiBold;
+                _navLabels[key].FontWeight = FontWeights.SemiBold;
                 _navIcons[key].Foreground = Ui.Brush("#141613");
             }
         }
