@@ -326,7 +326,7 @@ namespace NorroZa.Pages
                 logoMark.Text = "\uE768";  // 播放符：象征视频
                 logoMark.FontFamily = new FontFamily("Segoe MDL2 Assets");
                 logoMark.FontSize = 18;
-                logoMark.Foreground = System.Windows.Media.Brushes.White;
+                logoMark.Foreground = Brushes.White;
                 logoMark.HorizontalAlignment = HorizontalAlignment.Center;
                 logoMark.VerticalAlignment = VerticalAlignment.Center;
                 logo.Child = logoMark;
@@ -371,7 +371,7 @@ namespace NorroZa.Pages
                 Border card = Ui.Card("Card", null);
                 card.CornerRadius = new CornerRadius(18);
                 card.Padding = new Thickness(18, 16, 18, 16);
-                card.Background = System.Windows.Media.Brushes.White;
+                card.Background = Brushes.White;
                 card.Effect = new DropShadowEffect { BlurRadius = 26, ShadowDepth = 3, Direction = 270, Opacity = 0.05, Color = Ui.ColorOf("#2B302A") };
 
                 StackPanel col = new StackPanel();
@@ -540,7 +540,7 @@ namespace NorroZa.Pages
                 // thumbnail.
                 Border chip = new Border { Width = 46, Height = 46, Margin = new Thickness(0, 0, 8, 8) };
                 Grid grid = new Grid();
-                Border thumb = new Border { CornerRadius = new CornerRadius(10), ClipToBounds = true, Background = (Brush)Ui.Gradient("#E6E9E2", "#F4F2EC", 45) };
+                Border thumb = new Border { CornerRadius = new CornerRadius(10), ClipToBounds = true, Background = Ui.Gradient("#E6E9E2", "#F4F2EC", 45) };
                 ImageSource pic = (a == null) ? null : Ui.Thumb(a.StoragePath, 160);
                 if (pic != null)
                 {
@@ -564,7 +564,7 @@ namespace NorroZa.Pages
                 x.Text = "\uE711";
                 x.FontFamily = new FontFamily("Segoe MDL2 Assets");
                 x.FontSize = 7;
-                x.Foreground = System.Windows.Media.Brushes.White;
+                x.Foreground = Brushes.White;
                 x.HorizontalAlignment = HorizontalAlignment.Center;
                 x.VerticalAlignment = VerticalAlignment.Center;
                 remove.Child = x;
@@ -593,7 +593,7 @@ namespace NorroZa.Pages
                 t.Text = "\uE724";
                 t.FontFamily = new FontFamily("Segoe MDL2 Assets");
                 t.FontSize = 17;
-                t.Foreground = System.Windows.Media.Brushes.White;
+                t.Foreground = Brushes.White;
                 t.HorizontalAlignment = HorizontalAlignment.Center;
                 t.VerticalAlignment = VerticalAlignment.Center;
                 send.Child = t;
@@ -754,7 +754,7 @@ namespace NorroZa.Pages
                 pop.VerticalOffset = 4;
 
                 Border panel = new Border();
-                panel.Background = System.Windows.Media.Brushes.White;
+                panel.Background = Brushes.White;
                 panel.BorderBrush = Ui.Brush("#DFE2DA");
                 panel.BorderThickness = new Thickness(1);
                 panel.CornerRadius = new CornerRadius(12);
@@ -810,7 +810,7 @@ namespace NorroZa.Pages
                 rebuild = delegate()
                 {
                     host.Children.Clear();
-                    System.Windows.Controls.TextBlock tip = Ui.Text("从资产库选择参考图，最多 " + max + " 张。图片会作为生成时的画面与风格参考。", "Text.Caption");
+                    TextBlock tip = Ui.Text("从资产库选择参考图，最多 " + max + " 张。图片会作为生成时的画面与风格参考。", "Text.Caption");
                     tip.Margin = new Thickness(0, 0, 0, 12);
                     tip.TextWrapping = TextWrapping.Wrap;
                     host.Children.Add(tip);
@@ -903,7 +903,7 @@ namespace NorroZa.Pages
                     tk.Text = "\uE73E";
                     tk.FontFamily = new FontFamily("Segoe MDL2 Assets");
                     tk.FontSize = 10;
-                    tk.Foreground = System.Windows.Media.Brushes.White;
+                    tk.Foreground = Brushes.White;
                     tk.HorizontalAlignment = HorizontalAlignment.Center;
                     tk.VerticalAlignment = VerticalAlignment.Center;
                     ck.Child = tk;
@@ -913,7 +913,7 @@ namespace NorroZa.Pages
                     card.Child = null;
                     Grid g = new Grid();
                     g.Children.Add(body);
-                    Border overlay = new Border { Child = ck, Background = System.Windows.Media.Brushes.Transparent }; g.Children.Add(overlay);
+                    Border overlay = new Border { Child = ck, Background = Brushes.Transparent }; g.Children.Add(overlay);
                     card.Child = g;
                 }
                 card.ToolTip = a.Name + (string.IsNullOrEmpty(a.ModelName) ? "" : " · " + a.ModelName);
@@ -957,7 +957,7 @@ namespace NorroZa.Pages
             private Border AppCard(string glyph, string title, string desc, string tint, string iconColor, string toolKey)
             {
                 Border card = new Border();
-                card.Background = System.Windows.Media.Brushes.White;
+                card.Background = Brushes.White;
                 card.BorderBrush = Ui.Brush("#E9E9E4");
                 card.BorderThickness = new Thickness(1);
                 card.CornerRadius = new CornerRadius(14);
@@ -997,7 +997,7 @@ namespace NorroZa.Pages
                 g.Children.Add(arrow);
                 card.Child = g;
                 card.MouseEnter += delegate(object s, MouseEventArgs e) { card.BorderBrush = Ui.Brush("#CFD4CB"); card.Background = Ui.Brush("#FDFDFB"); };
-                card.MouseLeave += delegate(object s, MouseEventArgs e) { card.BorderBrush = Ui.Brush("#E9E9E4"); card.Background = System.Windows.Media.Brushes.White; };
+                card.MouseLeave += delegate(object s, MouseEventArgs e) { card.BorderBrush = Ui.Brush("#E9E9E4"); card.Background = Brushes.White; };
                 // The tool key is stored before navigating so the tools page can read which tool
                 // to open. Setting it after Navigate would be too late.
                 card.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e) { _ctx.PendingToolKey = toolKey; _ctx.Navigate("tools"); };
@@ -1036,7 +1036,7 @@ namespace NorroZa.Pages
                 card.Margin = new Thickness(0, 0, 12, 10);
                 card.Padding = new Thickness(14, 12, 14, 12);
                 card.CornerRadius = new CornerRadius(14);
-                card.Background = selected ? Ui.Brush("#F2F7F3") : System.Windows.Media.Brushes.White;
+                card.Background = selected ? Ui.Brush("#F2F7F3") : Brushes.White;
                 card.BorderBrush = Ui.Brush(selected ? "#7E9C8E" : "#E9E9E4");
                 card.BorderThickness = new Thickness(selected ? 2 : 1);
                 card.Cursor = Cursors.Hand;
@@ -1175,7 +1175,7 @@ namespace NorroZa.Pages
                 Border card = new Border();
                 card.Width = 208;
                 card.Margin = new Thickness(0, 0, 12, 10);
-                card.Background = System.Windows.Media.Brushes.White;
+                card.Background = Brushes.White;
                 card.BorderBrush = Ui.Brush("#E9E9E4");
                 card.BorderThickness = new Thickness(1);
                 card.CornerRadius = new CornerRadius(14);
@@ -1200,7 +1200,7 @@ namespace NorroZa.Pages
                 }
                 else
                 {
-                    cover.Background = (Brush)Ui.Gradient("#E6E9E2", "#F4F2EC", 45);
+                    cover.Background = Ui.Gradient("#E6E9E2", "#F4F2EC", 45);
                     TextBlock ico = Ui.Ico("\uE8B7", 24, Ui.Brush("#A8AEA4"));
                     ico.HorizontalAlignment = HorizontalAlignment.Center;
                     ico.VerticalAlignment = VerticalAlignment.Center;
@@ -1262,7 +1262,7 @@ namespace NorroZa.Pages
                 {
                     PromptTemplate p = list[i];
                     Border row = new Border();
-                    row.Background = System.Windows.Media.Brushes.White;
+                    row.Background = Brushes.White;
                     row.BorderBrush = Ui.Brush("#E9E9E4");
                     row.BorderThickness = new Thickness(1);
                     row.CornerRadius = new CornerRadius(12);
