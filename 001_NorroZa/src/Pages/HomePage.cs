@@ -1021,8 +1021,7 @@ namespace NorroZa.Pages
                 {
                     panel.Children.Add(ModelCard(all[i]));
                 }
-                ScrollViewer sv = new ScrollViewer() { HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, Margin = new Thickness(0, 0, 0, 4), Content = panel };
-                return sv;
+                return new ScrollViewer() { HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, Margin = new Thickness(0, 0, 0, 4), Content = panel };
             }
 
             private Border ModelCard(ModelDef m)
@@ -1092,18 +1091,17 @@ namespace NorroZa.Pages
                 box.Children.Add(unit);
                 col.Children.Add(box);
                 card.Child = col;
-                ModelDef model = m;
                 // The hover colour is not applied to the selected card, so its highlighted border
                 // stays in place.
                 card.MouseEnter += delegate(object s, MouseEventArgs e) { if (!selected) { card.BorderBrush = Ui.Brush("#CFD4CB"); } };
                 card.MouseLeave += delegate(object s, MouseEventArgs e) { if (!selected) { card.BorderBrush = Ui.Brush("#E9E9E4"); } };
                 card.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)
                 {
-                    if (model == null) { return; }
-                    _model = model;
+                    if (m == null) { return; }
+                    _model = m;
                     ApplyModelDefaults();
                     Rebuild();
-                    _ctx.Toast("已选用 " + model.Name);
+                    _ctx.Toast("已选用 " + m.Name);
                 };
                 return card;
             }
@@ -1225,8 +1223,7 @@ namespace NorroZa.Pages
                 card.Child = grid;
                 card.MouseEnter += delegate(object s, MouseEventArgs e) { card.BorderBrush = Ui.Brush("#CFD4CB"); };
                 card.MouseLeave += delegate(object s, MouseEventArgs e) { card.BorderBrush = Ui.Brush("#E9E9E4"); };
-                Project project = p;
-                card.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e) { _ctx.OpenStudio(project.Id, "", ""); };
+                card.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e) { _ctx.OpenStudio(p.Id, "", ""); };
                 return card;
             }
 
@@ -1284,10 +1281,9 @@ namespace NorroZa.Pages
                     row.Child = body;
                     row.MouseEnter += delegate(object s, MouseEventArgs e) { row.BorderBrush = Ui.Brush("#BFC8BC"); };
                     row.MouseLeave += delegate(object s, MouseEventArgs e) { row.BorderBrush = Ui.Brush("#E9E9E4"); };
-                    PromptTemplate tmpl = p;
                     row.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)
                     {
-                        _prompt = tmpl.Prompt;
+                        _prompt = p.Prompt;
                         _ctx.CloseDialog();
                         Rebuild();
                     };
