@@ -899,13 +899,13 @@ namespace NorroZa.Pages
             StackPanel sp = new StackPanel();
 
             sp.Children.Add(Label("原密码"));
-            PasswordBox old = PasswordBoxStyle();
+            PasswordBox old = StyledPasswordBox();
             sp.Children.Add(old);
             TextBlock s1 = Spacer(10);
             sp.Children.Add(s1);
 
             sp.Children.Add(Label("新密码"));
-            PasswordBox np = PasswordBoxStyle();
+            PasswordBox np = StyledPasswordBox();
             sp.Children.Add(np);
             TextBlock tip = Ui.Text("新密码至少 8 位，建议包含字母、数字与符号。", "Text.Caption");
             tip.FontSize = 11;
@@ -913,7 +913,7 @@ namespace NorroZa.Pages
             sp.Children.Add(tip);
 
             sp.Children.Add(Label("确认新密码"));
-            PasswordBox cp = PasswordBoxStyle();
+            PasswordBox cp = StyledPasswordBox();
             sp.Children.Add(cp);
 
             TextBlock err = Ui.Text("", "Text.Caption");
@@ -960,7 +960,7 @@ namespace NorroZa.Pages
         }
 
         // PasswordBox 统一样式
-        private static PasswordBox PasswordBoxStyle()
+        private static PasswordBox StyledPasswordBox()
         {
             PasswordBox p = new PasswordBox();
             p.Style = (Style)Application.Current.FindResource("Pass");
