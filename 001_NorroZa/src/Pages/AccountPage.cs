@@ -530,7 +530,7 @@ namespace NorroZa.Pages
             t3.FontSize = 12.5;
             SetCell(row, 1, t3);
 
-            TextBlock t4 = Ui.Text("+" + Fmt.Num(o.Points) + "", "Text.Caption");
+            TextBlock t4 = Ui.Text("+" + Fmt.Num(o.Points), "Text.Caption");
             t4.FontSize = 12;
             t4.Foreground = Ui.Brush("#5F8070");
             SetCell(row, 2, t4);
@@ -901,8 +901,7 @@ namespace NorroZa.Pages
             sp.Children.Add(Label("原密码"));
             PasswordBox old = StyledPasswordBox();
             sp.Children.Add(old);
-            TextBlock s1 = Spacer(10);
-            sp.Children.Add(s1);
+            sp.Children.Add(Spacer(10));
 
             sp.Children.Add(Label("新密码"));
             PasswordBox np = StyledPasswordBox();
