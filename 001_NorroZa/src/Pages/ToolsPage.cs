@@ -1243,7 +1243,7 @@ namespace NorroZa.Pages
                         // drawn at the png target path instead. With DemoFallback off, the
                         // exception aborts the whole save. targetPath is only renamed after a
                         // successful download, so the demo draw always uses the .png name.
-                        demoTryDraw(targetPath, prompt, modelName, i);
+                        TryDrawDemo(targetPath, prompt, modelName, i);
                         // Once set, demo stays true for every later result in this loop, so a
                         // mixed batch is marked demo from the first fallback onward.
                         demo = true;
@@ -1295,7 +1295,7 @@ namespace NorroZa.Pages
                 return saved;
             }
 
-            private void demoTryDraw(string path, string prompt, string modelName, int variant)
+            private void TryDrawDemo(string path, string prompt, string modelName, int variant)
             {
                 try
                 {
@@ -1750,8 +1750,8 @@ namespace NorroZa.Pages
                     var row = new WrapPanel();
                     // AudioFmt sets the extension of the suggested and current output paths. The
                     // encoder is picked from the output extension in StartFfmpeg.
-                    fmtToggle(row, "MP3", "mp3", true);
-                    fmtToggle(row, "WAV", "wav", false);
+                    FmtToggle(row, "MP3", "mp3", true);
+                    FmtToggle(row, "WAV", "wav", false);
                     panel.Children.Add(row);
                 }
 
@@ -1765,7 +1765,7 @@ namespace NorroZa.Pages
                 _ctx.ShowDialog(tool.Name, panel, 740, 660);
             }
 
-            private void fmtToggle(WrapPanel host, string label, string value, bool first)
+            private void FmtToggle(WrapPanel host, string label, string value, bool first)
             {
                 bool selected = _state.AudioFmt == value;
                 var pill = new Border();
