@@ -765,7 +765,7 @@ namespace NorroZa.Pages
                     var thumbImg = Ui.Thumb(a.StoragePath, 160);
                     if (thumbImg != null)
                     {
-                        var img = new System.Windows.Controls.Image();
+                        var img = new Image();
                         img.Source = thumbImg;
                         // 等比例填满圆角缩略图框，超出部分被裁剪而不变形。
                         img.Stretch = Stretch.UniformToFill;
@@ -849,7 +849,7 @@ namespace NorroZa.Pages
                             var img = Ui.Thumb(a.StoragePath, 140);
                             if (img != null)
                             {
-                                var im = new System.Windows.Controls.Image();
+                                var im = new Image();
                                 im.Source = img;
                                 im.Stretch = Stretch.UniformToFill;
                                 item.Child = im;
@@ -1415,7 +1415,7 @@ namespace NorroZa.Pages
                         return;
                     // Writes UTF-8 without a byte-order mark, and a null text writes an empty
                     // file.
-                    File.WriteAllText(dlg.FileName, text == null ? "" : text, new System.Text.UTF8Encoding(false));
+                    File.WriteAllText(dlg.FileName, text == null ? "" : text, new UTF8Encoding(false));
                     Toast("已保存到 " + dlg.FileName);
                 }
                 catch (Exception ex)
@@ -1460,7 +1460,7 @@ namespace NorroZa.Pages
                 var coverImg = first == null ? null : Ui.Thumb(first.StoragePath, 760);
                 if (coverImg != null)
                 {
-                    var img = new System.Windows.Controls.Image();
+                    var img = new Image();
                     img.Source = coverImg;
                     img.Stretch = Stretch.UniformToFill;
                     bigCover.Child = img;
@@ -1503,7 +1503,7 @@ namespace NorroZa.Pages
                         var img = Ui.Thumb(a.StoragePath, 160);
                         if (img != null)
                         {
-                            var im = new System.Windows.Controls.Image();
+                            var im = new Image();
                             im.Source = img;
                             im.Stretch = Stretch.UniformToFill;
                             thumb.Child = im;
