@@ -308,7 +308,7 @@ namespace NorroZa.Services
             VideoPollResult last = null;
             // Polling stops after 30 minutes. Each wait is PollSeconds, but never less than 2 s.
             DateTime end = DateTime.Now.AddMinutes(30);
-            int p2 = 30;
+            int progress = 30;
             while (DateTime.Now < end)
             {
                 // Cancellation is only noticed once per poll. Returning here adds no asset.
@@ -317,8 +317,8 @@ namespace NorroZa.Services
                 last = _ctx.ApiGateway.PollVideoAsync(model, remoteId).Result;
                 if (last.Done || (last.Status != null && (last.Status == "failed" || last.Status == "cancelled"))) break;
                 // Each poll adds 3, capped at 88. For example, 30, 33 and so on up to 87, then 88.
-                p2 = Math.Min(88, p2 + 3);
-                SetProgress(task, p2);
+                progress = Math.Min(88, progress + 3);
+                SetProgress(task, progress);
             }
             // Without a finished or failed poll before the deadline, the task has timed out.
             if (last == null || !(last.Done || last.Status == "failed" || last.Status == "cancelled")) throw new Exception("视频生成超时，请稍后重试");
