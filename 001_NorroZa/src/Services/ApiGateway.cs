@@ -174,10 +174,10 @@ namespace NorroZa.Services
                         if (choices == null || choices.Count == 0) throw new Exception("文本模型返回内容为空");
                         Dictionary<string, object> first = choices[0] as Dictionary<string, object>;
                         Dictionary<string, object> message = GetDict(first, "message");
-                        object content2 = Get(message, "content");
+                        object messageContent = Get(message, "content");
                         string result = "";
-                        if (content2 is string) result = (string)content2;
-                        else if (content2 is IList) { foreach (object p in (IList)content2) { var d = p as Dictionary<string, object>; if (d != null && d.ContainsKey("text")) result += Convert.ToString(d["text"]); } }
+                        if (messageContent is string) result = (string)messageContent;
+                        else if (messageContent is IList) { foreach (object p in (IList)messageContent) { var d = p as Dictionary<string, object>; if (d != null && d.ContainsKey("text")) result += Convert.ToString(d["text"]); } }
                         if (String.IsNullOrEmpty(result)) throw new Exception("文本模型未返回有效内容");
                         return result.Trim();
                     }
