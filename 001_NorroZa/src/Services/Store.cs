@@ -47,7 +47,7 @@ namespace NorroZa.Services
             return new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         }
 
-        public static NorroZa.Models.AppData Load()
+        public static AppData Load()
         {
             EnsureDirs();
             try
@@ -55,11 +55,10 @@ namespace NorroZa.Services
                 if (File.Exists(DataFile))
                 {
                     string txt = File.ReadAllText(DataFile, Encoding.UTF8);
-                    var d = Json().Deserialize<NorroZa.Models.AppData>(txt);
+                    var d = Json().Deserialize<AppData>(txt);
                     if (d != null)
                     {
-                        d = Normalize(d, false);
-                        return d;
+                        return Normalize(d, false);
                     }
                 }
             }
@@ -70,7 +69,7 @@ namespace NorroZa.Services
                 // data replaces it. A file that deserializes to null skips this copy.
                 try
                 {
-                    var b = File.Exists(BackupFile) ? Json().Deserialize<NorroZa.Models.AppData>(File.ReadAllText(BackupFile, Encoding.UTF8)) : null;
+                    var b = File.Exists(BackupFile) ? Json().Deserialize<AppData>(File.ReadAllText(BackupFile, Encoding.UTF8)) : null;
                     if (b != null) return Normalize(b, false);
                 }
                 catch (Exception) { }
@@ -84,14 +83,14 @@ namespace NorroZa.Services
         }
 
         static readonly object SaveLock = new object();
-        public static void Save(NorroZa.Models.AppData d)
+        public static void Save(AppData d)
         {
             lock (SaveLock)
             {
                 SaveCore(d);
             }
         }
-        static void SaveCore(NorroZa.Models.AppData d)
+        static void SaveCore(AppData d)
         {
             if (d == null) return;
             EnsureDirs();
@@ -118,30 +117,30 @@ namespace NorroZa.Services
             catch (Exception) { }
         }
 
-        public static NorroZa.Models.AppData Normalize(NorroZa.Models.AppData d, bool save)
+        public static AppData Normalize(AppData d, bool save)
         {
-            if (d.Users == null) d.Users = new System.Collections.Generic.List<NorroZa.Models.User>();
-            if (d.Settings == null) d.Settings = new NorroZa.Models.SiteSettings();
-            if (d.Settings.Api == null) d.Settings.Api = new NorroZa.Models.ApiSettings();
+            if (d.Users == null) d.Users = new System.Collections.Generic.List<User>();
+            if (d.Settings == null) d.Settings = new SiteSettings();
+            if (d.Settings.Api == null) d.Settings.Api = new ApiSettings();
             // Empty lists count as missing here, so Models, Offers and Templates cannot stay
             // empty: they are reseeded on the next load.
-            if (d.Models == null || d.Models.Count == 0) d.Models = NorroZa.Services.Seed.Models();
-            if (d.Offers == null || d.Offers.Count == 0) d.Offers = NorroZa.Services.Seed.Offers();
-            if (d.Announcements == null) d.Announcements = new System.Collections.Generic.List<NorroZa.Models.Announcement>();
-            if (d.Templates == null || d.Templates.Count == 0) d.Templates = NorroZa.Services.Seed.Templates("");
-            if (d.Tasks == null) d.Tasks = new System.Collections.Generic.List<NorroZa.Models.GenerationTask>();
-            if (d.Assets == null) d.Assets = new System.Collections.Generic.List<NorroZa.Models.Asset>();
-            if (d.Projects == null) d.Projects = new System.Collections.Generic.List<NorroZa.Models.Project>();
-            if (d.Folders == null) d.Folders = new System.Collections.Generic.List<NorroZa.Models.Folder>();
-            if (d.PointsTxs == null) d.PointsTxs = new System.Collections.Generic.List<NorroZa.Models.PointsTx>();
-            if (d.Orders == null) d.Orders = new System.Collections.Generic.List<NorroZa.Models.RechargeOrder>();
-            if (d.Invites == null) d.Invites = new System.Collections.Generic.List<NorroZa.Models.InviteRecord>();
-            if (d.Logs == null) d.Logs = new System.Collections.Generic.List<NorroZa.Models.ApiLog>();
+            if (d.Models == null || d.Models.Count == 0) d.Models = Seed.Models();
+            if (d.Offers == null || d.Offers.Count == 0) d.Offers = Seed.Offers();
+            if (d.Announcements == null) d.Announcements = new System.Collections.Generic.List<Announcement>();
+            if (d.Templates == null || d.Templates.Count == 0) d.Templates = Seed.Templates("");
+            if (d.Tasks == null) d.Tasks = new System.Collections.Generic.List<GenerationTask>();
+            if (d.Assets == null) d.Assets = new System.Collections.Generic.List<Asset>();
+            if (d.Projects == null) d.Projects = new System.Collections.Generic.List<Project>();
+            if (d.Folders == null) d.Folders = new System.Collections.Generic.List<Folder>();
+            if (d.PointsTxs == null) d.PointsTxs = new System.Collections.Generic.List<PointsTx>();
+            if (d.Orders == null) d.Orders = new System.Collections.Generic.List<RechargeOrder>();
+            if (d.Invites == null) d.Invites = new System.Collections.Generic.List<InviteRecord>();
+            if (d.Logs == null) d.Logs = new System.Collections.Generic.List<ApiLog>();
             if (d.InstallDate == DateTime.MinValue) d.InstallDate = DateTime.Now;
             // Non-positive values fall back to 5-second polling and a 120-second timeout.
             if (d.Settings.Api.PollSeconds <= 0) d.Settings.Api.PollSeconds = 5;
             if (d.Settings.Api.TimeoutSeconds <= 0) d.Settings.Api.TimeoutSeconds = 120;
-            NorroZa.Services.Seed.EnsureAdmin(d);
+            Seed.EnsureAdmin(d);
             // Load passes false, so reading the file never writes it back.
             if (save) Save(d);
             return d;
