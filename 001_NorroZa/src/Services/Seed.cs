@@ -180,7 +180,7 @@ namespace NorroZa.Services
             return new PromptTemplate { Id = id, Name = name, Prompt = prompt, Kind = kind, Public = true, CreatedAt = DateTime.Now.AddDays(-30 + sort) };
         }
 
-        private static readonly string[][] demoSpecs = new string[][]
+        private static readonly string[][] DemoSpecs = new string[][]
         {
             new[]{"琥珀镜片", "琥珀色光学镜片特写，透明材质，柔光，微距商业摄影，暖色渐变背景", "#C98A4B", "#F7E6C8"},
             new[]{"纸艺材质探索", "层叠纸艺结构，鼠尾草绿色，柔和的影棚光，极简构图，高级纸张质感", "#9DB8A5", "#EEF2EA"},
@@ -215,15 +215,15 @@ namespace NorroZa.Services
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Store.AssetsDir, Store.UserKey(email)));
 
             // ---- 生成 6 张图 ----
-            for (int i = 0; i < demoSpecs.Length; i++)
+            for (int i = 0; i < DemoSpecs.Length; i++)
             {
                 string id = "seedimg" + (i + 1) + "_" + Store.UserKey(email).Substring(0, Math.Min(6, Store.UserKey(email).Length));
                 var path = Store.AssetPath(email, id, "png");
                 bool ok = false;
-                try { ok = DemoImage.Draw(path, demoSpecs[i][0], demoSpecs[i][1], 768, demoSpecs[i][2], demoSpecs[i][3], i); } catch (Exception) { }
+                try { ok = DemoImage.Draw(path, DemoSpecs[i][0], DemoSpecs[i][1], 768, DemoSpecs[i][2], DemoSpecs[i][3], i); } catch (Exception) { }
                 if (ok)
                 {
-                    var a = new Asset { Id = id, UserEmail = email, Name = demoSpecs[i][0], Kind = "image", FilePath = path, CoverPath = path, Prompt = demoSpecs[i][1], ModelName = i % 3 == 0 ? "生图模型2.6" : (i % 3 == 1 ? "全能图片2.1" : "Seedream 5.5"), TaskId = "seedtask" + ((i / 2) + 1) + "_" + Store.UserKey(email), ProjectId = i < 3 ? "seedproj1_" + Store.UserKey(email) : "seedproj2_" + Store.UserKey(email), Demo = true, SizeText = "1K", Width = 768, Height = 768, FileSize = new System.IO.FileInfo(path).Length, CreatedAt = DateTime.Now.AddHours(-6 - i * 2) };
+                    var a = new Asset { Id = id, UserEmail = email, Name = DemoSpecs[i][0], Kind = "image", FilePath = path, CoverPath = path, Prompt = DemoSpecs[i][1], ModelName = i % 3 == 0 ? "生图模型2.6" : (i % 3 == 1 ? "全能图片2.1" : "Seedream 5.5"), TaskId = "seedtask" + ((i / 2) + 1) + "_" + Store.UserKey(email), ProjectId = i < 3 ? "seedproj1_" + Store.UserKey(email) : "seedproj2_" + Store.UserKey(email), Demo = true, SizeText = "1K", Width = 768, Height = 768, FileSize = new System.IO.FileInfo(path).Length, CreatedAt = DateTime.Now.AddHours(-6 - i * 2) };
                     assets.Add(a); d.Assets.Add(a);
                 }
             }
@@ -248,7 +248,7 @@ namespace NorroZa.Services
             // ---- 任务 ----
             for (int i = 1; i <= 3; i++)
             {
-                var t = new GenerationTask { Id = "seedtask" + i + "_" + Store.UserKey(email), UserEmail = email, Prompt = demoSpecs[(i - 1) * 2][1], Mode = "image", ModelId = "image-2.6", ModelName = "生图模型2.6", Ratio = "1:1", Size = "1K", Count = 2, Status = "已完成", Progress = 100, Cost = 24, ProjectId = i <= 2 ? "seedproj" + i + "_" + Store.UserKey(email) : "", Demo = true, CreatedAt = DateTime.Now.AddHours(-6 - i * 2) };
+                var t = new GenerationTask { Id = "seedtask" + i + "_" + Store.UserKey(email), UserEmail = email, Prompt = DemoSpecs[(i - 1) * 2][1], Mode = "image", ModelId = "image-2.6", ModelName = "生图模型2.6", Ratio = "1:1", Size = "1K", Count = 2, Status = "已完成", Progress = 100, Cost = 24, ProjectId = i <= 2 ? "seedproj" + i + "_" + Store.UserKey(email) : "", Demo = true, CreatedAt = DateTime.Now.AddHours(-6 - i * 2) };
                 t.StartedAt = t.CreatedAt.AddSeconds(2);
                 t.FinishedAt = t.CreatedAt.AddSeconds(18);
                 t.AssetIds = new List<string>();
@@ -271,7 +271,7 @@ namespace NorroZa.Services
             var pj = new[]{ new[]{"seedproj1_" + Store.UserKey(email), "镜片产品主图", "image"}, new[]{"seedproj2_" + Store.UserKey(email), "纸艺材质探索", "image"}, new[]{"seedproj3_" + Store.UserKey(email), "品牌视频大片", "video"} };
             for (int i = 0; i < pj.Length; i++)
             {
-                var p = new Project { Id = pj[i][0], UserEmail = email, Name = pj[i][1], Type = "generate", Prompt = i == 0 ? demoSpecs[0][1] : (i == 1 ? demoSpecs[1][1] : "电影感镜头，晨雾中的山谷，缓慢横移，金色光线，35mm 胶片质感"), UpdatedAt = DateTime.Now.AddHours(-2 - i * 3), CreatedAt = DateTime.Now.AddDays(-2) };
+                var p = new Project { Id = pj[i][0], UserEmail = email, Name = pj[i][1], Type = "generate", Prompt = i == 0 ? DemoSpecs[0][1] : (i == 1 ? DemoSpecs[1][1] : "电影感镜头，晨雾中的山谷，缓慢横移，金色光线，35mm 胶片质感"), UpdatedAt = DateTime.Now.AddHours(-2 - i * 3), CreatedAt = DateTime.Now.AddDays(-2) };
                 for (int k = 0; k < assets.Count; k++) if (assets[k].ProjectId == p.Id && p.CoverPath.Length == 0) p.CoverPath = assets[k].FilePath;
                 d.Projects.Add(p);
             }
@@ -311,7 +311,7 @@ namespace NorroZa.Services
                             g.FillRectangle(brush, 0, 0, size, size);
 
                         // 装饰圆
-                        var rnd = new System.Random(1000 + variant);
+                        var rnd = new Random(1000 + variant);
                         for (int i = 0; i < 6; i++)
                         {
                             int sw = rnd.Next(size / 3, size), sz = rnd.Next(size / 4, size);
