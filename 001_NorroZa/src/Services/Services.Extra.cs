@@ -318,9 +318,9 @@ namespace NorroZa.Services
             {
                 // 负数为扣除，先扣自有积分，再扣赠送积分
                 int need = -points;
-                int fromGift = Math.Min(u.Points, need);
-                u.Points -= fromGift;
-                need -= fromGift;
+                int fromOwn = Math.Min(u.Points, need);
+                u.Points -= fromOwn;
+                need -= fromOwn;
                 if (need > 0) u.GiftPoints = Math.Max(0, u.GiftPoints - need);
             }
             _ctx.Data.PointsTxs.Add(NewTx(u.Email, type, description, points, refId));
