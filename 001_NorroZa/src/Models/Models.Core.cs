@@ -207,9 +207,9 @@ namespace NorroZa.Models
             TaskId = ""; ProjectId = ""; FolderId = ""; ToolKey = ""; SizeText = ""; RemoteUrl = ""; CreatedAt = DateTime.Now;
         }
 
-        /// <summary>The image shown for this asset: see Store.AssetWebPath.</summary>
+        /// <summary>The image shown for this asset: see Store.AssetImagePath.</summary>
         [ScriptIgnore]
-        public string StoragePath { get { return NorroZa.Services.Store.AssetWebPath(this); } }
+        public string StoragePath { get { return NorroZa.Services.Store.AssetImagePath(this); } }
     }
 
     // ── 项目 ──

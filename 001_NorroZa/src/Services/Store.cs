@@ -175,7 +175,7 @@ namespace NorroZa.Services
             return Path.Combine(dir, assetId + ext);
         }
 
-        public static string AssetWebPath(Asset a)
+        public static string AssetImagePath(Asset a)
         {
             if (a == null) return "";
             // A video with a cover shows the cover image. Everything else uses its own file.
