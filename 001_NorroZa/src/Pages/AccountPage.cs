@@ -122,7 +122,7 @@ namespace NorroZa.Pages
         // 未登录空状态
         private static FrameworkElement NotLoggedIn(AppCtx ctx, Action refresh)
         {
-            return EmptyBlock("\uE77B", "当前未登录", "登录后才能查看账户资料与个人内容。",
+            return EmptyBlock(Glyph.User, "当前未登录", "登录后才能查看账户资料与个人内容。",
                 "去登录", delegate
                 {
                     // Any exception from the login window is discarded. The header and the page are
@@ -388,7 +388,7 @@ namespace NorroZa.Pages
             StackPanel col = new StackPanel();
             StackPanel head = new StackPanel();
             head.Orientation = Orientation.Horizontal;
-            TextBlock g = Ui.Ico("\uE72E", 14, Ui.Brush("#5F8070"));
+            TextBlock g = Ui.Ico(Glyph.Lock, 14, Ui.Brush("#5F8070"));
             g.Margin = new Thickness(0, 0, 7, 0);
             head.Children.Add(g);
             TextBlock t = Ui.Text("管理员入口", "Text.H2");
@@ -453,7 +453,7 @@ namespace NorroZa.Pages
             // 订单列表（复用页面通用组件风格：表头 + 行）
             if (orders.Count == 0)
             {
-                col.Children.Add(EmptyBlock("\uE8C7", "还没有订单", "充值或开通会员后，订单会显示在这里。",
+                col.Children.Add(EmptyBlock(Glyph.Wallet, "还没有订单", "充值或开通会员后，订单会显示在这里。",
                     "", null));
             }
             else
@@ -611,7 +611,7 @@ namespace NorroZa.Pages
             // 模板列表
             if (tpls.Count == 0)
             {
-                col.Children.Add(EmptyBlock("\uE734", "还没有提示词模板",
+                col.Children.Add(EmptyBlock(Glyph.Star, "还没有提示词模板",
                     "把常用的提示词保存为模板，创作时一键使用。",
                     "新建模板", delegate { TemplateDialog(ctx, null, refresh); }));
             }
@@ -865,7 +865,7 @@ namespace NorroZa.Pages
                 bubble.BorderBrush = Ui.Brush("#1D201C");
                 if (i == current)
                 {
-                    TextBlock check = Ui.Ico("\uE73E", 18, Brushes.White);
+                    TextBlock check = Ui.Ico(Glyph.Check, 18, Brushes.White);
                     check.HorizontalAlignment = HorizontalAlignment.Center;
                     check.VerticalAlignment = VerticalAlignment.Center;
                     bubble.Child = check;

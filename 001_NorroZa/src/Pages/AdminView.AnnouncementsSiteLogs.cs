@@ -43,7 +43,7 @@ namespace NorroZa.Pages
             var items = _ctx.Data.Announcements.OrderByDescending(a => a.Pinned).ThenByDescending(a => a.CreatedAt).ToList();
             if (items.Count == 0)
             {
-                host.Children.Add(EmptyHint("\uEA8F", "还没有公告", "发布一则公告后，所有用户都能在公告中心看到。", "新增公告", () => ShowAnnounceDialog(null, rebuild)));
+                host.Children.Add(EmptyHint(Glyph.Bell, "还没有公告", "发布一则公告后，所有用户都能在公告中心看到。", "新增公告", () => ShowAnnounceDialog(null, rebuild)));
                 return;
             }
 
@@ -206,7 +206,7 @@ namespace NorroZa.Pages
             };
 
             var wrap = new StackPanel();
-            wrap.Children.Add(InfoCard("\uE946", "站点名称、公告与运营参数只在此处配置，保存后立即生效；API 接口与支付参数请在「API 接入设置」中配置。", "#EAF1EC", "#DCE8DF"));
+            wrap.Children.Add(InfoCard(Glyph.Info, "站点名称、公告与运营参数只在此处配置，保存后立即生效；API 接口与支付参数请在「API 接入设置」中配置。", "#EAF1EC", "#DCE8DF"));
 
             var basic = new StackPanel();
             basic.Children.Add(Form2(Field("站点名称", siteName, "显示在登录页、顶部品牌区"), Field("站点 Slogan", slogan, "一句话介绍平台能力")));
@@ -345,7 +345,7 @@ namespace NorroZa.Pages
 
             if (logs.Count == 0)
             {
-                host.Children.Add(EmptyHint("\uE946", "暂无调用日志", "在「API 接入设置」中点击「测试连接」，或发起一次真实 API 生成后，这里会记录调用详情。", "去测试 API", delegate { ShowTab(1); }));
+                host.Children.Add(EmptyHint(Glyph.Info, "暂无调用日志", "在「API 接入设置」中点击「测试连接」，或发起一次真实 API 生成后，这里会记录调用详情。", "去测试 API", delegate { ShowTab(1); }));
                 return;
             }
 

@@ -1,3 +1,4 @@
+using NorroZa.Framework;
 using NorroZa.Models;
 using NorroZa.Shell;
 using Microsoft.Win32;
@@ -131,7 +132,7 @@ namespace NorroZa.Pages
             UpdateVideoHint(videoHint, videoProvider);
 
             var mid = new StackPanel();
-            mid.Children.Add(InfoCard("\uE72E", "所有 AI 接口（文本 / 图片 / 视频）、微信支付参数与本地工具" +
+            mid.Children.Add(InfoCard(Glyph.Lock, "所有 AI 接口（文本 / 图片 / 视频）、微信支付参数与本地工具" +
                 "路径都只在本页配置；普通用户页面不会显示任何 Key 与 Base URL。测试连接会使用当前填写的参数，" +
                 "并记录到「调用日志」。", "#EAF1EC", "#DCE8DF"));
 

@@ -30,7 +30,7 @@ namespace NorroZa.Pages
             {
                 // The empty state offers to create a model, using the same dialog as the toolbar
                 // with no existing model.
-                host.Children.Add(EmptyHint("\uE71D", "没有匹配的模型", "调整筛选条件，或新增一个模型。", "新增模型", () => ShowModelDialog(null, rebuild)));
+                host.Children.Add(EmptyHint(Glyph.Tool, "没有匹配的模型", "调整筛选条件，或新增一个模型。", "新增模型", () => ShowModelDialog(null, rebuild)));
                 return;
             }
             for (int i = 0; i < list.Count; i++)
@@ -314,7 +314,7 @@ namespace NorroZa.Pages
             }
             if (list.Count == 0)
             {
-                host.Children.Add(EmptyHint("\uE77B", "没有匹配的用户", "换个关键词搜索，或等待新用户注册。", "", null));
+                host.Children.Add(EmptyHint(Glyph.User, "没有匹配的用户", "换个关键词搜索，或等待新用户注册。", "", null));
                 return;
             }
             // The current account is matched by email. With no logged-in user, the empty string is

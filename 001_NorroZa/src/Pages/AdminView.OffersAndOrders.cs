@@ -30,7 +30,7 @@ namespace NorroZa.Pages
             var reason = InputText("管理员调整", "写入积分流水的备注");
 
             var panel = new StackPanel();
-            panel.Children.Add(InfoCard("\uE946",
+            panel.Children.Add(InfoCard(Glyph.Info,
                 "用户：" + u.DisplayName + "（" + u.Email + "） · 当前积分 " + Fmt.Num(u.TotalPoints) +
                 "（含赠送 " + Fmt.Num(u.GiftPoints) + "）\n" +
                 "今日已获得管理员加分 " + Fmt.Num(todayAdmin) + "，每日上限 " + Fmt.Num(DailyAdjustLimit) +
@@ -92,7 +92,7 @@ namespace NorroZa.Pages
             PasswordBox pwd2 = new PasswordBox(); pwd2.Style = StyleOf("Pass");
 
             var panel = new StackPanel();
-            panel.Children.Add(InfoCard("\uE72E", "重置后请通过安全渠道告知用户新密码；界面不会展示明文密码。重置密码为「" + u.Email + "」。",
+            panel.Children.Add(InfoCard(Glyph.Lock, "重置后请通过安全渠道告知用户新密码；界面不会展示明文密码。重置密码为「" + u.Email + "」。",
                 "#FEF3E2", "#F3E3C8"));
             panel.Children.Add(Form2(
                 Field("新密码", pwd1, "至少 8 位"),
@@ -157,7 +157,7 @@ namespace NorroZa.Pages
             var list = new List<RechargeOffer>(_ctx.Data.Offers.OrderBy(delegate(RechargeOffer o) { return o.Sort; }));
             if (list.Count == 0)
             {
-                host.Children.Add(EmptyHint("\uE8C7", "还没有充值套餐", "新增套餐后，用户可在充值中心购买。", "新增套餐", delegate { ShowOfferDialog(null, rebuild); }));
+                host.Children.Add(EmptyHint(Glyph.Wallet, "还没有充值套餐", "新增套餐后，用户可在充值中心购买。", "新增套餐", delegate { ShowOfferDialog(null, rebuild); }));
                 return;
             }
             for (int i = 0; i < list.Count; i++)
@@ -358,7 +358,7 @@ namespace NorroZa.Pages
             }
             if (list.Count == 0)
             {
-                host.Children.Add(EmptyHint("\uE8C7", "没有匹配的订单", "用户在前台充值中心下单后，订单会实时出现在这里。", "", null));
+                host.Children.Add(EmptyHint(Glyph.Wallet, "没有匹配的订单", "用户在前台充值中心下单后，订单会实时出现在这里。", "", null));
                 return;
             }
             for (int i = 0; i < list.Count; i++)

@@ -96,7 +96,7 @@ namespace NorroZa.Pages
             var recentTasks = _ctx.Data.Tasks.OrderByDescending(t => t.CreatedAt).Take(6).ToList();
             if (recentTasks.Count == 0)
             {
-                left.Children.Add(EmptyHint("\uE81C", "还没有生成任务", "任一用户在创作工作台提交生成后，这里会显示最近任务。", "", null));
+                left.Children.Add(EmptyHint(Glyph.History, "还没有生成任务", "任一用户在创作工作台提交生成后，这里会显示最近任务。", "", null));
             }
             else
             {

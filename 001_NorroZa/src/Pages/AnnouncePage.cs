@@ -166,7 +166,7 @@ namespace NorroZa.Pages
                 if (all.Count == 0)
                 {
                     _listHost.Children.Add(Components.Empty(
-                        "\uEA8F", "暂无公告",
+                        Glyph.Bell, "暂无公告",
                         "平台公告、活动与版本更新会发布在这里，敬请期待。", "", null));
                     return;
                 }
@@ -183,7 +183,7 @@ namespace NorroZa.Pages
                 if (filtered.Count == 0)
                 {
                     _listHost.Children.Add(Components.Empty(
-                        "\uE71C", "没有符合条件的公告",
+                        Glyph.Filter, "没有符合条件的公告",
                         "试试切换类型，或取消「只看未读」后再查看。", "清除筛选",
                         delegate { _type = ""; _onlyUnread = false; RebuildFilters(); RebuildList(); }));
                     return;
@@ -393,9 +393,9 @@ namespace NorroZa.Pages
 
             private static string TypeGlyph(string type)
             {
-                if (type == "活动") return "\uE72D";
-                if (type == "更新") return "\uE72C";
-                return "\uEA8F";
+                if (type == "活动") return Glyph.Gift;
+                if (type == "更新") return Glyph.Refresh;
+                return Glyph.Bell;
             }
 
             private static string TypeBg(string type)

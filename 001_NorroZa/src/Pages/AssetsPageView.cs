@@ -61,11 +61,11 @@ namespace NorroZa.Pages
             page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
             StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal };
-            Button folderBtn = MakeButton("\uE8B7", "新建文件夹", "Btn.Secondary",
+            Button folderBtn = MakeButton(Glyph.Folder, "新建文件夹", "Btn.Secondary",
                 delegate(object s, RoutedEventArgs e) { ShowCreateFolder(); });
             folderBtn.Margin = new Thickness(0, 0, 10, 0);
             actions.Children.Add(folderBtn);
-            actions.Children.Add(MakeButton("\uE710", "导入素材", "Btn.Primary",
+            actions.Children.Add(MakeButton(Glyph.Add, "导入素材", "Btn.Primary",
                 delegate(object s, RoutedEventArgs e) { ImportAssets(); }));
             page.Children.Add(Components.Header("资产库", "统一管理生成的图片、视频与本地素材 · 支持文件夹整理与快速预览", actions));
 
@@ -219,12 +219,12 @@ namespace NorroZa.Pages
             TextBlock hint = Ui.Text("资产分类", "Text.Overline");
             hint.Margin = new Thickness(10, 6, 0, 7);
             stack.Children.Add(hint);
-            stack.Children.Add(NavRow("\uE8F1", "全部资产", _ctx.Library.AssetCount(""), IsActive("", false, ""), delegate() { SetFilter("", false, ""); }));
-            stack.Children.Add(NavRow("\uEB9F", "图片", _ctx.Library.AssetCount("image"), IsActive("image", false, ""), delegate() { SetFilter("image", false, ""); }));
-            stack.Children.Add(NavRow("\uE714", "视频", _ctx.Library.AssetCount("video"), IsActive("video", false, ""), delegate() { SetFilter("video", false, ""); }));
+            stack.Children.Add(NavRow(Glyph.Library, "全部资产", _ctx.Library.AssetCount(""), IsActive("", false, ""), delegate() { SetFilter("", false, ""); }));
+            stack.Children.Add(NavRow(Glyph.Image, "图片", _ctx.Library.AssetCount("image"), IsActive("image", false, ""), delegate() { SetFilter("image", false, ""); }));
+            stack.Children.Add(NavRow(Glyph.Video, "视频", _ctx.Library.AssetCount("video"), IsActive("video", false, ""), delegate() { SetFilter("video", false, ""); }));
             // The favourites highlight depends on _onlyFav alone. Choosing this row clears the
             // kind and folder filters.
-            stack.Children.Add(NavRow("\uE734", "收藏", _ctx.Library.MyAssets(null, null, true, "", null).Count, _onlyFav, delegate() { SetFilter("", true, ""); }));
+            stack.Children.Add(NavRow(Glyph.Star, "收藏", _ctx.Library.MyAssets(null, null, true, "", null).Count, _onlyFav, delegate() { SetFilter("", true, ""); }));
             stack.Children.Add(Divider(10, 8, 10, 8));
 
             Grid folderHead = new Grid();
@@ -232,7 +232,7 @@ namespace NorroZa.Pages
             TextBlock folderTitle = Ui.Text("文件夹", "Text.Overline");
             folderTitle.Margin = new Thickness(6, 2, 0, 2);
             folderHead.Children.Add(folderTitle);
-            Button addFolder = Ui.Button("\uE710", "Btn.Icon", delegate(object s, RoutedEventArgs e) { ShowCreateFolder(); });
+            Button addFolder = Ui.Button(Glyph.Add, "Btn.Icon", delegate(object s, RoutedEventArgs e) { ShowCreateFolder(); });
             addFolder.Width = 26;
             addFolder.Height = 26;
             addFolder.FontSize = 12;
@@ -351,7 +351,7 @@ namespace NorroZa.Pages
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            TextBlock icon = Ui.Ico("\uE8B7", 13, Ui.Brush(active ? "#5F8070" : "#A8AEA4"));
+            TextBlock icon = Ui.Ico(Glyph.Folder, 13, Ui.Brush(active ? "#5F8070" : "#A8AEA4"));
             grid.Children.Add(icon);
 
             TextBlock name = Ui.Text(f.Name, "Text.Body");
@@ -370,7 +370,7 @@ namespace NorroZa.Pages
             Grid.SetColumn(cnt, 2);
             grid.Children.Add(cnt);
 
-            Button more = Ui.Button("\uE712", "Btn.Icon", delegate(object s, RoutedEventArgs e)
+            Button more = Ui.Button(Glyph.More, "Btn.Icon", delegate(object s, RoutedEventArgs e)
             {
                 ShowFolderActions(f);
             });
@@ -484,7 +484,7 @@ namespace NorroZa.Pages
             FrameworkElement card = Components.AssetCard(_ctx, a, _cardWidth, delegate() { RenderAll(); });
             cell.Children.Add(card);
 
-            Button more = Ui.Button("\uE712", "Btn.Icon", delegate(object s, RoutedEventArgs e) { ShowAssetActions(a); });
+            Button more = Ui.Button(Glyph.More, "Btn.Icon", delegate(object s, RoutedEventArgs e) { ShowAssetActions(a); });
             more.Width = 28;
             more.Height = 28;
             more.FontSize = 12;
@@ -513,27 +513,27 @@ namespace NorroZa.Pages
             {
                 // Clearing resets the field as well as the box. RenderAll, not just RenderGrid,
                 // runs so stats and sidebar refresh too.
-                return Components.Empty("\uE721", "没有找到匹配的资产",
+                return Components.Empty(Glyph.Search, "没有找到匹配的资产",
                     "试试更换关键词，或清空搜索条件查看全部作品",
                     "清空搜索", delegate() { _search = ""; if (_searchBox != null) _searchBox.Text = ""; RenderAll(); });
             }
             if (!string.IsNullOrEmpty(_folderId))
             {
-                return Components.Empty("\uE8B7", "这个文件夹还是空的",
+                return Components.Empty(Glyph.Folder, "这个文件夹还是空的",
                     "把资产移动到文件夹，或直接导入新的图片 / 视频素材",
                     "导入素材", delegate() { ImportAssets(); });
             }
             if (_onlyFav)
             {
-                return Components.Empty("\uE734", "还没有收藏的资产", "打开作品详情点击「收藏」，喜欢的作品会集中显示在这里", "", null);
+                return Components.Empty(Glyph.Star, "还没有收藏的资产", "打开作品详情点击「收藏」，喜欢的作品会集中显示在这里", "", null);
             }
             if (_kind == "image" || _kind == "video")
             {
-                return Components.Empty("\uEB9F", "还没有" + (_kind == "image" ? "图片" : "视频") + "资产",
+                return Components.Empty(Glyph.Image, "还没有" + (_kind == "image" ? "图片" : "视频") + "资产",
                     "到创作工作台生成作品，或导入本地素材",
                     "导入素材", delegate() { ImportAssets(); });
             }
-            return Components.Empty("\uEB9F", "还没有资产", "到创作工作台生成第一件作品，或导入本地图片 / 视频素材",
+            return Components.Empty(Glyph.Image, "还没有资产", "到创作工作台生成第一件作品，或导入本地图片 / 视频素材",
                 "导入素材", delegate() { ImportAssets(); });
         }
 
@@ -640,13 +640,13 @@ namespace NorroZa.Pages
             meta.Margin = new Thickness(0, 5, 0, 16);
             panel.Children.Add(meta);
 
-            Button rename = FullButton("\uE70F", "重命名文件夹", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
+            Button rename = FullButton(Glyph.Edit, "重命名文件夹", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
             {
                 // The actions dialog is closed before the follow-up dialog or confirmation opens.
                 _ctx.CloseDialog(); ShowRenameFolder(f);
             });
             panel.Children.Add(rename);
-            Button del = FullButton("\uE74D", "删除文件夹", "Btn.Danger", delegate(object s, RoutedEventArgs e)
+            Button del = FullButton(Glyph.Delete, "删除文件夹", "Btn.Danger", delegate(object s, RoutedEventArgs e)
             {
                 _ctx.CloseDialog(); ShowDeleteFolder(f);
             });
@@ -675,13 +675,13 @@ namespace NorroZa.Pages
             meta.Margin = new Thickness(0, 5, 0, 16);
             panel.Children.Add(meta);
 
-            Button preview = FullButton("\uE8B9", "预览作品", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
+            Button preview = FullButton(Glyph.Picture, "预览作品", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
             {
                 _ctx.CloseDialog(); Components.ShowAssetPreview(_ctx, a, delegate() { RenderAll(); });
             });
             panel.Children.Add(preview);
 
-            Button fav = FullButton("\uE734", a.Favorite ? "取消收藏" : "加入收藏", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
+            Button fav = FullButton(Glyph.Star, a.Favorite ? "取消收藏" : "加入收藏", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
             {
                 // The toggle runs before the toast, so the message reads the favourite state after
                 // the change. The button label was fixed when the dialog opened.
@@ -690,13 +690,13 @@ namespace NorroZa.Pages
             });
             panel.Children.Add(fav);
 
-            Button move = FullButton("\uE8B7", "移动到文件夹", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
+            Button move = FullButton(Glyph.Folder, "移动到文件夹", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
             {
                 _ctx.CloseDialog(); ShowMoveDialog(a);
             });
             panel.Children.Add(move);
 
-            Button rename = FullButton("\uE70F", "重命名资产", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
+            Button rename = FullButton(Glyph.Edit, "重命名资产", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
             {
                 _ctx.CloseDialog();
                 PromptText("重命名资产", "资产名称", a.Name, "保存", "名称会显示在资产卡片和预览详情中。",
@@ -704,13 +704,13 @@ namespace NorroZa.Pages
             });
             panel.Children.Add(rename);
 
-            Button download = FullButton("\uE896", "下载到本地", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
+            Button download = FullButton(Glyph.Download, "下载到本地", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
             {
                 _ctx.CloseDialog(); Components.DownloadAsset(_ctx, a);
             });
             panel.Children.Add(download);
 
-            Button del = FullButton("\uE74D", "删除资产", "Btn.Danger", delegate(object s, RoutedEventArgs e)
+            Button del = FullButton(Glyph.Delete, "删除资产", "Btn.Danger", delegate(object s, RoutedEventArgs e)
             {
                 _ctx.CloseDialog();
                 // The actions dialog is already closed when the confirmation appears. Cancelling
@@ -757,7 +757,7 @@ namespace NorroZa.Pages
             scroll.Content = list;
             panel.Children.Add(scroll);
 
-            Button create = FullButton("\uE710", "新建文件夹并移动", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
+            Button create = FullButton(Glyph.Add, "新建文件夹并移动", "Btn.Secondary", delegate(object s, RoutedEventArgs e)
             {
                 _ctx.CloseDialog();
                 PromptText("新建文件夹", "文件夹名称", "新建文件夹", "创建并移动", "创建后该资产会直接移动到新文件夹。",
@@ -794,7 +794,7 @@ namespace NorroZa.Pages
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(24) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            TextBlock icon = Ui.Ico(string.IsNullOrEmpty(folderId) ? "\uE8F1" : "\uE8B7", 14, Ui.Brush("#747A71"));
+            TextBlock icon = Ui.Ico(string.IsNullOrEmpty(folderId) ? Glyph.Library : Glyph.Folder, 14, Ui.Brush("#747A71"));
             grid.Children.Add(icon);
             TextBlock label = Ui.Text(name, "Text.Body");
             label.FontSize = 12.5;

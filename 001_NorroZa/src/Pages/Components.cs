@@ -265,7 +265,7 @@ namespace NorroZa.Pages
             }
             else
             {
-                var ico = Ui.Ico(a != null && a.Kind == "video" ? "\uE714" : "\uEB9F", 28, Ui.Brush("#A8AEA4"));
+                var ico = Ui.Ico(a != null && a.Kind == "video" ? Glyph.Video : Glyph.Image, 28, Ui.Brush("#A8AEA4"));
                 ico.HorizontalAlignment = HorizontalAlignment.Center;
                 ico.VerticalAlignment = VerticalAlignment.Center;
                 b.Child = ico;
@@ -301,7 +301,7 @@ namespace NorroZa.Pages
                 play.Width = 36; play.Height = 36;
                 play.CornerRadius = new CornerRadius(18);
                 play.Background = Ui.Brush("#B3151713");
-                var ip = Ui.Ico("\uE768", 14, Brushes.White);
+                var ip = Ui.Ico(Glyph.Play, 14, Brushes.White);
                 ip.HorizontalAlignment = HorizontalAlignment.Center;
                 ip.VerticalAlignment = VerticalAlignment.Center;
                 play.Child = ip;

@@ -193,7 +193,7 @@ namespace NorroZa.Pages
             countLabel.Text = "共 " + rows.Count + " 条记录 · 按时间倒序";
             if (rows.Count == 0)
             {
-                listHost.Children.Add(EmptyBlock("\uE734", "没有符合条件的积分记录", "换一个筛选条件或关键词试试，也可以去充值获取积分。", "去充值", delegate { ctx.Navigate("recharge"); }));
+                listHost.Children.Add(EmptyBlock(Glyph.Star, "没有符合条件的积分记录", "换一个筛选条件或关键词试试，也可以去充值获取积分。", "去充值", delegate { ctx.Navigate("recharge"); }));
                 return;
             }
             // The header is added only when there are rows. An empty result shows the placeholder

@@ -264,7 +264,7 @@ namespace NorroZa.Pages
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-                TextBlock icon = Ui.Ico("\uEA8F", 13, Ui.Brush("#5F8070"));
+                TextBlock icon = Ui.Ico(Glyph.Bell, 13, Ui.Brush("#5F8070"));
                 icon.Margin = new Thickness(2, 0, 8, 0);
                 g.Children.Add(icon);
 
@@ -292,7 +292,7 @@ namespace NorroZa.Pages
                 more.Height = 24;
                 more.Padding = new Thickness(8, 0, 4, 0);
                 actions.Children.Add(more);
-                Button close = Ui.Button("\uE711", "Btn.Icon", delegate(object s, RoutedEventArgs e)
+                Button close = Ui.Button(Glyph.Close, "Btn.Icon", delegate(object s, RoutedEventArgs e)
                 {
                     _announceClosed = true;
                     Rebuild();
@@ -323,7 +323,7 @@ namespace NorroZa.Pages
 
                 Border logo = new Border { Width = 46, Height = 46, CornerRadius = new CornerRadius(14), Background = Ui.Brush("#1D201C") };
                 TextBlock logoMark = new TextBlock();
-                logoMark.Text = "\uE768";  // 播放符：象征视频
+                logoMark.Text = Glyph.Play;  // 播放符：象征视频
                 logoMark.FontFamily = new FontFamily("Segoe MDL2 Assets");
                 logoMark.FontSize = 18;
                 logoMark.Foreground = Brushes.White;
@@ -427,7 +427,7 @@ namespace NorroZa.Pages
                         refs.Children.Add(RefChip(_refs[i]));
                     }
                     Border more = new Border { Width = 46, Height = 46, CornerRadius = new CornerRadius(10), Background = Ui.Brush("#F7F7F4"), BorderBrush = Ui.Brush("#DDE0D8"), BorderThickness = new Thickness(1), Cursor = Cursors.Hand, Margin = new Thickness(0, 0, 8, 8) };
-                    TextBlock pt = Ui.Ico("\uE710", 14, Ui.Brush("#8A9086"));
+                    TextBlock pt = Ui.Ico(Glyph.Add, 14, Ui.Brush("#8A9086"));
                     pt.HorizontalAlignment = HorizontalAlignment.Center;
                     more.Child = pt;
                     more.ToolTip = "继续添加参考图";
@@ -550,7 +550,7 @@ namespace NorroZa.Pages
                 }
                 else
                 {
-                    TextBlock t = Ui.Ico("\uEB9F", 16, Ui.Brush("#A8AEA4"));
+                    TextBlock t = Ui.Ico(Glyph.Image, 16, Ui.Brush("#A8AEA4"));
                     t.HorizontalAlignment = HorizontalAlignment.Center;
                     t.VerticalAlignment = VerticalAlignment.Center;
                     thumb.Child = t;
@@ -561,7 +561,7 @@ namespace NorroZa.Pages
                 // 右上角删除徽标
                 Border remove = new Border { Width = 16, Height = 16, CornerRadius = new CornerRadius(8), Background = Ui.Brush("#CC141613"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 3, 3, 0), Cursor = Cursors.Hand, ToolTip = "移除参考图" };
                 TextBlock x = new TextBlock();
-                x.Text = "\uE711";
+                x.Text = Glyph.Close;
                 x.FontFamily = new FontFamily("Segoe MDL2 Assets");
                 x.FontSize = 7;
                 x.Foreground = Brushes.White;
@@ -669,7 +669,7 @@ namespace NorroZa.Pages
             {
                 // The subtitle shows the model's base Points, not the quoted cost for the current
                 // settings.
-                string glyph = _kind == "video" ? "\uE714" : "\uEB9F";
+                string glyph = _kind == "video" ? Glyph.Video : Glyph.Image;
                 string label = _model == null ? "选择模型" : _model.Name;
                 string sub = _model == null ? "" : (_model.Points + " 积分");
                 Button b = ChipButton(ChipContent(label, sub, glyph), delegate()
@@ -900,7 +900,7 @@ namespace NorroZa.Pages
                 {
                     Border ck = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11), Background = Ui.Brush("#5F8070"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 8, 8, 0) };
                     TextBlock tk = new TextBlock();
-                    tk.Text = "\uE73E";
+                    tk.Text = Glyph.Check;
                     tk.FontFamily = new FontFamily("Segoe MDL2 Assets");
                     tk.FontSize = 10;
                     tk.Foreground = Brushes.White;
@@ -939,13 +939,13 @@ namespace NorroZa.Pages
                 UniformGrid grid = new UniformGrid();
                 grid.Columns = 2;
                 grid.Margin = new Thickness(0, 0, 0, 4);
-                Border reverse = AppCard("\uE8B9", "提示词反推", "上传参考图，自动反推出可直接使用的提示词", "#EAF1EC", "#5F8070", "reverse-image");
+                Border reverse = AppCard(Glyph.Picture, "提示词反推", "上传参考图，自动反推出可直接使用的提示词", "#EAF1EC", "#5F8070", "reverse-image");
                 reverse.Margin = new Thickness(0, 0, 7, 7);
-                Border aplus = AppCard("\uE734", "亚马逊 A+", "商品卖点与 A+ 页面文案、配图一次生成", "#FFF4E8", "#C98A4B", "aplus");
+                Border aplus = AppCard(Glyph.Star, "亚马逊 A+", "商品卖点与 A+ 页面文案、配图一次生成", "#FFF4E8", "#C98A4B", "aplus");
                 aplus.Margin = new Thickness(7, 0, 0, 7);
-                Border batch = AppCard("\uEB9F", "批量生图", "五个窗口并发生成，批量产出商品场景图", "#EDF3F6", "#5B7C8D", "parallel-images");
+                Border batch = AppCard(Glyph.Image, "批量生图", "五个窗口并发生成，批量产出商品场景图", "#EDF3F6", "#5B7C8D", "parallel-images");
                 batch.Margin = new Thickness(0, 7, 7, 0);
-                Border expand = AppCard("\uE8A3", "扩图", "补全画面并高清放大，适配更多尺寸", "#F3EFEA", "#7E6A5C", "expand");
+                Border expand = AppCard(Glyph.Zoom, "扩图", "补全画面并高清放大，适配更多尺寸", "#F3EFEA", "#7E6A5C", "expand");
                 expand.Margin = new Thickness(7, 7, 0, 0);
                 grid.Children.Add(reverse);
                 grid.Children.Add(aplus);
@@ -1155,7 +1155,7 @@ namespace NorroZa.Pages
                 StackPanel moreBody = new StackPanel();
                 moreBody.HorizontalAlignment = HorizontalAlignment.Center;
                 moreBody.VerticalAlignment = VerticalAlignment.Center;
-                TextBlock moreGlyph = Ui.Ico("\uE72A", 16, Ui.Brush("#8A9086"));
+                TextBlock moreGlyph = Ui.Ico(Glyph.Forward, 16, Ui.Brush("#8A9086"));
                 moreGlyph.HorizontalAlignment = HorizontalAlignment.Center;
                 moreBody.Children.Add(moreGlyph);
                 TextBlock moreText = Ui.Text("全部项目", "Text.Caption");
@@ -1199,7 +1199,7 @@ namespace NorroZa.Pages
                 else
                 {
                     cover.Background = Ui.Gradient("#E6E9E2", "#F4F2EC", 45);
-                    TextBlock ico = Ui.Ico("\uE8B7", 24, Ui.Brush("#A8AEA4"));
+                    TextBlock ico = Ui.Ico(Glyph.Folder, 24, Ui.Brush("#A8AEA4"));
                     ico.HorizontalAlignment = HorizontalAlignment.Center;
                     ico.VerticalAlignment = VerticalAlignment.Center;
                     cover.Child = ico;

@@ -491,7 +491,7 @@ namespace NorroZa.Pages
             {
                 // The empty button text means EmptyBlock adds no button, so the null action is
                 // never needed.
-                panel.Children.Add(EmptyBlock("\uE72D", "还没有邀请记录",
+                panel.Children.Add(EmptyBlock(Glyph.Share, "还没有邀请记录",
                     "复制上方的邀请码或链接分享给好友，好友注册后记录会显示在这里。", "", null));
             }
             else

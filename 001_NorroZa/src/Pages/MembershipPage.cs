@@ -68,7 +68,7 @@ namespace NorroZa.Pages
             _host.Children.Add(Components.SectionTitle("会员套餐", "同级或升级续费叠加天数，已过期从今天起算"));
             if (offers.Count == 0)
             {
-                _host.Children.Add(Components.Empty("\uE8C7", "暂无会员套餐", "管理员在后台上架会员套餐后会显示在这里。", "", null));
+                _host.Children.Add(Components.Empty(Glyph.Wallet, "暂无会员套餐", "管理员在后台上架会员套餐后会显示在这里。", "", null));
                 return;
             }
             var grid = new WrapPanel();

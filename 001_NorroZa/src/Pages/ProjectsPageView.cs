@@ -41,11 +41,11 @@ namespace NorroZa.Pages
             // 工具栏：「打开画布」+「新建项目」
             StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal };
 
-            Button canvasBtn = MakeButton("\uE8B9", "打开画布", "Btn.Secondary", (s, e) => OpenLatestCanvas());
+            Button canvasBtn = MakeButton(Glyph.Picture, "打开画布", "Btn.Secondary", (s, e) => OpenLatestCanvas());
             canvasBtn.Margin = new Thickness(0, 0, 10, 0);
             actions.Children.Add(canvasBtn);
 
-            actions.Children.Add(MakeButton("\uE710", "新建项目", "Btn.Primary", (s, e) => ShowCreateDialog()));
+            actions.Children.Add(MakeButton(Glyph.Add, "新建项目", "Btn.Primary", (s, e) => ShowCreateDialog()));
             body.Children.Add(Components.Header("我的项目", "项目会自动归档生成的作品，可继续进 Studio 创作，也可以进入画布自由编排素材", actions));
 
             // 摘要指标卡
@@ -205,7 +205,7 @@ namespace NorroZa.Pages
             // card.
             if (projects.Count == 0)
             {
-                _gridHost.Content = Components.Empty("\uE8B7", "还没有项目", "创建第一个项目，生成的作品会自动归档到项目中，方便随时继续创作。", "新建项目", delegate { ShowCreateDialog(); });
+                _gridHost.Content = Components.Empty(Glyph.Folder, "还没有项目", "创建第一个项目，生成的作品会自动归档到项目中，方便随时继续创作。", "新建项目", delegate { ShowCreateDialog(); });
                 return;
             }
 
@@ -249,7 +249,7 @@ namespace NorroZa.Pages
 
             StackPanel content = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
-            TextBlock plusIcon = Ui.Ico("\uE710", 26, Ui.Brush("#A8AEA4"));
+            TextBlock plusIcon = Ui.Ico(Glyph.Add, 26, Ui.Brush("#A8AEA4"));
             plusIcon.HorizontalAlignment = HorizontalAlignment.Center;
             content.Children.Add(plusIcon);
 
@@ -311,7 +311,7 @@ namespace NorroZa.Pages
             }
             else
             {
-                TextBlock ic = Ui.Ico(p.Type == "canvas" ? "\uE8B9" : "\uE8B7", 34, Ui.Brush("#A8AEA4"));
+                TextBlock ic = Ui.Ico(p.Type == "canvas" ? Glyph.Picture : Glyph.Folder, 34, Ui.Brush("#A8AEA4"));
                 ic.HorizontalAlignment = HorizontalAlignment.Center;
                 ic.VerticalAlignment = VerticalAlignment.Center;
                 cover.Child = ic;
@@ -367,7 +367,7 @@ namespace NorroZa.Pages
             Grid.SetColumn(cvBtn, 1);
             act.Children.Add(cvBtn);
 
-            Button moreBtn = Ui.Button("\uE712", "Btn.Icon", delegate { ShowProjectActions(p); });
+            Button moreBtn = Ui.Button(Glyph.More, "Btn.Icon", delegate { ShowProjectActions(p); });
             moreBtn.Width = 28;
             moreBtn.Height = 28;
             moreBtn.FontSize = 12;
@@ -543,10 +543,10 @@ namespace NorroZa.Pages
             form.Children.Add(sub);
 
             // Each action closes this dialog first, then navigates or opens its own dialog.
-            form.Children.Add(FullButton("\uE71D", "打开创作工作台", "Btn.Secondary", delegate { _ctx.CloseDialog(); OpenProject(p); }));
-            form.Children.Add(FullButton("\uE8B9", "打开项目画布", "Btn.Secondary", delegate { _ctx.CloseDialog(); OpenCanvas(p); }));
-            form.Children.Add(FullButton("\uE70F", "重命名项目", "Btn.Secondary", delegate { _ctx.CloseDialog(); ShowRenameDialog(p); }));
-            form.Children.Add(FullButton("\uE74D", "删除项目", "Btn.Danger", delegate { _ctx.CloseDialog(); ShowDeleteDialog(p); }));
+            form.Children.Add(FullButton(Glyph.Tool, "打开创作工作台", "Btn.Secondary", delegate { _ctx.CloseDialog(); OpenProject(p); }));
+            form.Children.Add(FullButton(Glyph.Picture, "打开项目画布", "Btn.Secondary", delegate { _ctx.CloseDialog(); OpenCanvas(p); }));
+            form.Children.Add(FullButton(Glyph.Edit, "重命名项目", "Btn.Secondary", delegate { _ctx.CloseDialog(); ShowRenameDialog(p); }));
+            form.Children.Add(FullButton(Glyph.Delete, "删除项目", "Btn.Danger", delegate { _ctx.CloseDialog(); ShowDeleteDialog(p); }));
 
             _ctx.ShowDialog("项目操作", form, 440, 330);
         }

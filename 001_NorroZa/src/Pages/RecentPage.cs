@@ -82,7 +82,7 @@ namespace NorroZa.Pages
 
             if (tasks.Count == 0)
             {
-                _listHost.Children.Add(Components.Empty("\uE81C", "还没有生成记录",
+                _listHost.Children.Add(Components.Empty(Glyph.History, "还没有生成记录",
                     "在创作工作台提交生成任务后，进度与结果会显示在这里。", "去创作",
                     delegate { _ctx.OpenStudio("", "", ""); }));
                 return;

@@ -66,7 +66,7 @@ namespace NorroZa.Pages
             List<RechargeOffer> offers = _ctx.Billing.Offers().FindAll(o => !o.FirstOnly || firstCharge);
             if (offers.Count == 0)
             {
-                _host.Children.Add(Components.Empty("\uE8C7", "暂无充值套餐", "管理员在后台上架套餐后会显示在这里。", "", null));
+                _host.Children.Add(Components.Empty(Glyph.Wallet, "暂无充值套餐", "管理员在后台上架套餐后会显示在这里。", "", null));
                 return;
             }
             var grid = new WrapPanel();

@@ -600,7 +600,7 @@ namespace NorroZa.Pages
                     CornerRadius = new CornerRadius(12),
                     Background = Ui.Brush("#1D201C")
                 };
-                var logoIcon = Ui.Ico("\uE768", 15, Brushes.White);
+                var logoIcon = Ui.Ico(Glyph.Play, 15, Brushes.White);
                 logoIcon.HorizontalAlignment = HorizontalAlignment.Center;
                 logoIcon.VerticalAlignment = VerticalAlignment.Center;
                 logo.Child = logoIcon;

@@ -68,16 +68,16 @@ namespace NorroZa.Pages
             public static string GlyphOf(string category)
             {
                 // Unknown categories fall through to a default glyph.
-                if (category == "基础编辑") return "\uE70F";
-                if (category == "修复增强") return "\uEB9F";
-                if (category == "批量处理") return "\uE8F1";
-                if (category == "视频编辑") return "\uE714";
-                if (category == "电商图套件") return "\uE734";
-                if (category == "营销广告") return "\uE722";
-                if (category == "文案与反推") return "\uE8C8";
-                if (category == "电商工作台") return "\uE80F";
-                if (category == "画布工具") return "\uE8A3";
-                return "\uE71D";
+                if (category == "基础编辑") return Glyph.Edit;
+                if (category == "修复增强") return Glyph.Image;
+                if (category == "批量处理") return Glyph.Library;
+                if (category == "视频编辑") return Glyph.Video;
+                if (category == "电商图套件") return Glyph.Star;
+                if (category == "营销广告") return Glyph.Camera;
+                if (category == "文案与反推") return Glyph.Copy;
+                if (category == "电商工作台") return Glyph.Home;
+                if (category == "画布工具") return Glyph.Zoom;
+                return Glyph.Tool;
             }
 
             public static string KindText(string kind)
@@ -306,7 +306,7 @@ namespace NorroZa.Pages
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                grid.Children.Add(Ui.Ico("\uE721", 13, Ui.Brush("#969A91")));
+                grid.Children.Add(Ui.Ico(Glyph.Search, 13, Ui.Brush("#969A91")));
 
                 var inputHost = new Grid();
                 inputHost.Margin = new Thickness(8, 0, 0, 0);
@@ -434,7 +434,7 @@ namespace NorroZa.Pages
                 {
                     // With no match, the empty state's button resets both the category and the
                     // query.
-                    _sections.Children.Add(Components.Empty("\uE721", "没有找到匹配的工具",
+                    _sections.Children.Add(Components.Empty(Glyph.Search, "没有找到匹配的工具",
                         "换个关键词试试，或清除筛选查看全部 " + _all.Count + " 个工具。", "清除筛选",
                         ClearFilter));
                     return;
@@ -773,7 +773,7 @@ namespace NorroZa.Pages
                     }
                     else
                     {
-                        var ph = Ui.Ico(tool.RefKind == "video" ? "\uE714" : "\uEB9F", 22, Ui.Brush("#A8AEA4"));
+                        var ph = Ui.Ico(tool.RefKind == "video" ? Glyph.Video : Glyph.Image, 22, Ui.Brush("#A8AEA4"));
                         ph.HorizontalAlignment = HorizontalAlignment.Center;
                         ph.VerticalAlignment = VerticalAlignment.Center;
                         thumb.Child = ph;
@@ -1467,7 +1467,7 @@ namespace NorroZa.Pages
                 }
                 else
                 {
-                    var placeholder = Ui.Ico("\uEB9F", 40, Ui.Brush("#A8AEA4"));
+                    var placeholder = Ui.Ico(Glyph.Image, 40, Ui.Brush("#A8AEA4"));
                     placeholder.HorizontalAlignment = HorizontalAlignment.Center;
                     placeholder.VerticalAlignment = VerticalAlignment.Center;
                     bigCover.Child = placeholder;
@@ -1645,7 +1645,7 @@ namespace NorroZa.Pages
                     var warnStack = new StackPanel();
                     var warnTitle = new StackPanel();
                     warnTitle.Orientation = Orientation.Horizontal;
-                    var warnIcon = Ui.Ico("\uE7BA", 15, Ui.Brush("#D97706"));
+                    var warnIcon = Ui.Ico(Glyph.Warning, 15, Ui.Brush("#D97706"));
                     warnTitle.Children.Add(warnIcon);
                     var warnText = Ui.Text("需要管理员配置 ffmpeg", "Text.H2");
                     warnText.Margin = new Thickness(8, 0, 0, 0);
@@ -2084,7 +2084,7 @@ namespace NorroZa.Pages
                 var okStack = new StackPanel();
                 var titleRow = new StackPanel();
                 titleRow.Orientation = Orientation.Horizontal;
-                var okIcon = Ui.Ico("\uE73E", 16, Ui.Brush("#16A34A"));
+                var okIcon = Ui.Ico(Glyph.Check, 16, Ui.Brush("#16A34A"));
                 titleRow.Children.Add(okIcon);
                 var okText = Ui.Text("处理完成", "Text.H1");
                 okText.FontSize = 16;

@@ -242,7 +242,7 @@ namespace NorroZa.Pages
                 play.Background = Ui.Brush("#B3151713");
                 play.HorizontalAlignment = HorizontalAlignment.Center;
                 play.VerticalAlignment = VerticalAlignment.Center;
-                TextBlock tri = Ui.Ico("\uE768", 18, Brushes.White);
+                TextBlock tri = Ui.Ico(Glyph.Play, 18, Brushes.White);
                 tri.HorizontalAlignment = HorizontalAlignment.Center;
                 play.Child = tri;
                 // Lets clicks pass through the play badge to the frame's MouseLeftButtonUp
@@ -334,7 +334,7 @@ namespace NorroZa.Pages
                 // clicks still reach the box. The 34 px left margin offsets the overlay from the
                 // box's left edge.
                 hint.IsHitTestVisible = false;
-                TextBlock mag = Ui.Ico("\uE721", 11, Ui.Brush("#A2A69D"));
+                TextBlock mag = Ui.Ico(Glyph.Search, 11, Ui.Brush("#A2A69D"));
                 hint.Children.Add(mag);
                 TextBlock ph = new TextBlock();
                 ph.Text = placeholder;
@@ -424,7 +424,7 @@ namespace NorroZa.Pages
                     string eDesc = _filter == "all" && string.IsNullOrEmpty(_search)
                         ? "输入一句画面描述，选择视频模型，就能生成一段带运镜的视频。"
                         : "试试切换筛选条件，或换一个关键词搜索。";
-                    Border empty = Components.Empty("\uE714", eTitle, eDesc,
+                    Border empty = Components.Empty(Glyph.Video, eTitle, eDesc,
                         _filter == "all" && string.IsNullOrEmpty(_search) ? "去生成视频" : "清除筛选",
                         delegate
                         {

@@ -31,25 +31,25 @@ namespace NorroZa.Shell
         public static List<NavEntry> Nav(AppCtx ctx)
         {
             List<NavEntry> all = new List<NavEntry>();
-            all.Add(new NavEntry { Key = "home", Title = "首页", Glyph = "\uE80F", Group = "创作" });
-            all.Add(new NavEntry { Key = "video", Title = "视频专区", Glyph = "\uE714", Group = "创作", Accent = true });
-            all.Add(new NavEntry { Key = "assets", Title = "资产库", Glyph = "\uE8F1", Group = "创作" });
-            all.Add(new NavEntry { Key = "tools", Title = "工具合集", Glyph = "\uE71D", Group = "创作" });
-            all.Add(new NavEntry { Key = "projects", Title = "我的项目", Glyph = "\uE8B7", Group = "创作" });
-            all.Add(new NavEntry { Key = "recent", Title = "历史记录", Glyph = "\uE81C", Group = "创作" });
-            all.Add(new NavEntry { Key = "membership", Title = "会员中心", Glyph = "\uE8C7", Group = "账户" });
-            all.Add(new NavEntry { Key = "recharge", Title = "充值中心", Glyph = "\uE72D", Group = "账户" });
-            all.Add(new NavEntry { Key = "credits", Title = "我的积分", Glyph = "\uE734", Group = "账户" });
-            all.Add(new NavEntry { Key = "invite", Title = "邀请好友", Glyph = "\uE72D", Group = "账户" });
-            all.Add(new NavEntry { Key = "account", Title = "个人中心", Glyph = "\uE77B", Group = "账户" });
-            all.Add(new NavEntry { Key = "announce", Title = "公告中心", Glyph = "\uEA8F", Group = "更多" });
-            all.Add(new NavEntry { Key = "settings", Title = "设置", Glyph = "\uE713", Group = "更多" });
+            all.Add(new NavEntry { Key = "home", Title = "首页", Glyph = Glyph.Home, Group = "创作" });
+            all.Add(new NavEntry { Key = "video", Title = "视频专区", Glyph = Glyph.Video, Group = "创作", Accent = true });
+            all.Add(new NavEntry { Key = "assets", Title = "资产库", Glyph = Glyph.Library, Group = "创作" });
+            all.Add(new NavEntry { Key = "tools", Title = "工具合集", Glyph = Glyph.Tool, Group = "创作" });
+            all.Add(new NavEntry { Key = "projects", Title = "我的项目", Glyph = Glyph.Folder, Group = "创作" });
+            all.Add(new NavEntry { Key = "recent", Title = "历史记录", Glyph = Glyph.History, Group = "创作" });
+            all.Add(new NavEntry { Key = "membership", Title = "会员中心", Glyph = Glyph.Wallet, Group = "账户" });
+            all.Add(new NavEntry { Key = "recharge", Title = "充值中心", Glyph = Glyph.Gift, Group = "账户" });
+            all.Add(new NavEntry { Key = "credits", Title = "我的积分", Glyph = Glyph.Star, Group = "账户" });
+            all.Add(new NavEntry { Key = "invite", Title = "邀请好友", Glyph = Glyph.Share, Group = "账户" });
+            all.Add(new NavEntry { Key = "account", Title = "个人中心", Glyph = Glyph.User, Group = "账户" });
+            all.Add(new NavEntry { Key = "announce", Title = "公告中心", Glyph = Glyph.Bell, Group = "更多" });
+            all.Add(new NavEntry { Key = "settings", Title = "设置", Glyph = Glyph.Settings, Group = "更多" });
             List<NavEntry> list = new List<NavEntry>();
             for (int i = 0; i < all.Count; i++)
                 if (!all[i].AdminOnly || (ctx != null && ctx.IsAdmin)) list.Add(all[i]);
             // The admin entry is appended last, so its group always follows "更多".
             if (ctx != null && ctx.IsAdmin)
-                list.Add(new NavEntry { Key = "admin", Title = "管理后台", Glyph = "\uE72E", Group = "管理" });
+                list.Add(new NavEntry { Key = "admin", Title = "管理后台", Glyph = Glyph.Lock, Group = "管理" });
             return list;
         }
 
