@@ -217,7 +217,7 @@ namespace NorroZa.Services
             // ---- 生成 6 张图 ----
             for (int i = 0; i < DemoSpecs.Length; i++)
             {
-                string id = "seedimg" + (i + 1) + "_" + Store.UserKey(email).Substring(0, Math.Min(6, Store.UserKey(email).Length));
+                string id = "seedimg" + (i + 1) + "_" + Store.UserKey(email);
                 var path = Store.AssetPath(email, id, "png");
                 bool ok = false;
                 try { ok = DemoImage.Draw(path, DemoSpecs[i][0], DemoSpecs[i][1], 768, DemoSpecs[i][2], DemoSpecs[i][3], i); } catch (Exception) { }
