@@ -83,6 +83,18 @@ namespace Tests
         }
 
         [Fact]
+        public void SeededSampleAssetsOfTwoAdminsKeepTheirOwnIds()
+        {
+            AppData d = new AppData();
+            d.Users.Add(Seed.NewUser("admin@studio.example", "管理员", "secret123", "admin", 0, "", 0));
+            d.Users.Add(Seed.NewUser("admin@fennorix.local", "管理员", "secret123", "admin", 0, "", 0));
+            Seed.SeedWorkspace(d, "admin@studio.example");
+            Seed.SeedWorkspace(d, "admin@fennorix.local");
+            Assert.NotEmpty(d.Assets);
+            Assert.Equal(d.Assets.Count, new HashSet<string>(d.Assets.ConvertAll(a => a.Id)).Count);
+        }
+
+        [Fact]
         public void NormalizeRefillsWhatIsMissing()
         {
             AppData d = new AppData { Users = null, Models = null, Offers = new List<RechargeOffer>(), Tasks = null, Projects = null, Logs = null, Settings = null };
