@@ -84,7 +84,7 @@ namespace NorroZa.Pages
 
             // 演示与维护
             var maint = new StackPanel();
-            var demoHint = T("演示环境可补充示例订单与调用日志，便于演示订单管理与调用日志功能；重复执行不会重复写入。", "Text.Caption");
+            var demoHint = TextOf("演示环境可补充示例订单与调用日志，便于演示订单管理与调用日志功能；重复执行不会重复写入。", "Text.Caption");
             demoHint.TextWrapping = TextWrapping.Wrap; demoHint.FontSize = 10.5;
             demoHint.Margin = new Thickness(0, 0, 0, 10);
             maint.Children.Add(demoHint);
@@ -127,7 +127,7 @@ namespace NorroZa.Pages
 
             // 安全说明
             var safety = new StackPanel();
-            var sHint = T(
+            var sHint = TextOf(
                 "· 所有 API Key / Base URL 只保存在本机 data.json，不会上传到任何服务器；普通用户页面不出现任何配置入口。\n"
                 + "· 管理后台入口仅对 Role=admin 的账户显示。\n"
                 + "· 建议定期备份数据目录；API Key 配置请通过安全渠道交接，不要截图外发。", "Text.Caption");
@@ -136,7 +136,7 @@ namespace NorroZa.Pages
             root.Children.Add(Panel("安全说明", "管理员配置安全须知", safety));
 
             // 徽章
-            var tbadge = T(
+            var tbadge = TextOf(
                 "金和视频AI · 管理后台 · v" + version +
                 " · 文本 " + (api.TextConfigured ? "已配置" : "演示") +
                 " / 图片 " + (api.ImageConfigured ? "已配置" : "演示") +
@@ -160,11 +160,11 @@ namespace NorroZa.Pages
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var l = T(label, "Text.Caption"); l.FontSize = 11.5;
+            var l = TextOf(label, "Text.Caption"); l.FontSize = 11.5;
             row.Children.Add(l);
             // Null or empty values show "-" so rows never appear blank.
-            var v = T(string.IsNullOrEmpty(value) ? "-" : value, "Text.Body");
-            v.FontSize = 12.5; v.Foreground = C("BrText"); v.TextWrapping = TextWrapping.Wrap;
+            var v = TextOf(string.IsNullOrEmpty(value) ? "-" : value, "Text.Body");
+            v.FontSize = 12.5; v.Foreground = BrushOf("BrText"); v.TextWrapping = TextWrapping.Wrap;
             Grid.SetColumn(v, 1);
             row.Children.Add(v);
             // The "前往" link is added only when an action is supplied.
@@ -325,7 +325,7 @@ namespace NorroZa.Pages
         /// Resolution order is an app resource first, then a literal color string such as
         /// "#F3EFEA", then Gray if it can't be parsed. An empty key gives Transparent.
         /// </summary>
-        private static Brush C(string key)
+        private static Brush BrushOf(string key)
         {
             if (string.IsNullOrEmpty(key)) return Brushes.Transparent;
             if (Application.Current != null)
@@ -338,7 +338,7 @@ namespace NorroZa.Pages
             catch { return Brushes.Gray; }
         }
 
-        private static TextBlock T(string text, string styleKey)
+        private static TextBlock TextOf(string text, string styleKey)
         {
             // Null text is turned into an empty string before it reaches Ui.Text.
             return Ui.Text(text ?? "", styleKey);
@@ -346,14 +346,14 @@ namespace NorroZa.Pages
 
         private static TextBlock LabelText(string text)
         {
-            var t = T(text, "Text.Label");
+            var t = TextOf(text, "Text.Label");
             t.Margin = new Thickness(0, 0, 0, 6);
             return t;
         }
 
         private static TextBlock HintText(string text)
         {
-            var t = T(text, "Text.Caption");
+            var t = TextOf(text, "Text.Caption");
             t.FontSize = 10.5;
             t.TextWrapping = TextWrapping.Wrap;
             return t;
@@ -397,8 +397,8 @@ namespace NorroZa.Pages
                 ToolTip = placeholder,
                 Text = initial ?? ""
             };
-            var ph = T(placeholder, "Text.Caption");
-            ph.FontSize = 11.5; ph.Foreground = C("BrText3");
+            var ph = TextOf(placeholder, "Text.Caption");
+            ph.FontSize = 11.5; ph.Foreground = BrushOf("BrText3");
             ph.Margin = new Thickness(12, 0, 0, 0); ph.VerticalAlignment = VerticalAlignment.Center;
             // The placeholder sits over the TextBox in the same grid cell. It must not take
             // clicks, or the box underneath could not be focused.
@@ -438,7 +438,7 @@ namespace NorroZa.Pages
             sp.Children.Add(input);
             if (!string.IsNullOrEmpty(hint))
             {
-                var h = T(hint, "Text.Caption");
+                var h = TextOf(hint, "Text.Caption");
                 h.FontSize = 10.5; h.Margin = new Thickness(0, 5, 0, 0);
                 h.TextTrimming = TextTrimming.CharacterEllipsis;
                 sp.Children.Add(h);
@@ -476,19 +476,19 @@ namespace NorroZa.Pages
             var row = new Grid();
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            var icon = Ui.Ico(glyph, 14, C("BrAccentDark"));
+            var icon = Ui.Ico(glyph, 14, BrushOf("BrAccentDark"));
             icon.Margin = new Thickness(0, 1, 10, 0);
             icon.VerticalAlignment = VerticalAlignment.Top;
             row.Children.Add(icon);
-            var t = T(text, "Text.Caption");
+            var t = TextOf(text, "Text.Caption");
             t.TextWrapping = TextWrapping.Wrap; t.LineHeight = 19; t.FontSize = 11.5;
-            t.Foreground = C("BrText2");
+            t.Foreground = BrushOf("BrText2");
             Grid.SetColumn(t, 1);
             row.Children.Add(t);
             return new Border
             {
-                Background = C(bg),
-                BorderBrush = C(border),
+                Background = BrushOf(bg),
+                BorderBrush = BrushOf(border),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(14, 11, 14, 11),
@@ -507,12 +507,12 @@ namespace NorroZa.Pages
             var sp = new StackPanel();
             var head = new Grid { Margin = new Thickness(0, 0, 0, 14) };
             var left = new StackPanel();
-            var ttl = T(title, "Text.H2");
+            var ttl = TextOf(title, "Text.H2");
             ttl.FontSize = 15;
             left.Children.Add(ttl);
             if (!string.IsNullOrEmpty(hint))
             {
-                var sub = T(hint, "Text.Caption");
+                var sub = TextOf(hint, "Text.Caption");
                 sub.Margin = new Thickness(0, 5, 0, 0);
                 sub.TextTrimming = TextTrimming.CharacterEllipsis;
                 left.Children.Add(sub);
@@ -545,7 +545,7 @@ namespace NorroZa.Pages
             return new Border
             {
                 Background = Brushes.White,
-                BorderBrush = C("BrLine"),
+                BorderBrush = BrushOf("BrLine"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(14),
                 Margin = new Thickness(0, 0, 0, 14),

@@ -56,7 +56,7 @@ namespace NorroZa.Pages
                 title.MaxWidth = 380;
                 top.Children.Add(title);
                 info.Children.Add(top);
-                var body = T(a.Content, "Text.Caption");
+                var body = TextOf(a.Content, "Text.Caption");
                 body.FontSize = 10.5;
                 body.Margin = new Thickness(0, 3, 0, 0);
                 body.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -129,8 +129,8 @@ namespace NorroZa.Pages
             {
                 // Both checks run before anything is changed, so a rejected save neither adds a
                 // new announcement nor alters an existing one.
-                if (S(title.Text).Length == 0) { Toast("请填写公告标题"); return; }
-                if (S(content.Text).Length == 0) { Toast("请填写公告内容"); return; }
+                if (Trimmed(title.Text).Length == 0) { Toast("请填写公告标题"); return; }
+                if (Trimmed(content.Text).Length == 0) { Toast("请填写公告内容"); return; }
                 if (isNew)
                 {
                     // Id, CreatedAt and ReadBy are set only for a new announcement. An edit keeps
@@ -140,7 +140,7 @@ namespace NorroZa.Pages
                     a.ReadBy = new List<string>();
                     _ctx.Data.Announcements.Add(a);
                 }
-                a.Title = S(title.Text);
+                a.Title = Trimmed(title.Text);
                 // Content is trimmed only at the ends, so its inner line breaks are kept.
                 a.Content = content.Text.Trim();
                 a.Type = type;
@@ -182,14 +182,14 @@ namespace NorroZa.Pages
             {
                 // All input is checked before any setting is written, so an empty name or a bad
                 // number leaves every setting as it was.
-                if (S(siteName.Text).Length == 0) { _ctx.Alert("无法保存", "站点名称不能为空。"); return; }
+                if (Trimmed(siteName.Text).Length == 0) { _ctx.Alert("无法保存", "站点名称不能为空。"); return; }
                 int reg = ClampInt(registerPoints.Text, -1, 0, 1000000);
                 int inv = ClampInt(invitePoints.Text, -1, 0, 1000000);
                 // A negative result is taken as invalid input. Accepted values lie between 0 and
                 // 1000000.
                 if (reg < 0 || inv < 0) { _ctx.Alert("无法保存", "注册赠送积分与邀请奖励积分需为不小于 0 的整数。"); return; }
-                st.SiteName = S(siteName.Text);
-                st.SiteSlogan = S(slogan.Text);
+                st.SiteName = Trimmed(siteName.Text);
+                st.SiteSlogan = Trimmed(slogan.Text);
                 st.Announcement = announcement.Text.Trim();
                 st.RegisterPoints = reg;
                 st.InvitePoints = inv;
@@ -215,7 +215,7 @@ namespace NorroZa.Pages
 
             var regPanel = new StackPanel();
             regPanel.Children.Add(Form2(Field("注册赠送积分", registerPoints, "新用户注册时自动发放"), Field("邀请奖励积分", invitePoints, "好友通过邀请码注册后，邀请人获得")));
-            var hint = T("修改后的赠送/奖励积分仅影响之后新注册的用户，已发放积分不受影响。", "Text.Caption");
+            var hint = TextOf("修改后的赠送/奖励积分仅影响之后新注册的用户，已发放积分不受影响。", "Text.Caption");
             hint.FontSize = 10.5;
             regPanel.Children.Add(hint);
             wrap.Children.Add(Panel("注册与邀请", "积分奖励与注册策略", null, regPanel));
@@ -249,12 +249,12 @@ namespace NorroZa.Pages
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var textPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            var tt = T(title, "Text.Body");
+            var tt = TextOf(title, "Text.Body");
             tt.FontSize = 13;
             tt.FontWeight = FontWeights.SemiBold;
-            tt.Foreground = C("BrText");
+            tt.Foreground = BrushOf("BrText");
             textPanel.Children.Add(tt);
-            var td = T(desc, "Text.Caption");
+            var td = TextOf(desc, "Text.Caption");
             td.FontSize = 10.5;
             td.Margin = new Thickness(0, 3, 0, 0);
             td.TextWrapping = TextWrapping.Wrap;
@@ -269,7 +269,7 @@ namespace NorroZa.Pages
             row.Children.Add(chk);
             return new Border
             {
-                BorderBrush = C("BrLine"),
+                BorderBrush = BrushOf("BrLine"),
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Padding = new Thickness(0, 11, 0, 11),
                 Child = row
@@ -363,19 +363,19 @@ namespace NorroZa.Pages
                 // A status of zero or below means no HTTP response came back. 2xx is green, no
                 // response is red, and any other code is shown as a warning.
                 string statusText = l.Status <= 0 ? "网络错误" : "HTTP " + l.Status;
-                var status = T(statusText, "Text.Caption");
+                var status = TextOf(statusText, "Text.Caption");
                 status.FontSize = 11;
                 status.FontWeight = FontWeights.SemiBold;
                 status.VerticalAlignment = VerticalAlignment.Center;
-                if (l.Status >= 200 && l.Status < 300) status.Foreground = C("BrGreen");
-                else if (l.Status <= 0) status.Foreground = C("BrRed");
-                else status.Foreground = C("BrWarn");
+                if (l.Status >= 200 && l.Status < 300) status.Foreground = BrushOf("BrGreen");
+                else if (l.Status <= 0) status.Foreground = BrushOf("BrRed");
+                else status.Foreground = BrushOf("BrWarn");
 
                 var msgPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 var msg = Cell(l.Message, "DgText2");
                 msg.FontSize = 11;
                 msgPanel.Children.Add(msg);
-                var ep = T(l.Endpoint, "Text.Caption");
+                var ep = TextOf(l.Endpoint, "Text.Caption");
                 ep.FontSize = 9.5;
                 ep.Margin = new Thickness(0, 2, 0, 0);
                 ep.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -392,7 +392,7 @@ namespace NorroZa.Pages
             // The note appears only when the filtered count is over the 200 shown.
             if (total > 200)
             {
-                var more = T("共 " + total + " 条，仅显示最近 200 条", "Text.Caption");
+                var more = TextOf("共 " + total + " 条，仅显示最近 200 条", "Text.Caption");
                 more.Margin = new Thickness(16, 10, 16, 6);
                 host.Children.Add(more);
             }

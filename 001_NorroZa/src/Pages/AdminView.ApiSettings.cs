@@ -54,30 +54,30 @@ namespace NorroZa.Pages
 
             Action apply = () =>
             {
-                api.TextBaseUrl = S(tbTextBase.Text);
+                api.TextBaseUrl = Trimmed(tbTextBase.Text);
                 api.TextApiKey = textKey.Value.Trim();
-                api.TextModel = S(tbTextModel.Text);
-                api.VisionModel = S(tbVisionModel.Text);
+                api.TextModel = Trimmed(tbTextModel.Text);
+                api.VisionModel = Trimmed(tbVisionModel.Text);
                 api.ImageProvider = imageProvider;
-                api.ImageBaseUrl = S(tbImageBase.Text);
+                api.ImageBaseUrl = Trimmed(tbImageBase.Text);
                 api.ImageApiKey = imageKey.Value.Trim();
-                api.ImageModel = S(tbImageModel.Text);
+                api.ImageModel = Trimmed(tbImageModel.Text);
                 api.VideoProvider = videoProvider;
-                api.VideoBaseUrl = S(tbVideoBase.Text);
+                api.VideoBaseUrl = Trimmed(tbVideoBase.Text);
                 api.VideoApiKey = videoKey.Value.Trim();
-                api.VideoModel = S(tbVideoModel.Text);
+                api.VideoModel = Trimmed(tbVideoModel.Text);
                 // Clamped to 1-60 with 5 as the fallback; the bounds must match the poll check in
                 // validate.
                 api.PollSeconds = ClampInt(tbPoll.Text, 5, 1, 60);
                 api.WechatEnabled = chkWechat.IsChecked == true;
-                api.WechatAppId = S(tbAppId.Text);
-                api.WechatMchId = S(tbMchId.Text);
+                api.WechatAppId = Trimmed(tbAppId.Text);
+                api.WechatMchId = Trimmed(tbMchId.Text);
                 api.WechatApiV3Key = v3Key.Value.Trim();
-                api.WechatCertPath = S(tbCert.Text);
-                api.WechatSerialNo = S(tbSerial.Text);
-                api.FfmpegPath = S(tbFfmpeg.Text);
+                api.WechatCertPath = Trimmed(tbCert.Text);
+                api.WechatSerialNo = Trimmed(tbSerial.Text);
+                api.FfmpegPath = Trimmed(tbFfmpeg.Text);
                 api.DemoFallback = chkDemoFallback.IsChecked == true;
-                api.ProxyUrl = S(tbProxy.Text);
+                api.ProxyUrl = Trimmed(tbProxy.Text);
                 // Clamped to 5-600 with 120 as the fallback; the bounds must match the timeout
                 // check in validate and the field caption.
                 api.TimeoutSeconds = ClampInt(tbTimeout.Text, 120, 5, 600);
@@ -96,18 +96,18 @@ namespace NorroZa.Pages
                 if (err != null) return err;
                 // The demo provider needs neither Base URL nor key. Any other provider needs both,
                 // checked after trimming.
-                if (imageProvider != "demo" && (S(tbImageBase.Text).Length == 0 || imageKey.Value.Trim().Length == 0))
+                if (imageProvider != "demo" && (Trimmed(tbImageBase.Text).Length == 0 || imageKey.Value.Trim().Length == 0))
                     return "图片接口已选择 " + imageProvider + "，请填写 Base URL 与 API Key（或切换为本地演示）";
-                if (videoProvider != "demo" && (S(tbVideoBase.Text).Length == 0 || videoKey.Value.Trim().Length == 0))
+                if (videoProvider != "demo" && (Trimmed(tbVideoBase.Text).Length == 0 || videoKey.Value.Trim().Length == 0))
                     return "视频接口已选择 " + videoProvider + "，请填写 Base URL 与 API Key（或切换为本地演示）";
-                if (!int.TryParse(S(tbTimeout.Text), out int to) || to < 5 || to > 600)
+                if (!int.TryParse(Trimmed(tbTimeout.Text), out int to) || to < 5 || to > 600)
                     return "请求超时时间需为 5 - 600 秒";
-                if (!int.TryParse(S(tbPoll.Text), out int poll) || poll < 1 || poll > 60)
+                if (!int.TryParse(Trimmed(tbPoll.Text), out int poll) || poll < 1 || poll > 60)
                     return "视频轮询间隔需为 1 - 60 秒";
                 if (chkWechat.IsChecked == true)
                 {
-                    if (S(tbAppId.Text).Length == 0) return "启用微信支付后需填写 AppID";
-                    if (S(tbMchId.Text).Length == 0) return "启用微信支付后需填写商户号";
+                    if (Trimmed(tbAppId.Text).Length == 0) return "启用微信支付后需填写 AppID";
+                    if (Trimmed(tbMchId.Text).Length == 0) return "启用微信支付后需填写商户号";
                     // Only enforced when WeChat Pay is enabled. The key must be exactly 32
                     // characters after trimming, so 31 or 33 is rejected.
                     if (v3Key.Value.Trim().Length != 32) return "微信 APIv3 密钥应为 32 位";
@@ -179,7 +179,7 @@ namespace NorroZa.Pages
             var wtop = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
             chkWechat.VerticalAlignment = VerticalAlignment.Center;
             wtop.Children.Add(chkWechat);
-            var wnote = T("启用后可使用微信 Native 扫码支付；未启用时保持演示支付流程。", "Text.Caption");
+            var wnote = TextOf("启用后可使用微信 Native 扫码支付；未启用时保持演示支付流程。", "Text.Caption");
             wnote.Margin = new Thickness(12, 0, 0, 0); wnote.VerticalAlignment = VerticalAlignment.Center;
             wtop.Children.Add(wnote);
             wbody.Children.Add(wtop);
@@ -195,15 +195,15 @@ namespace NorroZa.Pages
             });
             pickCert.Height = 32; pickCert.Margin = new Thickness(0, 0, 10, 0);
             crow.Children.Add(pickCert);
-            var certHint = T("商户证书仅用于服务端签名，桌面版演示环境可留空。", "Text.Caption");
+            var certHint = TextOf("商户证书仅用于服务端签名，桌面版演示环境可留空。", "Text.Caption");
             certHint.VerticalAlignment = VerticalAlignment.Center;
             crow.Children.Add(certHint);
             wbody.Children.Add(crow);
             wbody.Children.Add(Field("证书路径", tbCert, "apiclient_cert.pem 的完整路径"));
-            var wnote2 = T("正式版对接：在微信商户平台开通「Native 支付」，将 AppID、商户号、APIv3 密钥与证书" +
+            var wnote2 = TextOf("正式版对接：在微信商户平台开通「Native 支付」，将 AppID、商户号、APIv3 密钥与证书" +
                 "配置到此处，并把支付回调地址指向业务服务端；桌面演示版默认使用「模拟支付」，不发起真实扣款。", "Text.Caption");
             wnote2.TextWrapping = TextWrapping.Wrap; wnote2.LineHeight = 18;
-            wnote2.Foreground = C("BrText3"); wnote2.Margin = new Thickness(0, 4, 0, 0);
+            wnote2.Foreground = BrushOf("BrText3"); wnote2.Margin = new Thickness(0, 4, 0, 0);
             wbody.Children.Add(wnote2);
             mid.Children.Add(Panel("微信支付（可选）", "正式版支付参数，演示环境可保持关闭",
                 Pill(chkWechat.IsChecked == true ? "已启用" : "未启用", chkWechat.IsChecked == true ? "Tag.Green" : "Tag.Gray"), wbody));
@@ -230,7 +230,7 @@ namespace NorroZa.Pages
             prow.Children.Add(btns);
             toolbody.Children.Add(LabelText("ffmpeg.exe 路径"));
             toolbody.Children.Add(prow);
-            var ftip = T("视频裁剪、音画分离等本地工具依赖 ffmpeg。未配置时相关工具会提示「请管理员在管理后台配置 ffmpeg 路径」。", "Text.Caption");
+            var ftip = TextOf("视频裁剪、音画分离等本地工具依赖 ffmpeg。未配置时相关工具会提示「请管理员在管理后台配置 ffmpeg 路径」。", "Text.Caption");
             ftip.TextWrapping = TextWrapping.Wrap; ftip.FontSize = 10.5; ftip.Margin = new Thickness(0, 6, 0, 0);
             toolbody.Children.Add(ftip);
             mid.Children.Add(Panel("本地工具", "ffmpeg 等本地可执行程序", null, toolbody));
@@ -250,7 +250,7 @@ namespace NorroZa.Pages
             saveBtn.Height = 38; saveBtn.MinWidth = 140;
             saveBtn.HorizontalAlignment = HorizontalAlignment.Left;
             bottom.Children.Add(saveBtn);
-            var hint = T("保存后写入本机数据文件并立即生效；API Key 以密文展示，不会出现在普通用户页面。", "Text.Caption");
+            var hint = TextOf("保存后写入本机数据文件并立即生效；API Key 以密文展示，不会出现在普通用户页面。", "Text.Caption");
             hint.Margin = new Thickness(0, 8, 0, 0);
             bottom.Children.Add(hint);
             mid.Children.Add(bottom);
@@ -322,9 +322,9 @@ namespace NorroZa.Pages
         // 行内「连接测试」：开始即提示「测试中…」，结果显示成败与用时（写入调用日志）
         private FrameworkElement TestRow(string kind, string label, Action apply)
         {
-            var result = T("尚未测试", "Text.Caption");
+            var result = TextOf("尚未测试", "Text.Caption");
             result.TextWrapping = TextWrapping.Wrap; result.VerticalAlignment = VerticalAlignment.Center;
-            result.Foreground = C("BrText3");
+            result.Foreground = BrushOf("BrText3");
             var btn = Btn("测试连接", "Btn.Secondary", null);
             btn.Height = 30; btn.MinWidth = 96; btn.Margin = new Thickness(0, 0, 12, 0);
             btn.Click += (s, e) =>
@@ -336,7 +336,7 @@ namespace NorroZa.Pages
                 // what is typed rather than what was last saved. This path skips validate and does
                 // not call Save, which is why apply clamps the numeric fields itself.
                 apply();
-                result.Text = "测试中…"; result.Foreground = C("BrPrimary");
+                result.Text = "测试中…"; result.Foreground = BrushOf("BrPrimary");
                 // The button stays disabled until TestConnection returns and the result is shown.
                 btn.IsEnabled = false;
                 // _testing stays set while the test runs off the UI thread; the result comes back
@@ -350,7 +350,7 @@ namespace NorroZa.Pages
                         // For example, a success taking 350 ms reads "✓ 文本：<msg>（350ms）"; a failure with
                         // no timing reads "✗ 文本：<msg>".
                         result.Text = (ok ? "✓ " : "✗ ") + label + "：" + msg + (ms > 0 ? "（" + ms + "ms）" : "");
-                        result.Foreground = C(ok ? "BrOk" : "BrErr");
+                        result.Foreground = BrushOf(ok ? "BrOk" : "BrErr");
                         btn.IsEnabled = true;
                         _testing = false;
                         this.Toast(ok ? "连接测试成功" : "连接测试失败");

@@ -42,7 +42,7 @@ namespace NorroZa.Pages
                 line.Children.Add(nm);
                 if (m.IsDefault) line.Children.Add(Ui.Tag("默认", "Tag.Green"));
                 nameWrap.Children.Add(line);
-                var vendor = T((string.IsNullOrEmpty(m.ApiModel) ? "未设置 ApiModel" : m.ApiModel) + (string.IsNullOrEmpty(m.Vendor) ? "" : " · " + m.Vendor), "Text.Caption");
+                var vendor = TextOf((string.IsNullOrEmpty(m.ApiModel) ? "未设置 ApiModel" : m.ApiModel) + (string.IsNullOrEmpty(m.Vendor) ? "" : " · " + m.Vendor), "Text.Caption");
                 vendor.FontSize = 10.5; vendor.Margin = new Thickness(0, 3, 0, 0); vendor.TextTrimming = TextTrimming.CharacterEllipsis;
                 nameWrap.Children.Add(vendor);
 
@@ -54,14 +54,14 @@ namespace NorroZa.Pages
                 ptsWrap.Children.Add(pts);
                 // Points are per 5 seconds for video and a per-image base for the other kinds.
                 // This matches the hint in the edit dialog.
-                unitLabel = T(m.Kind == "video" ? "每 5 秒" : "每张基础", "Text.Caption");
+                unitLabel = TextOf(m.Kind == "video" ? "每 5 秒" : "每张基础", "Text.Caption");
                 unitLabel.FontSize = 10; unitLabel.Margin = new Thickness(0, 2, 0, 0);
                 ptsWrap.Children.Add(unitLabel);
                 // Shows how many ratios the model has, followed by its sizes text.
                 var spec = Cell(m.RatioList.Length + " 比例 · " + m.Sizes, "Text.Caption"); spec.FontSize = 11;
                 var statusWrap = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 statusWrap.Children.Add(Ui.Tag(m.Enabled ? "启用" : "停用", m.Enabled ? "Tag.Green" : "Tag.Gray"));
-                var sortT = T("排序 " + m.Sort, "Text.Caption"); sortT.FontSize = 10; sortT.Margin = new Thickness(0, 3, 0, 0);
+                var sortT = TextOf("排序 " + m.Sort, "Text.Caption"); sortT.FontSize = 10; sortT.Margin = new Thickness(0, 3, 0, 0);
                 statusWrap.Children.Add(sortT);
 
                 var ops = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -203,7 +203,7 @@ namespace NorroZa.Pages
             bar.Children.Add(cancel);
             var save = Btn(isNew ? "创建模型" : "保存修改", "Btn.Primary", (s, e) =>
             {
-                if (string.IsNullOrEmpty(S(name.Text)))
+                if (string.IsNullOrEmpty(Trimmed(name.Text)))
                 {
                     Toast("请填写模型名称"); return;
                 }
@@ -218,16 +218,16 @@ namespace NorroZa.Pages
                 // cancelling or failing validation leaves the model list unchanged. For an
                 // existing model, none of its fields change until this point.
                 if (isNew) { m.Id = Store.NewId("M"); _ctx.Data.Models.Add(m); }
-                m.Name = S(name.Text);
+                m.Name = Trimmed(name.Text);
                 m.Kind = kind;
-                m.Series = S(series.Text);
-                m.Vendor = S(vendor.Text);
-                m.ApiModel = S(apiModel.Text);
+                m.Series = Trimmed(series.Text);
+                m.Vendor = Trimmed(vendor.Text);
+                m.ApiModel = Trimmed(apiModel.Text);
                 m.Points = pt;
                 // Empty ratios or sizes fall back to a single value, so these fields are never
                 // saved empty.
-                m.Ratios = string.IsNullOrEmpty(S(ratios.Text)) ? "1:1" : S(ratios.Text);
-                m.Sizes = string.IsNullOrEmpty(S(sizes.Text)) ? "1K" : S(sizes.Text);
+                m.Ratios = string.IsNullOrEmpty(Trimmed(ratios.Text)) ? "1:1" : Trimmed(ratios.Text);
+                m.Sizes = string.IsNullOrEmpty(Trimmed(sizes.Text)) ? "1K" : Trimmed(sizes.Text);
                 m.MinDuration = ClampInt(minDur.Text, 5, 1, 600);
                 // MaxDuration is never below MinDuration. For example, a min of 30 with a max text
                 // of 10 stores 30.
@@ -236,7 +236,7 @@ namespace NorroZa.Pages
                 // max text 5 and default text 3 give max 8 and default 8.
                 m.DefaultDuration = Math.Min(m.MaxDuration, Math.Max(m.MinDuration, ClampInt(defDur.Text, 5, 1, 600)));
                 m.MaxRefs = ClampInt(maxRefs.Text, 4, 0, 30);
-                m.Description = S(desc.Text);
+                m.Description = Trimmed(desc.Text);
                 m.Sort = ClampInt(sort.Text, 100, -100000, 100000);
                 m.Enabled = enabled.IsChecked == true;
                 m.IsDefault = isDefault.IsChecked == true;
@@ -330,7 +330,7 @@ namespace NorroZa.Pages
                 line.Children.Add(nm);
                 if (isSelf) { var b = Ui.Tag("当前账户", "Tag.Blue"); b.Margin = new Thickness(2, 0, 0, 0); line.Children.Add(b); }
                 nameWrap.Children.Add(line);
-                var em = T(u.Email, "Text.Caption"); em.FontSize = 10.5; em.Margin = new Thickness(0, 3, 0, 0); em.TextTrimming = TextTrimming.CharacterEllipsis;
+                var em = TextOf(u.Email, "Text.Caption"); em.FontSize = 10.5; em.Margin = new Thickness(0, 3, 0, 0); em.TextTrimming = TextTrimming.CharacterEllipsis;
                 nameWrap.Children.Add(em);
 
                 var role = Ui.Tag(u.IsAdmin ? "管理员" : "普通用户", u.IsAdmin ? "Tag.Green" : "Tag.Gray");
@@ -338,7 +338,7 @@ namespace NorroZa.Pages
                 var ptsWrap = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 var pts = Cell(Fmt.Num(u.TotalPoints), "DgTextBold");
                 ptsWrap.Children.Add(pts);
-                var gift = T("赠送 " + Fmt.Num(u.GiftPoints), "Text.Caption"); gift.FontSize = 10; gift.Margin = new Thickness(0, 2, 0, 0);
+                var gift = TextOf("赠送 " + Fmt.Num(u.GiftPoints), "Text.Caption"); gift.FontSize = 10; gift.Margin = new Thickness(0, 2, 0, 0);
                 ptsWrap.Children.Add(gift);
 
                 var m = AuthService.BuildMembership(u);
@@ -349,7 +349,7 @@ namespace NorroZa.Pages
                 var ops = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 if (isSelf)
                 {
-                    var tip = T("当前登录账户不可操作", "Text.Caption"); tip.FontSize = 10.5; tip.Margin = new Thickness(0, 0, 8, 0);
+                    var tip = TextOf("当前登录账户不可操作", "Text.Caption"); tip.FontSize = 10.5; tip.Margin = new Thickness(0, 0, 8, 0);
                     ops.Children.Add(tip);
                 }
                 else

@@ -47,7 +47,7 @@ namespace NorroZa.Pages
             var ok = Btn("确认调整", "Btn.Primary", delegate
             {
                 int delta;
-                if (!int.TryParse(S(amount.Text), out delta) || delta == 0)
+                if (!int.TryParse(Trimmed(amount.Text), out delta) || delta == 0)
                 {
                     Toast("请输入非零整数积分"); return;
                 }
@@ -72,7 +72,7 @@ namespace NorroZa.Pages
                     return;
                 }
                 // An empty remark falls back to the ledger type text.
-                var note = S(reason.Text); if (note.Length == 0) { note = "管理员调整"; }
+                var note = Trimmed(reason.Text); if (note.Length == 0) { note = "管理员调整"; }
                 _ctx.Billing.AddPointsFor(u.Email, delta, "管理员调整", note, "");
                 _ctx.CloseDialog();
                 _ctx.RefreshHeader();
@@ -166,7 +166,7 @@ namespace NorroZa.Pages
 
                 var title = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 title.Children.Add(Cell(o.Title, "DgTextBold"));
-                var desc = T(o.Description, "Text.Caption");
+                var desc = TextOf(o.Description, "Text.Caption");
                 desc.FontSize = 10.5;
                 desc.Margin = new Thickness(0, 3, 0, 0);
                 desc.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -256,12 +256,12 @@ namespace NorroZa.Pages
             actions.Children.Add(cancel);
             var ok = Btn(isNew ? "创建套餐" : "保存修改", "Btn.Primary", delegate
             {
-                var name = S(title.Text);
+                var name = Trimmed(title.Text);
                 if (name.Length == 0) { Toast("请填写套餐名称"); return; }
                 decimal amt;
                 // Thousands commas are stripped before parsing, so "1,000.5" becomes 1000.5. The
                 // decimal point must be '.'. Zero is accepted; only negative amounts are refused.
-                if (!decimal.TryParse(S(amount.Text).Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out amt) || amt < 0)
+                if (!decimal.TryParse(Trimmed(amount.Text).Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out amt) || amt < 0)
                 { Toast("请输入正确的金额"); return; }
                 var pts = ClampInt(points.Text, -1, 0, 100000000);
                 if (pts <= 0) { Toast("赠送积分需为正整数"); return; }
@@ -274,7 +274,7 @@ namespace NorroZa.Pages
                     _ctx.Data.Offers.Add(o);
                 }
                 o.Title = name;
-                o.Description = S(desc.Text);
+                o.Description = Trimmed(desc.Text);
                 o.Amount = amt;
                 o.Points = pts;
                 o.MembershipTier = tier;
@@ -367,7 +367,7 @@ namespace NorroZa.Pages
 
                 var title = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 title.Children.Add(Cell(o.Title, "DgTextBold"));
-                var sub = T(o.Id + (string.IsNullOrEmpty(o.PayMethod) ? "" : " · " + o.PayMethod), "Text.Caption");
+                var sub = TextOf(o.Id + (string.IsNullOrEmpty(o.PayMethod) ? "" : " · " + o.PayMethod), "Text.Caption");
                 sub.FontSize = 10; sub.Margin = new Thickness(0, 3, 0, 0); sub.TextTrimming = TextTrimming.CharacterEllipsis;
                 title.Children.Add(sub);
 
@@ -377,7 +377,7 @@ namespace NorroZa.Pages
                 pts.Children.Add(Cell(Fmt.Num(o.Points), "DgText"));
                 if (!string.IsNullOrEmpty(o.MembershipTier))
                 {
-                    var mem = T(BillingService.TierName(o.MembershipTier) + " " + o.MembershipDays + " 天", "Text.Caption");
+                    var mem = TextOf(BillingService.TierName(o.MembershipTier) + " " + o.MembershipDays + " 天", "Text.Caption");
                     mem.FontSize = 10; mem.Margin = new Thickness(0, 2, 0, 0);
                     pts.Children.Add(mem);
                 }
@@ -390,7 +390,7 @@ namespace NorroZa.Pages
                 // DateTime.MinValue is treated as "no payment time recorded".
                 if (o.Status == "已支付" && o.PaidAt != DateTime.MinValue)
                 {
-                    var paid = T("收款 " + Fmt.DateTime(o.PaidAt), "Text.Caption");
+                    var paid = TextOf("收款 " + Fmt.DateTime(o.PaidAt), "Text.Caption");
                     paid.FontSize = 10; paid.Margin = new Thickness(0, 2, 0, 0);
                     timeCol.Children.Add(paid);
                 }
@@ -408,8 +408,8 @@ namespace NorroZa.Pages
                 }
                 else
                 {
-                    var muted = T(o.Status == "已支付" ? "已入账" : "-", "Text.Caption");
-                    muted.FontSize = 10.5; muted.Foreground = o.Status == "已支付" ? C("BrGreen") : C("BrText3");
+                    var muted = TextOf(o.Status == "已支付" ? "已入账" : "-", "Text.Caption");
+                    muted.FontSize = 10.5; muted.Foreground = o.Status == "已支付" ? BrushOf("BrGreen") : BrushOf("BrText3");
                     acts.Children.Add(muted);
                 }
 

@@ -63,11 +63,11 @@ namespace NorroZa.Pages
             {
                 StatCard("用户数", Fmt.Num(userTotal), "今日新增 " + todayNewUsers + " · 管理员 " + adminCount, null),
                 StatCard("今日生成任务", Fmt.Num(todayTasks), "累计 " + Fmt.Num(taskTotal) + " 个任务", null),
-                StatCard("已完成任务", Fmt.Num(doneTasks), "进行中 " + runningTasks + " · 失败 " + failTasks, C("BrGreen")),
-                StatCard("充值金额 / 订单", "¥" + paidAmount.ToString("0.##", CultureInfo.InvariantCulture), "已支付 " + paid.Count + " 单 · 待支付 " + pendingOrders + " 单", C("BrAccentDark")),
+                StatCard("已完成任务", Fmt.Num(doneTasks), "进行中 " + runningTasks + " · 失败 " + failTasks, BrushOf("BrGreen")),
+                StatCard("充值金额 / 订单", "¥" + paidAmount.ToString("0.##", CultureInfo.InvariantCulture), "已支付 " + paid.Count + " 单 · 待支付 " + pendingOrders + " 单", BrushOf("BrAccentDark")),
                 StatCard("当前模型数", Fmt.Num(modelTotal), "已启用 " + modelEnabled + " · 图 " + modelImage + " / 视频 " + modelVideo + " / 文本 " + modelText, null),
-                StatCard("今日消费积分", Fmt.Num(todayConsumed), "累计消费 " + Fmt.Num(totalConsumed) + " 积分", C("BrWarn")),
-                StatCard("待支付订单", Fmt.Num(pendingOrders), pendingOrders > 0 ? "需人工确认收款" : "暂无待处理订单", pendingOrders > 0 ? C("BrWarn") : null),
+                StatCard("今日消费积分", Fmt.Num(todayConsumed), "累计消费 " + Fmt.Num(totalConsumed) + " 积分", BrushOf("BrWarn")),
+                StatCard("待支付订单", Fmt.Num(pendingOrders), pendingOrders > 0 ? "需人工确认收款" : "暂无待处理订单", pendingOrders > 0 ? BrushOf("BrWarn") : null),
                 StatCard("调用日志", Fmt.Num(logTotal), "今日新增 " + todayLogs + " 条", null)
             };
             for (int i = 0; i < cards.Length; i++)
@@ -158,7 +158,7 @@ namespace NorroZa.Pages
 
             // --- 快捷操作条 ---
             var quick = new StackPanel();
-            var hintLine = T("常用管理入口，点击直接切换页签。", "Text.Caption");
+            var hintLine = TextOf("常用管理入口，点击直接切换页签。", "Text.Caption");
             hintLine.Margin = new Thickness(0, 0, 0, 10);
             quick.Children.Add(hintLine);
             var quickWrap = new WrapPanel { Orientation = Orientation.Horizontal };
@@ -202,11 +202,11 @@ namespace NorroZa.Pages
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var left = new StackPanel();
-            TextBlock l1 = T(label, "Text.Body");
+            TextBlock l1 = TextOf(label, "Text.Body");
             l1.FontSize = 12.5;
             l1.FontWeight = FontWeights.SemiBold;
             left.Children.Add(l1);
-            TextBlock l2 = T(detail, "Text.Caption");
+            TextBlock l2 = TextOf(detail, "Text.Caption");
             l2.FontSize = 10.5;
             l2.Margin = new Thickness(0, 2, 0, 0);
             // The ellipsis only works because the star column limits the detail's width, while the

@@ -21,11 +21,11 @@ namespace NorroZa.Pages
         private static Border TableHeader(GridLength[] cols, params string[] titles)
         {
             var bd = new Border {
-                Background = C("BrPaper"),
+                Background = BrushOf("BrPaper"),
                 CornerRadius = new CornerRadius(13, 13, 0, 0),
                 Padding = new Thickness(14, 0, 14, 0),
                 Height = 38,
-                BorderBrush = C("BrLine"),
+                BorderBrush = BrushOf("BrLine"),
                 BorderThickness = new Thickness(0, 0, 0, 1)
             };
             var g = new Grid();
@@ -34,7 +34,7 @@ namespace NorroZa.Pages
             // columns stay blank.
             for (int i = 0; i < titles.Length && i < cols.Length; i++)
             {
-                var t = T(titles[i], "Text.Caption");
+                var t = TextOf(titles[i], "Text.Caption");
                 t.FontSize = 11.5;
                 t.VerticalAlignment = VerticalAlignment.Center;
                 t.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -58,9 +58,9 @@ namespace NorroZa.Pages
             g.Margin = new Thickness(0, 0, 0, 6);
             for (int i = 0; i < titles.Length && i < cols.Length; i++)
             {
-                var t = T(titles[i], "Text.Caption");
+                var t = TextOf(titles[i], "Text.Caption");
                 t.FontSize = 10.5;
-                t.Foreground = C("BrText3");
+                t.Foreground = BrushOf("BrText3");
                 t.Margin = new Thickness(0, 0, 8, 0);
                 Grid.SetColumn(t, i);
                 g.Children.Add(t);
@@ -75,7 +75,7 @@ namespace NorroZa.Pages
         {
             var bd = new Border {
                 Background = Brushes.Transparent,
-                BorderBrush = C("BrLine"),
+                BorderBrush = BrushOf("BrLine"),
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Padding = new Thickness(14, 8, 14, 8),
                 MinHeight = 46
@@ -99,7 +99,7 @@ namespace NorroZa.Pages
             bd.Child = g;
             // Each row has its own hover handlers. Leaving always resets the background to
             // transparent.
-            bd.MouseEnter += (s, e) => bd.Background = C("BrHover");
+            bd.MouseEnter += (s, e) => bd.Background = BrushOf("BrHover");
             bd.MouseLeave += (s, e) => bd.Background = Brushes.Transparent;
             return bd;
         }
@@ -107,7 +107,7 @@ namespace NorroZa.Pages
         private static TextBlock Cell(string text, string styleKey)
         {
             // Null or empty text shows "-", and a tooltip appears only when there is real text.
-            var t = T(string.IsNullOrEmpty(text) ? "-" : text, styleKey);
+            var t = TextOf(string.IsNullOrEmpty(text) ? "-" : text, styleKey);
             t.TextTrimming = TextTrimming.CharacterEllipsis;
             t.VerticalAlignment = VerticalAlignment.Center;
             if (!string.IsNullOrEmpty(text)) t.ToolTip = text;
@@ -122,14 +122,14 @@ namespace NorroZa.Pages
             var sp = new StackPanel {
                 VerticalAlignment = VerticalAlignment.Center
             };
-            var t1 = T(bold, "DgTextBold");
+            var t1 = TextOf(bold, "DgTextBold");
             t1.TextTrimming = TextTrimming.CharacterEllipsis;
             if (!string.IsNullOrEmpty(bold)) t1.ToolTip = bold;
             sp.Children.Add(t1);
             // Without a caption the cell is a single line, with no empty second TextBlock.
             if (!string.IsNullOrEmpty(caption))
             {
-                var t2 = T(caption, "Text.Caption");
+                var t2 = TextOf(caption, "Text.Caption");
                 t2.FontSize = 10.5;
                 t2.Margin = new Thickness(0, 3, 0, 0);
                 t2.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -149,15 +149,15 @@ namespace NorroZa.Pages
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 34, 0, 34)
             };
-            var g = Ui.Ico(glyph, 28, C("BrText3"));
+            var g = Ui.Ico(glyph, 28, BrushOf("BrText3"));
             g.HorizontalAlignment = HorizontalAlignment.Center;
             sp.Children.Add(g);
-            var t = T(title, "Text.H2");
+            var t = TextOf(title, "Text.H2");
             t.FontSize = 15;
             t.HorizontalAlignment = HorizontalAlignment.Center;
             t.Margin = new Thickness(0, 10, 0, 0);
             sp.Children.Add(t);
-            var d = T(desc, "Text.Caption");
+            var d = TextOf(desc, "Text.Caption");
             d.HorizontalAlignment = HorizontalAlignment.Center;
             d.Margin = new Thickness(0, 6, 0, 0);
             d.TextWrapping = TextWrapping.Wrap;
@@ -178,7 +178,7 @@ namespace NorroZa.Pages
 
         // ---------------------------------------------------------- 工具
 
-        private static string S(string v) { return (v ?? "").Trim(); }
+        private static string Trimmed(string v) { return (v ?? "").Trim(); }
 
         /// <summary>把表单里的数字解析并钳位；非数字回退默认值。</summary>
         private static int ClampInt(string text, int fallback, int min, int max)
@@ -187,7 +187,7 @@ namespace NorroZa.Pages
             // Input is trimmed before parsing, so " 12 " parses. The fallback is returned as is
             // and is not clamped. With min 1 and max 10, "12" gives 10 and "abc" gives the
             // fallback.
-            if (!int.TryParse(S(text), out v)) return fallback;
+            if (!int.TryParse(Trimmed(text), out v)) return fallback;
             if (v < min) return min;
             if (v > max) return max;
             return v;
@@ -226,7 +226,7 @@ namespace NorroZa.Pages
         /// <summary>URL 统一校验：空 = 留空（视同关闭）；非空要求 http/https。</summary>
         private static string CheckUrl(string value, string label)
         {
-            var v = S(value);
+            var v = Trimmed(value);
             // Null means valid. Any other return value is the error message shown to the user.
             if (v.Length == 0) return null;
             // The scheme is checked first so that a missing prefix gets its own message before the

@@ -92,7 +92,7 @@ namespace NorroZa.Pages
             var switcher = new Border
             {
                 Background = Brushes.White,
-                BorderBrush = C("BrLine"),
+                BorderBrush = BrushOf("BrLine"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(14),
                 Padding = new Thickness(8, 8, 8, 8),
@@ -125,7 +125,7 @@ namespace NorroZa.Pages
 
             return new Border
             {
-                Background = C("BrBg"),
+                Background = BrushOf("BrBg"),
                 Padding = new Thickness(28, 18, 28, 22),
                 Child = grid
             };
@@ -146,13 +146,13 @@ namespace NorroZa.Pages
             var whoBox = new Border
             {
                 Background = Brushes.White,
-                BorderBrush = C("BrLine"),
+                BorderBrush = BrushOf("BrLine"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(10, 4, 10, 4),
                 Margin = new Thickness(0, 0, 8, 0)
             };
-            var whoLabel = T(who, "Text.Caption");
+            var whoLabel = TextOf(who, "Text.Caption");
             whoLabel.FontSize = 11;
             whoBox.Child = whoLabel;
             actions.Children.Add(whoBox);
@@ -184,11 +184,11 @@ namespace NorroZa.Pages
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var left = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            var t = T(title, "Text.H2"); t.FontSize = 17;
+            var t = TextOf(title, "Text.H2"); t.FontSize = 17;
             left.Children.Add(t);
             if (!string.IsNullOrEmpty(hint))
             {
-                var h = T(hint, "Text.Caption"); h.Margin = new Thickness(0, 5, 0, 0);
+                var h = TextOf(hint, "Text.Caption"); h.Margin = new Thickness(0, 5, 0, 0);
                 // The hint stays on one line with an ellipsis, so a long hint never makes the
                 // header taller.
                 h.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -266,10 +266,10 @@ namespace NorroZa.Pages
         private Border ErrorCard(Exception ex)
         {
             var sp = new StackPanel { Margin = new Thickness(6, 12, 6, 12) };
-            sp.Children.Add(T("页面加载失败", "Text.H1"));
-            var msg = T(ex.ToString(), "Text.Body");
+            sp.Children.Add(TextOf("页面加载失败", "Text.H1"));
+            var msg = TextOf(ex.ToString(), "Text.Body");
             msg.TextWrapping = TextWrapping.Wrap;
-            msg.Foreground = C("BrRed");
+            msg.Foreground = BrushOf("BrRed");
             msg.Margin = new Thickness(0, 10, 0, 0);
             sp.Children.Add(msg);
             return new Border { Style = StyleOf("Card"), Background = Brushes.White, Child = sp };
